@@ -1,0 +1,10 @@
+namespace SmartMail.Application.Interfaces;
+
+/// <summary>
+/// Record equality compares the Content array by reference, not by its bytes.
+/// </summary>
+public record AttachmentAnalysisRequest(
+    string FileName,
+    string ContentType,
+    byte[] Content
+);

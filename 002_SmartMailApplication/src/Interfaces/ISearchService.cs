@@ -1,0 +1,15 @@
+// src/SmartMail.Application/Interfaces/ISearchService.cs
+namespace SmartMail.Application.Interfaces;
+
+/// <summary>
+/// Abstraction over search backends.
+/// </summary>
+public interface ISearchService
+{
+    Task<IReadOnlyList<SearchResultItem>> SearchAsync(MessageSearchQuery query, CancellationToken ct = default);
+    /// <summary>
+    /// Rebuilds the whole index from scratch, which can take long for large mailboxes; honour
+    /// cancellation.
+    /// </summary>
+    Task RebuildIndexAsync(CancellationToken ct = default);
+}
