@@ -6,6 +6,7 @@ using MimeKit;
 using SmartMail.Application.Interfaces;
 using SmartMail.Domain;
 using SmartMail.Domain.Entities;
+using MailFolder = SmartMail.Domain.Entities.MailFolder;
 
 namespace SmartMail.Mail;
 

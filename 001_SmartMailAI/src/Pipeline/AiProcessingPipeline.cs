@@ -54,8 +54,8 @@ public class AiProcessingPipeline
         MailMessage? message = job.MessageId is not null
             ? await db.MailMessages.Include(m => m.Attachments).FirstOrDefaultAsync(m => m.Id == job.MessageId.Value, ct)
             : null;
-        // StyleProfileExtraction jobs don't need a message
-        if (message is null && job.JobType != AiTaskType.StyleProfileExtraction)
+        // AnalyzeStyle jobs don't need a message
+        if (message is null && job.JobType != AiTaskType.AnalyzeStyle)
         {
             _logger.LogWarning("AiJob {Id}: bericht {MsgId} niet gevonden, job afgebroken", job.Id, job.MessageId);
             job.Status = AiJobStatus.Failed;
@@ -86,11 +86,11 @@ public class AiProcessingPipeline
         var secretName = providerName == "openai" ? "SmartMail/ai/openai" : "SmartMail/ai/anthropic";
         var apiKey = await secretStore.RetrieveAsync(secretName, ct);
 
-        // A missing key marks the job Skipped and never Failed, and it does not count as a retry.
+        // A missing key marks the job Cancelled and never Failed, and it does not count as a retry.
         if (string.IsNullOrEmpty(apiKey))
         {
             _logger.LogInformation("AiJob {Id}: geen API-sleutel geconfigureerd voor {Provider}, job overgeslagen", job.Id, providerName);
-            job.Status = AiJobStatus.Skipped;
+            job.Status = AiJobStatus.Cancelled;
             job.LastErrorMessage = $"Geen {providerName} API-sleutel geconfigureerd";
             await db.SaveChangesAsync(ct);
             return;
@@ -98,9 +98,9 @@ public class AiProcessingPipeline
 
         var provider = _providerFactory.GetProvider(providerName);
 
-        // Processing is saved before the AI call starts, so a job that stops partway is left in
-        // Processing and not Pending.
-        job.Status = AiJobStatus.Processing;
+        // Running is saved before the AI call starts, so a job that stops partway is left in
+        // Running and not Pending.
+        job.Status = AiJobStatus.Running;
         job.StartedAt = DateTime.UtcNow;
         await db.SaveChangesAsync(ct);
 
@@ -109,7 +109,7 @@ public class AiProcessingPipeline
             await RunPipelineAsync(job, message, account, provider, providerName, db, ct);
 
             // A job postponed by the pipeline stays pending
-            if (job.Status == AiJobStatus.Processing)
+            if (job.Status == AiJobStatus.Running)
             {
                 job.Status = AiJobStatus.Completed;
                 job.CompletedAt = DateTime.UtcNow;
@@ -149,19 +149,19 @@ public class AiProcessingPipeline
         MailDbContext db,
         CancellationToken ct)
     {
-        // Step 1: rule engine evaluation (skip if no message — e.g. StyleProfileExtraction)
+        // Step 1: rule engine evaluation (skip if no message — e.g. AnalyzeStyle)
         RuleEngineResult? ruleResult = null;
         if (message is not null)
         {
             ruleResult = await _ruleEngine.EvaluateAsync(message, ct);
 
-            // Only these three job types stop on a skip rule. AttachmentAnalysis and
-            // StyleProfileExtraction still run, and RunPipelineAsync returns normally, so the job
+            // Only these three job types stop on a skip rule. AnalyzeAttachment and
+            // AnalyzeStyle still run, and RunPipelineAsync returns normally, so the job
             // counts as Completed.
-            if (ruleResult.SkipAiProcessing &&
-                job.JobType is AiTaskType.Classification or AiTaskType.Summarization or AiTaskType.DraftGeneration)
+            if (ruleResult.SkipAi &&
+                job.JobType is AiTaskType.Classify or AiTaskType.Summarize or AiTaskType.CreateDraft)
             {
-                _logger.LogInformation("AiJob {Id}: regel '{Rule}' slaat AI-verwerking over", job.Id, ruleResult.RuleName);
+                _logger.LogInformation("AiJob {Id}: regel '{Rule}' slaat AI-verwerking over", job.Id, ruleResult.MatchedRule);
                 return;
             }
         }
@@ -206,7 +206,7 @@ public class AiProcessingPipeline
 
                 // Only draft generation is blocked. Classification and summarization go on,
                 // because the content reaches them through the wrapper or as plain text.
-                if (job.JobType == AiTaskType.DraftGeneration)
+                if (job.JobType == AiTaskType.CreateDraft)
                 {
                     _logger.LogWarning("AiJob {Id}: prompt-injectierisico, conceptgeneratie geblokkeerd", job.Id);
                     return; // Don't generate drafts for potentially malicious content
@@ -221,26 +221,26 @@ public class AiProcessingPipeline
         // in the account is used as it is, even when it belongs to the other provider.
         var activeModel = account?.ActiveAiModel ?? defaultCreative;
         var draftModel = account?.DraftAiModel ?? defaultStrong;
-        var model = job.JobType == AiTaskType.DraftGeneration ? draftModel : activeModel;
+        var model = job.JobType == AiTaskType.CreateDraft ? draftModel : activeModel;
 
-        if (job.JobType == AiTaskType.Classification)
+        if (job.JobType == AiTaskType.Classify)
         {
             if (message is not null) await ClassifyAsync(message, provider, model, db, ct);
         }
 
-        if (job.JobType == AiTaskType.Summarization)
+        if (job.JobType == AiTaskType.Summarize)
         {
             if (message is not null) await SummarizeAsync(message, provider, model, db, ct);
         }
 
         // Without an account, a draft job does nothing and still ends as Completed.
-        if (job.JobType == AiTaskType.DraftGeneration)
+        if (job.JobType == AiTaskType.CreateDraft)
         {
             if (message is not null && account is not null)
                 await CreateDraftAsync(job, message, account, provider, model, db, ct);
         }
 
-        if (job.JobType == AiTaskType.AttachmentAnalysis)
+        if (job.JobType == AiTaskType.AnalyzeAttachment)
         {
             if (message is not null)
                 await AnalyzeAttachmentsAsync(message, provider, model, db, ct);
@@ -264,7 +264,7 @@ public class AiProcessingPipeline
                 Subject: msg.Subject ?? string.Empty,
                 SenderAddress: msg.SenderAddress ?? string.Empty,
                 SenderDisplayName: msg.SenderDisplayName,
-                BodyExcerpt: SafeMailContentWrapper.Wrap(msg.Subject, msg.SenderAddress, msg.SenderDisplayName, msg.BodyText, 3_000),
+                BodyText: SafeMailContentWrapper.Wrap(msg.Subject, msg.SenderAddress, msg.SenderDisplayName, msg.BodyText, 3_000),
                 DateSent: msg.DateSent,
                 Array.Empty<string>());
 
@@ -299,7 +299,7 @@ public class AiProcessingPipeline
         finally
         {
             sw.Stop();
-            await _usageTracker.RecordAsync(AiTaskType.Classification, provider.ProviderName, model, msg.Id,
+            await _usageTracker.RecordAsync(AiTaskType.Classify, provider.ProviderName, model, msg.Id,
                 accountId: msg.AccountId, durationMs: sw.ElapsedMilliseconds, success: success, errorMessage: error, ct: ct);
         }
     }
@@ -339,7 +339,7 @@ public class AiProcessingPipeline
         finally
         {
             sw.Stop();
-            await _usageTracker.RecordAsync(AiTaskType.Summarization, provider.ProviderName, model, msg.Id,
+            await _usageTracker.RecordAsync(AiTaskType.Summarize, provider.ProviderName, model, msg.Id,
                 accountId: msg.AccountId, durationMs: sw.ElapsedMilliseconds, success: success, errorMessage: error, ct: ct);
         }
     }
@@ -355,7 +355,7 @@ public class AiProcessingPipeline
     {
         // Max 10 drafts in review queue for background processing
         var pendingDraftCount = await db.Drafts
-            .CountAsync(d => d.AccountId == account.Id && d.Status == DraftStatus.PendingReview && !d.IsDeleted, ct);
+            .CountAsync(d => d.AccountId == account.Id && d.Status == DraftStatus.Ready && !d.IsDeleted, ct);
 
         // The limit counts every pending-review draft of the account and not only the drafts made
         // by this pipeline. At 10 or more, the job is postponed.
@@ -373,7 +373,7 @@ public class AiProcessingPipeline
         var existingDraft = await db.Drafts
             .FirstOrDefaultAsync(d => d.OriginalMessageId == msg.Id
                                    && !d.IsDeleted
-                                   && d.Status != DraftStatus.Completed
+                                   && d.Status != DraftStatus.Sent
                                    && d.Status != DraftStatus.Failed, ct);
         if (existingDraft is not null) return;
 
@@ -386,16 +386,16 @@ public class AiProcessingPipeline
         try
         {
             var request = new DraftRequest(
-                OriginalSubject: msg.Subject ?? string.Empty,
-                OriginalSender: msg.SenderAddress ?? string.Empty,
-                OriginalBody: SafeMailContentWrapper.Wrap(msg.Subject, msg.SenderAddress, msg.SenderDisplayName, msg.BodyText, 3_000),
-                OriginalDate: msg.DateSent,
+                Subject: msg.Subject ?? string.Empty,
+                SenderAddress: msg.SenderAddress ?? string.Empty,
+                BodyText: SafeMailContentWrapper.Wrap(msg.Subject, msg.SenderAddress, msg.SenderDisplayName, msg.BodyText, 3_000),
+                DateSent: msg.DateSent,
                 StyleProfile: styleProfile,
-                AccountName: account.DisplayName,
+                AccountDisplayName: account.DisplayName,
                 AccountEmail: account.EmailAddress,
                 Signature: account.DefaultSignature,
-                PreviousMessages: null,
-                CustomInstructions: job.CustomInstructions);
+                ThreadContext: null,
+                AdditionalInstruction: job.CustomInstructions);
 
             var result = await provider.CreateDraftAsync(request, model, ct);
             success = true;
@@ -424,7 +424,7 @@ public class AiProcessingPipeline
                 ToAddressesJson = JsonSerializer.Serialize(new[] { msg.SenderAddress }),
                 BodyText = draftBodyText,
                 BodyHtml = draftBodyHtml,
-                Status = DraftStatus.PendingReview,
+                Status = DraftStatus.Ready,
                 AiProvider = provider.ProviderName,
                 AiModel = model,
                 ConfidenceScore = result.ConfidenceScore,
@@ -447,7 +447,7 @@ public class AiProcessingPipeline
         finally
         {
             sw.Stop();
-            await _usageTracker.RecordAsync(AiTaskType.DraftGeneration, provider.ProviderName, model, msg.Id,
+            await _usageTracker.RecordAsync(AiTaskType.CreateDraft, provider.ProviderName, model, msg.Id,
                 draftId: job.DraftId, accountId: account.Id, durationMs: sw.ElapsedMilliseconds, success: success, errorMessage: error, ct: ct);
         }
     }
@@ -483,7 +483,7 @@ public class AiProcessingPipeline
             finally
             {
                 sw.Stop();
-                await _usageTracker.RecordAsync(AiTaskType.AttachmentAnalysis, provider.ProviderName, model, msg.Id,
+                await _usageTracker.RecordAsync(AiTaskType.AnalyzeAttachment, provider.ProviderName, model, msg.Id,
                     accountId: msg.AccountId, durationMs: sw.ElapsedMilliseconds, success: success, errorMessage: error, ct: ct);
             }
         }

@@ -10,9 +10,9 @@ public interface IAiUsageTracker
 {
     Task RecordAsync(
         AiTaskType taskType, string provider, string model,
-        int? messageId, int? draftId, int? accountId,
-        int? inputTokens, int? outputTokens, long durationMs,
-        bool success, string? errorMessage = null,
+        int? messageId, int? draftId = null, int? accountId = null,
+        int? inputTokens = null, int? outputTokens = null, long durationMs = 0,
+        bool success = false, string? errorMessage = null,
         CancellationToken ct = default);
 }
 
@@ -43,9 +43,9 @@ public class AiUsageTracker : IAiUsageTracker
     /// </summary>
     public async Task RecordAsync(
         AiTaskType taskType, string provider, string model,
-        int? messageId, int? draftId, int? accountId,
-        int? inputTokens, int? outputTokens, long durationMs,
-        bool success, string? errorMessage = null,
+        int? messageId, int? draftId = null, int? accountId = null,
+        int? inputTokens = null, int? outputTokens = null, long durationMs = 0,
+        bool success = false, string? errorMessage = null,
         CancellationToken ct = default)
     {
         decimal? cost = null;

@@ -8,3 +8,11 @@ public record AttachmentAnalysisRequest(
     string ContentType,
     byte[] Content
 );
+
+/// <summary>
+/// RiskReason is null when the model found nothing risky.
+/// </summary>
+public record AttachmentAnalysisResult(
+    string Summary,
+    bool IsRisky,
+    string? RiskReason);

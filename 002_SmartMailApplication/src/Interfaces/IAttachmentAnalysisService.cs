@@ -10,3 +10,8 @@ public interface IAttachmentAnalysisService
     bool CanAnalyze(string contentType, string fileName);
     Task<AttachmentScanResult> AnalyzeAsync(string fileName, string contentType, byte[] content, CancellationToken ct = default);
 }
+
+public record AttachmentScanResult(
+    string Summary,
+    bool IsRisky,
+    string? RiskReason);

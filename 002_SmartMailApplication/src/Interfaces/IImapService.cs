@@ -40,3 +40,59 @@ public interface IImapService
 
     Task<bool> TestConnectionAsync(MailAccount account, CancellationToken ct = default);
 }
+
+/// <summary>
+/// One folder as the server lists it; Path is the full name that later calls open it by.
+/// </summary>
+public record FolderInfo(
+    string Path,
+    string DisplayName,
+    Domain.FolderType FolderType,
+    long UidValidity,
+    bool IsSubscribed,
+    int MessageCount,
+    int UnreadCount);
+
+/// <summary>
+/// Limit caps how many of the newest UIDs one folder sync inspects.
+/// </summary>
+public record SyncOptions(int Limit = 50);
+
+public record SyncResult(
+    int NewMessages,
+    int UpdatedMessages,
+    int DeletedMessages,
+    long HighestUid,
+    long? HighestModSeq,
+    string Status);
+
+/// <summary>
+/// A fetched message before it is stored; Uid is only unique together with UidValidity.
+/// </summary>
+public record IncomingMessage(
+    long Uid,
+    long UidValidity,
+    string? MessageId,
+    string? InReplyTo,
+    string? References,
+    string? Subject,
+    string? SenderAddress,
+    string? SenderDisplayName,
+    DateTime? DateSent,
+    string? BodyText,
+    string? BodyHtml,
+    bool IsRead,
+    bool IsFlagged,
+    long SizeBytes,
+    bool HasAttachments,
+    IReadOnlyList<IncomingRecipient> Recipients,
+    IReadOnlyList<IncomingAttachment> Attachments);
+
+public record IncomingRecipient(string Address, string? DisplayName, Domain.RecipientType Type);
+
+public record IncomingAttachment(
+    string FileName,
+    string ContentType,
+    long SizeBytes,
+    string? ContentId,
+    bool IsInline);

@@ -13,3 +13,18 @@ public interface ISearchService
     /// </summary>
     Task RebuildIndexAsync(CancellationToken ct = default);
 }
+
+/// <summary>
+/// A null AccountId searches every account.
+/// </summary>
+public record MessageSearchQuery(string Text, int? AccountId = null, int Limit = 50);
+
+public record SearchResultItem(
+    int MessageId,
+    int AccountId,
+    int FolderId,
+    string? Subject,
+    string? SenderAddress,
+    string? SenderDisplayName,
+    DateTime? DateSent,
+    string? Snippet);

@@ -16,3 +16,19 @@ public interface ISmtpService
     Task SendAsync(SendMessageRequest request, CancellationToken ct = default);
     Task<bool> TestConnectionAsync(MailAccount account, CancellationToken ct = default);
 }
+
+/// <summary>
+/// Everything one send needs; the signature is appended to the HTML body only.
+/// </summary>
+public record SendMessageRequest(
+    MailAccount Account,
+    string? FromDisplayName,
+    IReadOnlyList<string> To,
+    IReadOnlyList<string> Cc,
+    IReadOnlyList<string> Bcc,
+    string Subject,
+    string? BodyText,
+    string? BodyHtml,
+    string? Signature = null,
+    int? InReplyToMessageId = null,
+    IReadOnlyList<string>? AttachmentPaths = null);

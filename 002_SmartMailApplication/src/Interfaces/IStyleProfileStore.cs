@@ -23,3 +23,8 @@ public interface IStyleProfileStore
     Task<bool> ExistsAsync(string fileName, CancellationToken ct = default);
     Task<IReadOnlyList<StyleProfileFile>> GetAllFilesWithVersionsAsync(CancellationToken ct = default);
 }
+
+/// <summary>
+/// Category is derived from the file name.
+/// </summary>
+public record StyleProfileFileInfo(string FileName, string Category, string Content, DateTime UpdatedAt);

@@ -64,7 +64,7 @@ public class AiUsageService
             _logger.LogWarning(
                 "AI-budgetlimiet bereikt: {Cost}ct van {Budget}ct", currentCost, budget);
             await _notificationService.ShowAsync(
-                NotificationType.Warning,
+                NotificationType.BudgetWarning,
                 "AI-budgetlimiet bereikt",
                 $"De AI-kosten dit maand zijn €{currentCost / 100:F2}, het budget is €{budget / 100:F2}.",
                 ct);
@@ -74,7 +74,7 @@ public class AiUsageService
             _logger.LogInformation(
                 "AI-budget voor 80% gebruikt: {Cost}ct van {Budget}ct", currentCost, budget);
             await _notificationService.ShowAsync(
-                NotificationType.Warning,
+                NotificationType.BudgetWarning,
                 "AI-budget bijna op",
                 $"80% van het AI-budget gebruikt (€{currentCost / 100:F2} van €{budget / 100:F2}).",
                 ct);

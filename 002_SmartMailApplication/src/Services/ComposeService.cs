@@ -60,7 +60,7 @@ public class ComposeService
 
         var sendReq = new SendMessageRequest(
             Account: account,
-            DisplayName: account.DisplayName,
+            FromDisplayName: account.DisplayName,
             To: req.To,
             Cc: req.Cc,
             Bcc: req.Bcc,
@@ -149,7 +149,7 @@ public class ComposeService
                 existing.BccAddressesJson = JsonSerializer.Serialize(req.Bcc);
                 existing.BodyText = req.BodyText;
                 existing.BodyHtml = req.BodyHtml;
-                existing.Status = DraftStatus.Saved;
+                existing.Status = DraftStatus.UserModified;
 
                 // Append new IMAP draft
                 await AppendImapDraftAsync(account, existing, ct);
@@ -172,7 +172,7 @@ public class ComposeService
             BccAddressesJson = JsonSerializer.Serialize(req.Bcc),
             BodyText = req.BodyText,
             BodyHtml = req.BodyHtml,
-            Status = DraftStatus.Saved
+            Status = DraftStatus.UserModified
         };
 
         // The draft is added first so it exists locally even if the IMAP append fails; that

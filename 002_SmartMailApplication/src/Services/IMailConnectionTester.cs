@@ -17,5 +17,5 @@ public record SuggestedConnectionSettings(
 /// </summary>
 public record ConnectionTestResult(
     bool Success,
-    string? ErrorMessage,
+    string? ErrorMessage = null,
     SuggestedConnectionSettings? Alternatief = null);

@@ -229,7 +229,7 @@ public class MailSyncService
                         new AiJob
                         {
                             MessageId = message.Id,
-                            JobType = AiTaskType.Classification
+                            JobType = AiTaskType.Classify
                         },
                         ct);
 
@@ -237,7 +237,7 @@ public class MailSyncService
                         new AiJob
                         {
                             MessageId = message.Id,
-                            JobType = AiTaskType.Summarization
+                            JobType = AiTaskType.Summarize
                         },
                         ct);
                 }
@@ -301,7 +301,7 @@ public class MailSyncService
             BodyText = inc.BodyText,
             BodyHtml = inc.BodyHtml,
             RawSize = inc.SizeBytes,
-            SyncStatus = SyncStatus.Synchronized,
+            SyncStatus = SyncStatus.Synced,
             Recipients = inc.Recipients.Select(r => new MessageRecipient
             {
                 Address = new SmartMail.Domain.Entities.MailAddress
@@ -335,7 +335,7 @@ public class MailSyncService
             or FolderType.Sent
             or FolderType.Drafts
             or FolderType.Spam
-            or FolderType.Archived;
+            or FolderType.Handled;
     }
 
     /// <summary>
@@ -344,7 +344,7 @@ public class MailSyncService
     /// </summary>
     private static void UpdateAccountFolderPaths(MailAccount account, FolderInfo folder)
     {
-        account.HandledFolderPath ??= folder.FolderType == FolderType.Archived
+        account.HandledFolderPath ??= folder.FolderType == FolderType.Handled
             ? folder.Path
             : null;
 

@@ -29,10 +29,10 @@ public class AiUsageRepository : IAiUsageRepository
                 Month:         month,
                 Provider:      g.Key,
                 TotalRequests: g.Count(),
-                SuccessCount:  g.Count(r => r.Success),
-                InputTokens:   g.Sum(r => (long?)r.InputTokens ?? 0),
-                OutputTokens:  g.Sum(r => (long?)r.OutputTokens ?? 0),
-                CostCents:     g.Sum(r => r.EstimatedCostCents ?? 0)))
+                SuccessfulRequests: g.Count(r => r.Success),
+                TotalInputTokens:  g.Sum(r => (long?)r.InputTokens ?? 0),
+                TotalOutputTokens: g.Sum(r => (long?)r.OutputTokens ?? 0),
+                TotalCostCents: g.Sum(r => r.EstimatedCostCents ?? 0)))
             .ToListAsync(ct);
     }
 

@@ -14,19 +14,19 @@ public class DraftRepository : IDraftRepository
         => await _db.Drafts.Include(x => x.Versions).FirstOrDefaultAsync(x => x.Id == id, ct);
 
     /// <summary>
-    /// Excludes Sending, Sent and Deleted drafts; if several remain for the thread, which one is
+    /// Excludes Sent and Deleted drafts; if several remain for the thread, which one is
     /// returned is not ordered.
     /// </summary>
     public async Task<Draft?> GetActiveForThreadAsync(int threadId, CancellationToken ct = default)
         => await _db.Drafts.FirstOrDefaultAsync(x => x.ThreadId == threadId
-            && x.Status != DraftStatus.Sending && x.Status != DraftStatus.Deleted && x.Status != DraftStatus.Sent, ct);
+            && x.Status != DraftStatus.Deleted && x.Status != DraftStatus.Sent, ct);
 
     /// <summary>
     /// Same status filter as the thread lookup, keyed on the replied-to message instead.
     /// </summary>
     public async Task<Draft?> GetActiveForMessageAsync(int messageId, CancellationToken ct = default)
         => await _db.Drafts.FirstOrDefaultAsync(x => x.OriginalMessageId == messageId
-            && x.Status != DraftStatus.Sending && x.Status != DraftStatus.Deleted && x.Status != DraftStatus.Sent, ct);
+            && x.Status != DraftStatus.Deleted && x.Status != DraftStatus.Sent, ct);
 
     public async Task<IReadOnlyList<Draft>> GetByAccountAsync(int accountId, DraftStatus? status = null, CancellationToken ct = default)
     {

@@ -1,0 +1,25 @@
+#!/usr/bin/env bash
+# Builds SmartMail and runs its tests on a clean checkout: builds and loads the stand-ins in
+# stubs/, keeps every file the tests write in a temporary folder, then runs the xunit tests.
+set -euo pipefail
+cd "$(dirname "$0")"
+
+WORK="$(mktemp -d)"
+trap 'rm -rf "$WORK"' EXIT
+
+# Windows Credential Manager stand-in (stubs/advapi32).
+command -v gcc >/dev/null || { apt-get update -qq && apt-get install -y -qq gcc >/dev/null; }
+stubs/advapi32/build.sh
+export LD_LIBRARY_PATH="$PWD/stubs/advapi32${LD_LIBRARY_PATH:+:$LD_LIBRARY_PATH}"
+export ADVAPI32_CREDENTIAL_FILE="$WORK/credentials"
+
+# LocalApplicationData (database, logs, user profile) points into the temporary folder.
+export XDG_DATA_HOME="$WORK/data"
+mkdir -p "$XDG_DATA_HOME"
+
+# The AI, MCP and desktop projects do not compile yet: build the ones that do.
+for project in 004_SmartMailDomain 002_SmartMailApplication 008_SmartMailPersistence \
+    005_SmartMailInfrastructure 006_SmartMailMail; do
+    dotnet build "$project" -nologo -v q
+done
+dotnet test tests/SmartMail.Tests -nologo -v q
