@@ -13,13 +13,20 @@ stubs/advapi32/build.sh
 export LD_LIBRARY_PATH="$PWD/stubs/advapi32${LD_LIBRARY_PATH:+:$LD_LIBRARY_PATH}"
 export ADVAPI32_CREDENTIAL_FILE="$WORK/credentials"
 
+# AI API stand-in (stubs/ai-api) for both providers.
+AI_PORT="${AI_PORT:-18431}"
+python3 stubs/ai-api/server.py --port "$AI_PORT" &
+AI_PID=$!
+trap 'kill $AI_PID 2>/dev/null; rm -rf "$WORK"' EXIT
+export AI_API_URL="http://127.0.0.1:$AI_PORT"
+
 # LocalApplicationData (database, logs, user profile) points into the temporary folder.
 export XDG_DATA_HOME="$WORK/data"
 mkdir -p "$XDG_DATA_HOME"
 
-# The AI, MCP and desktop projects do not compile yet: build the ones that do.
+# The MCP and desktop projects do not compile yet: build the ones that do.
 for project in 004_SmartMailDomain 002_SmartMailApplication 008_SmartMailPersistence \
-    005_SmartMailInfrastructure 006_SmartMailMail; do
+    005_SmartMailInfrastructure 006_SmartMailMail 001_SmartMailAI; do
     dotnet build "$project" -nologo -v q
 done
 dotnet test tests/SmartMail.Tests -nologo -v q

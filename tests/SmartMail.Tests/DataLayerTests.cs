@@ -100,22 +100,6 @@ public class DataLayerTests : IDisposable
         Assert.False(await repo.IsBlockedAsync("x@spam.biz", a1.Id));
     }
 
-    private sealed class RecordingNotifications : INotificationService
-    {
-        public List<(NotificationType Type, string Title)> Shown { get; } = [];
-
-        public Task ShowAsync(NotificationType type, string title, string message, CancellationToken ct = default)
-        {
-            Shown.Add((type, title));
-            return Task.CompletedTask;
-        }
-
-        public Task<IReadOnlyList<Notification>> GetUnreadAsync(CancellationToken ct = default)
-            => Task.FromResult<IReadOnlyList<Notification>>([]);
-
-        public Task MarkReadAsync(int notificationId, CancellationToken ct = default) => Task.CompletedTask;
-    }
-
     [Fact]
     public async Task Ai_usage_totals_per_provider_and_budget_warnings_once_per_month_and_level()
     {

@@ -1,0 +1,104 @@
+using Microsoft.Extensions.DependencyInjection;
+using SmartMail.AI;
+using SmartMail.Application;
+using SmartMail.Application.Interfaces;
+using SmartMail.Application.Services;
+using SmartMail.Domain;
+using SmartMail.Domain.Entities;
+using SmartMail.Infrastructure;
+using SmartMail.Mail;
+using SmartMail.Persistence;
+
+namespace SmartMail.Tests;
+
+/// <summary>
+/// The services as the programs register them, over a database of the test's own, with the AI
+/// providers pointed at the stand-in (AI_API_URL, started by test.sh) and keys for both.
+/// </summary>
+public sealed class TestApp : IDisposable
+{
+    public static string AiApiUrl => Environment.GetEnvironmentVariable("AI_API_URL") ?? "http://127.0.0.1:18431";
+
+    public TestDb Db { get; } = new();
+    public RecordingNotifications Notifications { get; } = new();
+    public ServiceProvider Services { get; }
+
+    public TestApp()
+    {
+        Services = Db.Services(s => s.AddApplicationServices().AddInfrastructure().AddMailServices().AddAiServices()
+            .AddSingleton<INotificationService>(Notifications));
+        using var scope = Services.CreateScope();
+        var settings = scope.ServiceProvider.GetRequiredService<ApplicationSettingsService>();
+        settings.SetAsync("AnthropicBaseUrl", AiApiUrl, "AI").GetAwaiter().GetResult();
+        settings.SetAsync("OpenAiBaseUrl", AiApiUrl, "AI").GetAwaiter().GetResult();
+        var secrets = Services.GetRequiredService<ISecretStore>();
+        secrets.StoreAsync("SmartMail/ai/anthropic", "test-sleutel-anthropic").GetAwaiter().GetResult();
+        secrets.StoreAsync("SmartMail/ai/openai", "test-sleutel-openai").GetAwaiter().GetResult();
+    }
+
+    public T Get<T>(IServiceScope scope) where T : notnull => scope.ServiceProvider.GetRequiredService<T>();
+
+    /// <summary>Stores an account with an inbox and a sent folder.</summary>
+    public async Task<(MailAccount Account, MailFolder Inbox, MailFolder Sent)> AddAccountAsync(string? provider = null)
+    {
+        await using var db = Db.Create();
+        var account = new MailAccount
+        {
+            Name = "Werk", DisplayName = "Piet Jansen", EmailAddress = "piet@example.org",
+            DefaultSignature = "-- \nPiet Jansen", ActiveAiProvider = provider
+        };
+        db.MailAccounts.Add(account);
+        await db.SaveChangesAsync();
+        var inbox = new MailFolder { AccountId = account.Id, Name = "INBOX", FolderType = FolderType.Inbox };
+        var sent = new MailFolder { AccountId = account.Id, Name = "Sent", FolderType = FolderType.Sent };
+        db.MailFolders.AddRange(inbox, sent);
+        await db.SaveChangesAsync();
+        return (account, inbox, sent);
+    }
+
+    public async Task<MailMessage> AddMessageAsync(MailFolder folder, string sender, string subject, string body,
+        params MessageAttachment[] attachments)
+    {
+        await using var db = Db.Create();
+        var message = new MailMessage
+        {
+            AccountId = folder.AccountId, FolderId = folder.Id, ImapUid = Random.Shared.NextInt64(1, 1_000_000),
+            SenderAddress = sender, SenderDisplayName = sender.Split('@')[0], Subject = subject, BodyText = body,
+            DateSent = DateTime.UtcNow, HasAttachments = attachments.Length > 0, Attachments = attachments
+        };
+        db.MailMessages.Add(message);
+        await db.SaveChangesAsync();
+        return message;
+    }
+
+    public async Task<AiJob> AddJobAsync(int messageId, AiTaskType type)
+    {
+        await using var db = Db.Create();
+        var job = new AiJob { MessageId = messageId, JobType = type };
+        db.AiJobs.Add(job);
+        await db.SaveChangesAsync();
+        return job;
+    }
+
+    public void Dispose()
+    {
+        Services.Dispose();
+        Db.Dispose();
+    }
+}
+
+public sealed class RecordingNotifications : INotificationService
+{
+    public List<(NotificationType Type, string Title)> Shown { get; } = [];
+
+    public Task ShowAsync(NotificationType type, string title, string message, CancellationToken ct = default)
+    {
+        Shown.Add((type, title));
+        return Task.CompletedTask;
+    }
+
+    public Task<IReadOnlyList<Notification>> GetUnreadAsync(CancellationToken ct = default)
+        => Task.FromResult<IReadOnlyList<Notification>>([]);
+
+    public Task MarkReadAsync(int notificationId, CancellationToken ct = default) => Task.CompletedTask;
+}
