@@ -20,6 +20,12 @@ AI_PID=$!
 trap 'kill $AI_PID 2>/dev/null; rm -rf "$WORK"' EXIT
 export AI_API_URL="http://127.0.0.1:$AI_PORT"
 
+# Mail servers (stubs/mailserver): IMAP on 127.0.0.1:143, SMTP on 127.0.0.1:25.
+export MAIL_HOST=127.0.0.1 MAIL_USER=piet@example.org MAIL_PASSWORD=geheim-wachtwoord
+chmod 755 "$WORK"
+stubs/mailserver/start.sh "$WORK/mail"
+trap 'stubs/mailserver/start.sh "$WORK/mail" stop; kill $AI_PID 2>/dev/null; rm -rf "$WORK"' EXIT
+
 # LocalApplicationData (database, logs, user profile) points into the temporary folder.
 export XDG_DATA_HOME="$WORK/data"
 mkdir -p "$XDG_DATA_HOME"

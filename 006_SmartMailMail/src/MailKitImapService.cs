@@ -278,7 +278,8 @@ public class MailKitImapService : IImapService
                 var msg = await imapFolder.GetMessageAsync(summary.UniqueId, ct);
 
                 var recipients = BuildRecipients(msg);
-                var attachments = BuildAttachments(msg);
+                var attachments = BuildAttachments(msg, Path.Combine(AttachmentRoot, account.Id.ToString(),
+                    folder.Id.ToString(), $"{imapFolder.UidValidity}-{summary.UniqueId.Id}"));
 
                 result.Add(new IncomingMessage(
                     (long)summary.UniqueId.Id,
@@ -333,19 +334,37 @@ public class MailKitImapService : IImapService
         return list;
     }
 
-    private static IReadOnlyList<IncomingAttachment> BuildAttachments(MimeMessage msg)
+    /// <summary>
+    /// Fetched attachments are saved under the application's data folder, one folder per message,
+    /// so the AI analysis and the MCP tools can read them after the sync.
+    /// </summary>
+    private static readonly string AttachmentRoot = Path.Combine(
+        Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "SmartMail", "attachments");
+
+    private static IReadOnlyList<IncomingAttachment> BuildAttachments(MimeMessage msg, string directory)
     {
         var list = new List<IncomingAttachment>();
         // Only MimePart attachments are kept, which excludes attached message/rfc822 parts. A
         // missing file name falls back to "bijlage".
         foreach (var attachment in msg.Attachments.OfType<MimePart>())
         {
+            var fileName = attachment.FileName ?? "bijlage";
+            // The index keeps two attachments of the same name apart; the name loses any folder
+            // part and any character a file name cannot hold.
+            var safeName = string.Concat(Path.GetFileName(fileName)
+                .Select(c => Path.GetInvalidFileNameChars().Contains(c) ? '_' : c));
+            Directory.CreateDirectory(directory);
+            var localPath = Path.Combine(directory, $"{list.Count + 1}-{safeName}");
+            using (var file = File.Create(localPath))
+                attachment.Content?.DecodeTo(file);
+
             list.Add(new IncomingAttachment(
-                attachment.FileName ?? "bijlage",
+                fileName,
                 attachment.ContentType.MimeType,
                 attachment.Content?.Stream?.Length ?? 0,
                 attachment.ContentId,
-                !attachment.IsAttachment));
+                !attachment.IsAttachment,
+                localPath));
         }
         return list;
     }

@@ -90,9 +90,13 @@ public record IncomingMessage(
 
 public record IncomingRecipient(string Address, string? DisplayName, Domain.RecipientType Type);
 
+/// <summary>
+/// LocalPath is where the fetched content was saved, under the application's data folder.
+/// </summary>
 public record IncomingAttachment(
     string FileName,
     string ContentType,
     long SizeBytes,
     string? ContentId,
-    bool IsInline);
+    bool IsInline,
+    string? LocalPath = null);

@@ -67,7 +67,7 @@ public class ComposeService
             Subject: req.Subject,
             BodyText: req.BodyText,
             BodyHtml: req.BodyHtml,
-            Signature: req.BodyHtml is null ? account.DefaultSignature : null,
+            Signature: req.BodyHtml is not null ? account.DefaultSignature : null,
             InReplyToMessageId: req.InReplyToMessageId,
             AttachmentPaths: req.AttachmentPaths);
 

@@ -320,7 +320,8 @@ public class MailSyncService
                 ContentType = a.ContentType,
                 FileSize = a.SizeBytes,
                 ContentId = a.ContentId,
-                IsInline = a.IsInline
+                IsInline = a.IsInline,
+                LocalPath = a.LocalPath
             }).ToList()
         };
     }

@@ -1,0 +1,273 @@
+using MailKit;
+using MailKit.Net.Imap;
+using MailKit.Search;
+using Microsoft.EntityFrameworkCore;
+using Microsoft.Extensions.DependencyInjection;
+using SmartMail.Application.Exceptions;
+using SmartMail.Application.Interfaces;
+using SmartMail.Application.Services;
+using SmartMail.Domain;
+using SmartMail.Domain.Entities;
+using Xunit;
+
+namespace SmartMail.Tests;
+
+/// <summary>
+/// The mail jobs against the mail-server stand-in that test.sh starts (stubs/mailserver).
+/// </summary>
+public class MailTests : IDisposable
+{
+    private static readonly string Host = Environment.GetEnvironmentVariable("MAIL_HOST") ?? "127.0.0.1";
+    private static readonly string User = Environment.GetEnvironmentVariable("MAIL_USER") ?? "piet@example.org";
+    private static readonly string Password = Environment.GetEnvironmentVariable("MAIL_PASSWORD") ?? "geheim-wachtwoord";
+
+    private readonly TestApp _app = new();
+
+    public void Dispose() => _app.Dispose();
+
+    private async Task<T> InScopeAsync<T>(Func<IServiceProvider, Task<T>> action)
+    {
+        using var scope = _app.Services.CreateScope();
+        return await action(scope.ServiceProvider);
+    }
+
+    private Task InScopeAsync(Func<IServiceProvider, Task> action)
+        => InScopeAsync(async sp => { await action(sp); return true; });
+
+    /// <summary>A new account for the stand-in's user, synced once so its folders are known.</summary>
+    private async Task<MailAccount> NewSyncedAccountAsync()
+    {
+        var account = await InScopeAsync(sp => sp.GetRequiredService<AccountService>().CreateAccountAsync(new CreateAccountRequest(
+            "Werk", "Piet Jansen", User, Host, 143, false, User, Password, Host, 25, SmtpSecurity.None, User, Password,
+            "<p>-- Piet Jansen</p>")));
+        await SyncAsync(account);
+        return account;
+    }
+
+    private Task SyncAsync(MailAccount account)
+        => InScopeAsync(sp => sp.GetRequiredService<MailSyncService>().SyncAccountAsync(account.Id));
+
+    private Task SendAsync(MailAccount account, string subject, int? inReplyTo = null, IReadOnlyList<string>? attachments = null)
+        => InScopeAsync(sp => sp.GetRequiredService<ComposeService>().SendAsync(new ComposeRequest(
+            account.Id, [User], [], [], subject, $"Tekst van {subject}.", $"<p>Tekst van {subject}.</p>", inReplyTo, attachments)));
+
+    private async Task<MailMessage?> FindAsync(MailAccount account, string subject)
+    {
+        await using var db = _app.Db.Create();
+        return await db.MailMessages.Include(m => m.Folder).Include(m => m.Attachments)
+            .Include(m => m.Recipients).ThenInclude(r => r.Address)
+            .SingleOrDefaultAsync(m => m.AccountId == account.Id && m.Subject == subject && !m.IsDeleted);
+    }
+
+    private static string Unique(string text) => $"{text} {Guid.NewGuid():N}";
+
+    /// <summary>The subjects in a server folder, with whether each is marked \Seen.</summary>
+    private static async Task<Dictionary<string, bool>> OnServerAsync(string folderName)
+    {
+        using var client = new ImapClient();
+        await client.ConnectAsync(Host, 143, false);
+        await client.AuthenticateAsync(User, Password);
+        var folder = await client.GetFolderAsync(folderName);
+        await folder.OpenAsync(FolderAccess.ReadOnly);
+        var uids = await folder.SearchAsync(SearchQuery.All);
+        var result = new Dictionary<string, bool>();
+        if (uids.Count > 0)
+            foreach (var summary in await folder.FetchAsync(uids, MessageSummaryItems.Envelope | MessageSummaryItems.Flags))
+                result[summary.Envelope.Subject ?? string.Empty] = summary.Flags!.Value.HasFlag(MessageFlags.Seen);
+        await client.DisconnectAsync(true);
+        return result;
+    }
+
+    [Fact]
+    public async Task Account_setup_stores_passwords_and_connection_tests_suggest_what_works()
+    {
+        var account = await InScopeAsync(sp => sp.GetRequiredService<AccountService>().CreateAccountAsync(new CreateAccountRequest(
+            "Werk", "Piet", User, Host, 143, false, User, Password, Host, 25, SmtpSecurity.None, User, "smtp-" + Password)));
+        var (stored, imapPassword, smtpPassword) = await InScopeAsync(sp =>
+            sp.GetRequiredService<AccountService>().GetAccountWithCredentialsAsync(account.Id));
+        Assert.Equal((User, Password, "smtp-" + Password), (stored!.EmailAddress, imapPassword, smtpPassword));
+
+        await InScopeAsync(async sp =>
+        {
+            var accounts = sp.GetRequiredService<AccountService>();
+            Assert.True((await accounts.TestImapAsync(Host, 143, false, User, Password)).Success);
+            Assert.True((await accounts.TestSmtpAsync(Host, 25, SmtpSecurity.None, User, Password)).Success);
+
+            var wrongPort = await accounts.TestImapAsync(Host, 993, true, User, Password);
+            Assert.False(wrongPort.Success);
+            Assert.StartsWith("Geen verbinding mogelijk met server.", wrongPort.ErrorMessage);
+            Assert.Equal((143, false), (wrongPort.Alternatief!.Port, wrongPort.Alternatief.UseSsl));
+
+            var wrongSecurity = await accounts.TestImapAsync(Host, 143, true, User, Password);
+            Assert.Equal("SSL-handshake mislukt. Probeer zonder SSL of op een andere poort.", wrongSecurity.ErrorMessage);
+            Assert.Equal("poort 143 zonder SSL", wrongSecurity.Alternatief!.Beschrijving);
+
+            var wrongSmtp = await accounts.TestSmtpAsync(Host, 587, SmtpSecurity.StartTls, User, Password);
+            Assert.False(wrongSmtp.Success);
+            Assert.Equal((25, SmtpSecurity.None), (wrongSmtp.Alternatief!.Port, wrongSmtp.Alternatief.SmtpBeveiliging));
+
+            var wrongPassword = await accounts.TestImapAsync(Host, 143, false, User, "fout");
+            Assert.Equal("Authenticatie mislukt. Controleer gebruikersnaam en wachtwoord.", wrongPassword.ErrorMessage);
+            Assert.Null(wrongPassword.Alternatief);
+        });
+    }
+
+    [Fact]
+    public async Task Sync_stores_folders_and_new_mail_with_attachments_and_queues_its_ai_jobs()
+    {
+        var account = await NewSyncedAccountAsync();
+        await using (var db = _app.Db.Create())
+        {
+            var types = await db.MailFolders.Where(f => f.AccountId == account.Id).ToDictionaryAsync(f => f.Name, f => f.FolderType);
+            Assert.Equal(FolderType.Inbox, types["INBOX"]);
+            Assert.Equal(FolderType.Handled, types["Afgehandeld"]);
+            Assert.Equal(FolderType.Spam, types["Junk"]);
+            Assert.Equal(FolderType.Drafts, types["Drafts"]);
+            var stored = await db.MailAccounts.SingleAsync(a => a.Id == account.Id);
+            Assert.Equal(("Afgehandeld", "Junk", "Drafts", "Sent", "Trash"),
+                (stored.HandledFolderPath, stored.SpamFolderPath, stored.DraftsFolderPath, stored.SentFolderPath, stored.TrashFolderPath));
+        }
+
+        var subject = Unique("Offerte");
+        var file = Path.Combine(Path.GetTempPath(), $"offerte-{Guid.NewGuid():N}.txt");
+        await File.WriteAllTextAsync(file, "Prijs: 100 euro");
+        await SendAsync(account, subject, attachments: [file]);
+        await SyncAsync(account);
+
+        var message = await FindAsync(account, subject);
+        Assert.NotNull(message);
+        Assert.Equal(FolderType.Inbox, message.Folder.FolderType);
+        Assert.Equal(User, message.SenderAddress);
+        Assert.Equal([(User, RecipientType.To)], message.Recipients.Select(r => (r.Address.Address, r.RecipientType)));
+        var attachment = Assert.Single(message.Attachments);
+        Assert.Equal(Path.GetFileName(file), attachment.FileName);
+        Assert.Equal("Prijs: 100 euro", await File.ReadAllTextAsync(attachment.LocalPath!));
+        await using (var db = _app.Db.Create())
+        {
+            Assert.Equal([AiTaskType.Classify, AiTaskType.Summarize],
+                await db.AiJobs.Where(j => j.MessageId == message.Id).OrderBy(j => j.JobType).Select(j => j.JobType).ToListAsync());
+        }
+
+        // A second run fetches only what is new.
+        await SyncAsync(account);
+        await using (var db = _app.Db.Create())
+            Assert.Equal(1, await db.MailMessages.CountAsync(m => m.AccountId == account.Id && m.Subject == subject));
+        File.Delete(file);
+    }
+
+    [Fact]
+    public async Task Send_delivers_with_signature_refuses_in_test_mode_and_a_reply_files_the_original()
+    {
+        var account = await NewSyncedAccountAsync();
+
+        var blocked = Unique("Testmodus");
+        await InScopeAsync(sp => sp.GetRequiredService<ApplicationSettingsService>().SetTestModeAsync(true));
+        await Assert.ThrowsAsync<TestModeException>(() => SendAsync(account, blocked));
+        await InScopeAsync(sp => sp.GetRequiredService<ApplicationSettingsService>().SetTestModeAsync(false));
+
+        var original = Unique("Vraag");
+        await SendAsync(account, original);
+        await SyncAsync(account);
+        var message = await FindAsync(account, original);
+        Assert.Contains("<p>-- Piet Jansen</p>", message!.BodyHtml);
+        Assert.False((await OnServerAsync("INBOX")).ContainsKey(blocked));
+
+        var draft = new Draft { AccountId = account.Id, OriginalMessageId = message.Id, Status = DraftStatus.Ready, AiProvider = "anthropic",
+            BodyText = "Beste Piet,\n\nDank voor uw vraag. Het antwoord volgt.\n\nGroet,\nPiet" };
+        await InScopeAsync(sp => sp.GetRequiredService<SmartMail.Domain.Interfaces.IDraftRepository>().AddAsync(draft));
+        await SendAsync(account, "Re: " + original, inReplyTo: message.Id);
+
+        Assert.Equal(FolderType.Handled, (await FindAsync(account, original))!.Folder.FolderType);
+        Assert.True((await OnServerAsync("Afgehandeld")).ContainsKey(original));
+        Assert.False((await OnServerAsync("INBOX")).ContainsKey(original));
+        await using var db = _app.Db.Create();
+        Assert.Equal(DraftStatus.Sent, (await db.Drafts.FindAsync(draft.Id))!.Status);
+        Assert.True(await db.DraftCorrections.AnyAsync(c => c.DraftId == draft.Id));
+    }
+
+    [Fact]
+    public async Task Drafts_are_kept_on_the_server_replaced_on_save_and_removed_on_delete()
+    {
+        var account = await NewSyncedAccountAsync();
+        var first = Unique("Concept");
+        var draft = await InScopeAsync(sp => sp.GetRequiredService<ComposeService>().SaveDraftAsync(
+            new ComposeRequest(account.Id, ["klant@firma.nl"], [], [], first, "Eerste versie", "<p>Eerste versie</p>"), null));
+        Assert.NotNull(draft.ImapUid);
+        Assert.True((await OnServerAsync("Drafts")).ContainsKey(first));
+
+        var second = Unique("Concept");
+        var saved = await InScopeAsync(sp => sp.GetRequiredService<ComposeService>().SaveDraftAsync(
+            new ComposeRequest(account.Id, ["klant@firma.nl"], [], [], second, "Tweede versie", "<p>Tweede versie</p>"), draft.Id));
+        Assert.Equal(draft.Id, saved.Id);
+        Assert.NotEqual(draft.ImapUid, saved.ImapUid);
+        var onServer = await OnServerAsync("Drafts");
+        Assert.False(onServer.ContainsKey(first));
+        Assert.True(onServer.ContainsKey(second));
+
+        await InScopeAsync(sp => sp.GetRequiredService<ComposeService>().DeleteDraftAsync(draft.Id));
+        Assert.False((await OnServerAsync("Drafts")).ContainsKey(second));
+        await using var db = _app.Db.Create();
+        Assert.True((await db.Drafts.FindAsync(draft.Id))!.IsDeleted);
+    }
+
+    [Fact]
+    public async Task Read_flags_and_moves_reach_the_server_and_bulk_actions_pass_failing_ids()
+    {
+        var account = await NewSyncedAccountAsync();
+        var subjects = new[] { Unique("Lezen"), Unique("Verplaatsen"), Unique("Afhandelen"), Unique("Spam"), Unique("Bulk") };
+        foreach (var subject in subjects)
+            await SendAsync(account, subject);
+        await SyncAsync(account);
+        var ids = new List<int>();
+        foreach (var subject in subjects)
+            ids.Add((await FindAsync(account, subject))!.Id);
+
+        await InScopeAsync(async sp =>
+        {
+            var messages = sp.GetRequiredService<MessageService>();
+            await messages.MarkAsReadAsync(ids[0]);
+            Assert.True((await OnServerAsync("INBOX"))[subjects[0]]);
+            await messages.MarkAsUnreadAsync(ids[0]);
+            Assert.False((await OnServerAsync("INBOX"))[subjects[0]]);
+
+            await using var db = _app.Db.Create();
+            var trash = await db.MailFolders.SingleAsync(f => f.AccountId == account.Id && f.Name == "Trash");
+            await messages.MoveToFolderAsync(ids[1], trash.Id);
+            await messages.MoveToHandledAsync(ids[2]);
+            await messages.MoveToSpamAsync(ids[3]);
+
+            var bulk = sp.GetRequiredService<BulkActionService>();
+            await bulk.MarkReadAsync([999_999, ids[4]]);
+        });
+
+        Assert.True((await OnServerAsync("Trash")).ContainsKey(subjects[1]));
+        Assert.True((await OnServerAsync("Afgehandeld")).ContainsKey(subjects[2]));
+        Assert.True((await OnServerAsync("Junk")).ContainsKey(subjects[3]));
+        Assert.True((await OnServerAsync("INBOX"))[subjects[4]]);
+        var inbox = await OnServerAsync("INBOX");
+        Assert.DoesNotContain(subjects[1], inbox.Keys);
+        Assert.Equal(
+            [FolderType.Trash, FolderType.Handled, FolderType.Spam],
+            [(await FindAsync(account, subjects[1]))!.Folder.FolderType, (await FindAsync(account, subjects[2]))!.Folder.FolderType,
+             (await FindAsync(account, subjects[3]))!.Folder.FolderType]);
+        Assert.True((await FindAsync(account, subjects[4]))!.IsRead);
+    }
+
+    [Fact]
+    public async Task Blocking_a_sender_from_a_message_adds_the_entry_and_files_it_as_spam()
+    {
+        var account = await NewSyncedAccountAsync();
+        var subject = Unique("Reclame");
+        await SendAsync(account, subject);
+        await SyncAsync(account);
+        var message = await FindAsync(account, subject);
+
+        await InScopeAsync(async sp =>
+        {
+            var spam = sp.GetRequiredService<SpamService>();
+            await spam.MarkAsBlockedFromMessageAsync(message!.Id);
+            Assert.Contains(await spam.GetBlockedSendersAsync(account.Id), b => b.Value == User && !b.IsDomain);
+        });
+        Assert.Equal(FolderType.Spam, (await FindAsync(account, subject))!.Folder.FolderType);
+    }
+}
