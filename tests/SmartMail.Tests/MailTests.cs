@@ -17,9 +17,9 @@ namespace SmartMail.Tests;
 /// </summary>
 public class MailTests : IDisposable
 {
-    private static readonly string Host = Environment.GetEnvironmentVariable("MAIL_HOST") ?? "127.0.0.1";
-    private static readonly string User = Environment.GetEnvironmentVariable("MAIL_USER") ?? "piet@example.org";
-    private static readonly string Password = Environment.GetEnvironmentVariable("MAIL_PASSWORD") ?? "geheim-wachtwoord";
+    private static readonly string Host = TestApp.MailHost;
+    private static readonly string User = TestApp.MailUser;
+    private static readonly string Password = TestApp.MailPassword;
 
     private readonly TestApp _app = new();
 

@@ -19,12 +19,18 @@ public sealed class TestApp : IDisposable
 {
     public static string AiApiUrl => Environment.GetEnvironmentVariable("AI_API_URL") ?? "http://127.0.0.1:18431";
 
-    public TestDb Db { get; } = new();
+    /// <summary>The mail-server stand-in's address and its one user (stubs/mailserver).</summary>
+    public static string MailHost => Environment.GetEnvironmentVariable("MAIL_HOST") ?? "127.0.0.1";
+    public static string MailUser => Environment.GetEnvironmentVariable("MAIL_USER") ?? "piet@example.org";
+    public static string MailPassword => Environment.GetEnvironmentVariable("MAIL_PASSWORD") ?? "geheim-wachtwoord";
+
+    public TestDb Db { get; }
     public RecordingNotifications Notifications { get; } = new();
     public ServiceProvider Services { get; }
 
-    public TestApp()
+    public TestApp(string? databasePath = null)
     {
+        Db = new TestDb(databasePath);
         Services = Db.Services(s => s.AddApplicationServices().AddInfrastructure().AddMailServices().AddAiServices()
             .AddSingleton<INotificationService>(Notifications));
         using var scope = Services.CreateScope();

@@ -9,10 +9,11 @@ namespace SmartMail.Tests;
 /// </summary>
 public sealed class TestDb : IDisposable
 {
-    private readonly string _path = Path.Combine(Path.GetTempPath(), $"smartmail-test-{Guid.NewGuid():N}.db");
+    private readonly string _path;
 
-    public TestDb()
+    public TestDb(string? path = null)
     {
+        _path = path ?? Path.Combine(Path.GetTempPath(), $"smartmail-test-{Guid.NewGuid():N}.db");
         using var db = Create();
         db.Database.Migrate();
     }

@@ -67,7 +67,9 @@ public class ComposeService
             Subject: req.Subject,
             BodyText: req.BodyText,
             BodyHtml: req.BodyHtml,
-            Signature: req.BodyHtml is not null ? account.DefaultSignature : null,
+            // The signature goes on the HTML body, unless that body already holds it, as AI
+            // drafts and MCP drafts do.
+            Signature: req.BodyHtml?.Contains(account.DefaultSignature ?? string.Empty) == false ? account.DefaultSignature : null,
             InReplyToMessageId: req.InReplyToMessageId,
             AttachmentPaths: req.AttachmentPaths);
 
@@ -129,7 +131,7 @@ public class ComposeService
         _logger.LogInformation("Bericht verzonden naar {To}", string.Join(", ", req.To));
     }
 
-    public async Task<Draft> SaveDraftAsync(ComposeRequest req, int? existingDraftId, CancellationToken ct = default)
+    public async Task<Draft> SaveDraftAsync(ComposeRequest req, int? existingDraftId = null, CancellationToken ct = default)
     {
         var account = await _accountRepo.GetByIdAsync(req.AccountId, ct)
                       ?? throw new InvalidOperationException($"Account {req.AccountId} niet gevonden.");

@@ -10,8 +10,8 @@ public interface IAuditLogger
     Task LogAsync(
         AuditActor actor,
         string action,
-        AuditResult result,
-        RiskLevel riskLevel,
+        AuditResult result = AuditResult.Success,
+        RiskLevel riskLevel = RiskLevel.Low,
         string? objectType = null,
         int? objectId = null,
         string? notes = null,

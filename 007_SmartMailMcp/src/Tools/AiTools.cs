@@ -46,7 +46,7 @@ public class AiTools(
                 []),
             model, ct);
 
-        await audit.LogAsync(AuditActor.OpenClaw, "ai.classify", AuditResult.Success, RiskLevel.None, "MailMessage", messageId, ct: ct);
+        await audit.LogAsync(AuditActor.Mcp, "ai.classify", AuditResult.Success, RiskLevel.Low, "MailMessage", messageId, ct: ct);
 
         return McpResponse.Ok(new
         {
@@ -94,7 +94,7 @@ public class AiTools(
 
         var result = await provider.SummarizeAsync(new SummaryRequest(subject, bodyText), model, ct);
 
-        await audit.LogAsync(AuditActor.OpenClaw, "ai.summarize", AuditResult.Success, RiskLevel.None, messageId.HasValue ? "MailMessage" : "MailThread", messageId ?? threadId, ct: ct);
+        await audit.LogAsync(AuditActor.Mcp, "ai.summarize", AuditResult.Success, RiskLevel.Low, messageId.HasValue ? "MailMessage" : "MailThread", messageId ?? threadId, ct: ct);
 
         return McpResponse.Ok(new { messageId, threadId, summary = result.SummaryText, summaryType = result.SummaryType });
     }
@@ -143,7 +143,7 @@ public class AiTools(
             ToAddressesJson = JsonSerializer.Serialize(new[] { msg.SenderAddress }),
             BodyText = result.BodyText,
             BodyHtml = result.BodyHtml,
-            Status = DraftStatus.Draft,
+            Status = DraftStatus.Ready,
             AiProvider = provider.ProviderName,
             AiModel = model,
             ConfidenceScore = result.ConfidenceScore,
@@ -153,7 +153,7 @@ public class AiTools(
         db.Drafts.Add(draft);
         await db.SaveChangesAsync(ct);
 
-        await audit.LogAsync(AuditActor.OpenClaw, "ai.create_reply", AuditResult.Success, RiskLevel.None, "Draft", draft.Id, $"for message {messageId}", ct);
+        await audit.LogAsync(AuditActor.Mcp, "ai.create_reply", AuditResult.Success, RiskLevel.Low, "Draft", draft.Id, $"for message {messageId}", ct);
 
         return McpResponse.Ok(new
         {
@@ -180,7 +180,7 @@ public class AiTools(
         if (account is null) return McpResponse.NotFound("Account", accountId);
 
         await styleAnalysis.AnalyzeAndSaveProfileAsync(accountId, ct);
-        await audit.LogAsync(AuditActor.OpenClaw, "ai.analyze_sent_style", AuditResult.Success, RiskLevel.None, "MailAccount", accountId, $"count={messageCount}", ct);
+        await audit.LogAsync(AuditActor.Mcp, "ai.analyze_sent_style", AuditResult.Success, RiskLevel.Low, "MailAccount", accountId, $"count={messageCount}", ct);
 
         return McpResponse.Ok(new { accountId, message = "Stijlanalyse voltooid." });
     }

@@ -28,7 +28,7 @@ public class AttachmentsTools(
         var msg = await messageRepo.GetByIdAsync(messageId, ct);
         if (msg is null) return McpResponse.NotFound("Bericht", messageId);
 
-        await audit.LogAsync(AuditActor.OpenClaw, "attachments.list", AuditResult.Success, RiskLevel.None, "MailMessage", messageId, ct: ct);
+        await audit.LogAsync(AuditActor.Mcp, "attachments.list", AuditResult.Success, RiskLevel.Low, "MailMessage", messageId, ct: ct);
 
         var attachments = msg.Attachments.Where(a => !a.IsInline).Select(a => new
         {
@@ -64,7 +64,7 @@ public class AttachmentsTools(
         if (dir is not null) Directory.CreateDirectory(dir);
         File.Copy(att.LocalPath, destinationPath, overwrite: true);
 
-        await audit.LogAsync(AuditActor.OpenClaw, "attachments.save", AuditResult.Success, RiskLevel.None, "MessageAttachment", attachmentId, $"→ {destinationPath}", ct);
+        await audit.LogAsync(AuditActor.Mcp, "attachments.save", AuditResult.Success, RiskLevel.Low, "MessageAttachment", attachmentId, $"→ {destinationPath}", ct);
         return McpResponse.Ok(new { attachmentId, destinationPath });
     }
 
@@ -95,7 +95,7 @@ public class AttachmentsTools(
         att.AnalyzedAt = DateTime.UtcNow;
         await db.SaveChangesAsync(ct);
 
-        await audit.LogAsync(AuditActor.OpenClaw, "attachments.analyze", AuditResult.Success, RiskLevel.None, "MessageAttachment", attachmentId, ct: ct);
+        await audit.LogAsync(AuditActor.Mcp, "attachments.analyze", AuditResult.Success, RiskLevel.Low, "MessageAttachment", attachmentId, ct: ct);
         return McpResponse.Ok(new { attachmentId, fileName = att.FileName, summary = result.Summary, isRisky = result.IsRisky, riskReason = result.RiskReason });
     }
 }

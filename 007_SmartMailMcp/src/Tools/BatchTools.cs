@@ -57,10 +57,10 @@ public class BatchTools
 
         if (ids.Length == 0) return McpResponse.ValidationError("Geen geldige bericht-ID's opgegeven.");
 
-        // Delete and Forward always need confirmation, whatever the count.
+        // Delete and Send always need confirmation, whatever the count.
         var requiresConfirmation = ids.Length > BulkThreshold ||
             op == BatchOperationType.Delete ||
-            op == BatchOperationType.Forward;
+            op == BatchOperationType.Send;
 
         // Example: "Move 3 bericht(en) → map 7". The folder part is shown whenever targetFolderId
         // is given, even for operations other than Move.
@@ -76,13 +76,13 @@ public class BatchTools
             targetFolderId,
             description,
             requiresConfirmation,
-            WillSendEmails: op == BatchOperationType.Forward,
+            WillSendEmails: op == BatchOperationType.Send,
             WillDeletePermanently: op == BatchOperationType.Delete);
 
         var previewId = _previewStore.Store(preview);
 
-        await _audit.LogAsync(AuditActor.ToolCall, "batch.preview", AuditResult.Success, RiskLevel.ReadOnly,
-            description: description, ct: ct);
+        await _audit.LogAsync(AuditActor.Mcp, "batch.preview", AuditResult.Success, RiskLevel.Low,
+            notes: description, ct: ct);
 
         return McpResponse.Ok(new
         {
@@ -152,9 +152,9 @@ public class BatchTools
 
         // The audit result is Success even when only part of the batch succeeded. The
         // executed/total ratio in the description records how far it got.
-        await _audit.LogAsync(AuditActor.ToolCall, "batch.execute", AuditResult.Success,
-            preview.RequiresConfirmation ? RiskLevel.Destructive : RiskLevel.Write,
-            description: $"{preview.Operation} {executed}/{preview.MessageIds.Length}", ct: ct);
+        await _audit.LogAsync(AuditActor.Mcp, "batch.execute", AuditResult.Success,
+            preview.RequiresConfirmation ? RiskLevel.High : RiskLevel.Medium,
+            notes: $"{preview.Operation} {executed}/{preview.MessageIds.Length}", ct: ct);
 
         return McpResponse.Ok(new { previewId, operation = preview.Operation.ToString(), executed, total = preview.MessageIds.Length });
     }

@@ -49,8 +49,8 @@ public class DraftsTools
 
         var drafts = await _draftRepo.GetByAccountAsync(accountId, statusFilter, ct);
 
-        await _audit.LogAsync(AuditActor.ToolCall, "drafts.list", AuditResult.Success, RiskLevel.ReadOnly,
-            entityType: "MailAccount", entityId: accountId, ct: ct);
+        await _audit.LogAsync(AuditActor.Mcp, "drafts.list", AuditResult.Success, RiskLevel.Low,
+            objectType: "MailAccount", objectId: accountId, ct: ct);
 
         return McpResponse.Ok(new
         {
@@ -72,8 +72,8 @@ public class DraftsTools
         var draft = await _draftRepo.GetByIdAsync(draftId, ct);
         if (draft is null) return McpResponse.NotFound("Concept", draftId);
 
-        await _audit.LogAsync(AuditActor.ToolCall, "drafts.get", AuditResult.Success, RiskLevel.ReadOnly,
-            entityType: "Draft", entityId: draftId, ct: ct);
+        await _audit.LogAsync(AuditActor.Mcp, "drafts.get", AuditResult.Success, RiskLevel.Low,
+            objectType: "Draft", objectId: draftId, ct: ct);
 
         // ToAddressesJson must hold a JSON string array. A JSON null gives an empty list, and
         // malformed JSON throws.
@@ -133,10 +133,10 @@ public class DraftsTools
 
         var draft = await _compose.SaveDraftAsync(request, ct: ct);
 
-        // This is audited as ReadOnly even though a draft was written, unlike drafts.delete, which
-        // logs Write.
-        await _audit.LogAsync(AuditActor.ToolCall, "drafts.create", AuditResult.Success, RiskLevel.ReadOnly,
-            entityType: "Draft", entityId: draft.Id, description: $"subject={subject}", ct: ct);
+        // This is audited as Low risk even though a draft was written, unlike drafts.delete, which
+        // logs Medium.
+        await _audit.LogAsync(AuditActor.Mcp, "drafts.create", AuditResult.Success, RiskLevel.Low,
+            objectType: "Draft", objectId: draft.Id, notes: $"subject={subject}", ct: ct);
 
         return McpResponse.Ok(new { draft.Id, status = draft.Status.ToString() });
     }
@@ -169,8 +169,8 @@ public class DraftsTools
         // Passing draftId makes this overwrite that draft instead of creating a new one.
         await _compose.SaveDraftAsync(request, draftId, ct);
 
-        await _audit.LogAsync(AuditActor.ToolCall, "drafts.update", AuditResult.Success, RiskLevel.ReadOnly,
-            entityType: "Draft", entityId: draftId, ct: ct);
+        await _audit.LogAsync(AuditActor.Mcp, "drafts.update", AuditResult.Success, RiskLevel.Low,
+            objectType: "Draft", objectId: draftId, ct: ct);
 
         return McpResponse.Ok(new { id = draftId, updated = true });
     }
@@ -193,8 +193,8 @@ public class DraftsTools
 
         await _compose.DeleteDraftAsync(draftId, ct);
 
-        await _audit.LogAsync(AuditActor.ToolCall, "drafts.delete", AuditResult.Success, RiskLevel.Write,
-            entityType: "Draft", entityId: draftId, ct: ct);
+        await _audit.LogAsync(AuditActor.Mcp, "drafts.delete", AuditResult.Success, RiskLevel.Medium,
+            objectType: "Draft", objectId: draftId, ct: ct);
 
         return McpResponse.Ok(new { id = draftId, deleted = true });
     }
@@ -231,8 +231,8 @@ public class DraftsTools
         await _compose.SendAsync(request, ct);
         await _compose.DeleteDraftAsync(draftId, ct);
 
-        await _audit.LogAsync(AuditActor.ToolCall, "drafts.send", AuditResult.Success, RiskLevel.Destructive,
-            entityType: "Draft", entityId: draftId, description: $"to={string.Join(",", to)}", ct: ct);
+        await _audit.LogAsync(AuditActor.Mcp, "drafts.send", AuditResult.Success, RiskLevel.High,
+            objectType: "Draft", objectId: draftId, notes: $"to={string.Join(",", to)}", ct: ct);
 
         return McpResponse.Ok(new { id = draftId, sent = true });
     }

@@ -38,8 +38,8 @@ public class FoldersTools
     {
         // The audit entry is written before the lookup, and no account check is made, so an
         // unknown account gives an empty list.
-        await _audit.LogAsync(AuditActor.ToolCall, "folders.list", AuditResult.Success, RiskLevel.ReadOnly,
-            entityType: "MailAccount", entityId: accountId, ct: ct);
+        await _audit.LogAsync(AuditActor.Mcp, "folders.list", AuditResult.Success, RiskLevel.Low,
+            objectType: "MailAccount", objectId: accountId, ct: ct);
 
         var folders = await _folderRepo.GetByAccountAsync(accountId, ct);
         return McpResponse.Ok(new
@@ -78,9 +78,9 @@ public class FoldersTools
         // generated key.
         await _folderRepo.AddAsync(folder, ct);
 
-        // This is logged as ReadOnly even though a folder is created.
-        await _audit.LogAsync(AuditActor.ToolCall, "folders.create", AuditResult.Success, RiskLevel.ReadOnly,
-            entityType: "MailFolder", entityId: folder.Id, description: $"naam={name}", ct: ct);
+        // This is logged as Low risk even though a folder is created.
+        await _audit.LogAsync(AuditActor.Mcp, "folders.create", AuditResult.Success, RiskLevel.Low,
+            objectType: "MailFolder", objectId: folder.Id, notes: $"naam={name}", ct: ct);
 
         return McpResponse.Ok(new { folder.Id, folder.Name, folder.DisplayName });
     }
@@ -107,8 +107,8 @@ public class FoldersTools
         folder.Name = newName;
         await _folderRepo.UpdateAsync(folder, ct);
 
-        await _audit.LogAsync(AuditActor.ToolCall, "folders.rename", AuditResult.Success, RiskLevel.Destructive,
-            entityType: "MailFolder", entityId: folderId, description: $"{oldName} → {newName}", ct: ct);
+        await _audit.LogAsync(AuditActor.Mcp, "folders.rename", AuditResult.Success, RiskLevel.High,
+            objectType: "MailFolder", objectId: folderId, notes: $"{oldName} → {newName}", ct: ct);
 
         return McpResponse.Ok(new { folder.Id, folder.Name, folder.DisplayName });
     }
@@ -132,8 +132,8 @@ public class FoldersTools
         // DeleteAsync.
         await _folderRepo.DeleteAsync(folderId, ct);
 
-        await _audit.LogAsync(AuditActor.ToolCall, "folders.delete", AuditResult.Success, RiskLevel.Destructive,
-            entityType: "MailFolder", entityId: folderId, ct: ct);
+        await _audit.LogAsync(AuditActor.Mcp, "folders.delete", AuditResult.Success, RiskLevel.High,
+            objectType: "MailFolder", objectId: folderId, ct: ct);
 
         return McpResponse.Ok(new { deleted = true, folderId });
     }

@@ -32,8 +32,8 @@ public class MessagesTools
     {
         pageSize = Math.Min(pageSize, 100);
         var msgs = await _messages.GetMessagesAsync(folderId, page, pageSize, ct);
-        await _audit.LogAsync(AuditActor.McpClient, "messages.list", AuditResult.Success,
-            entityType: "MailFolder", entityId: folderId, ct: ct);
+        await _audit.LogAsync(AuditActor.Mcp, "messages.list", AuditResult.Success,
+            objectType: "MailFolder", objectId: folderId, ct: ct);
         return McpResponse.Ok(new { page, pageSize, items = msgs.Select(ToSummary) });
     }
 
@@ -83,7 +83,7 @@ public class MessagesTools
             .Skip((page - 1) * pageSize)
             .Take(pageSize);
 
-        await _audit.LogAsync(AuditActor.McpClient, "messages.search", AuditResult.Success, ips: $"query={query}", ct: ct);
+        await _audit.LogAsync(AuditActor.Mcp, "messages.search", AuditResult.Success, notes: $"query={query}", ct: ct);
         return McpResponse.Ok(new { query, page, pageSize, items = filtered.Select(ToSummary) });
     }
 
@@ -97,8 +97,8 @@ public class MessagesTools
         var msg = await _messages.GetMessageAsync(messageId, ct);
         if (msg is null) return McpResponse.NotFound("Bericht", messageId);
 
-        await _audit.LogAsync(AuditActor.McpClient, "messages.get", AuditResult.Success,
-            entityType: "MailMessage", entityId: messageId, ct: ct);
+        await _audit.LogAsync(AuditActor.Mcp, "messages.get", AuditResult.Success,
+            objectType: "MailMessage", objectId: messageId, ct: ct);
 
         return McpResponse.Ok(new
         {
@@ -112,7 +112,7 @@ public class MessagesTools
             priority = msg.Classification?.Priority.ToString(),
             needsReply = msg.Classification?.NeedsReply.ToString(),
             isPromptInjectionRisk = msg.Classification?.IsPromptInjectionRisk ?? false,
-            hasDraft = msg.Drafts.Any(d => !d.IsDeleted && d.Status != Domain.DraftStatus.Verzonden),
+            hasDraft = msg.Drafts.Any(d => !d.IsDeleted && d.Status != Domain.DraftStatus.Sent),
             bodyText = includeBody ? msg.BodyText : null
         });
     }
@@ -124,8 +124,8 @@ public class MessagesTools
         CancellationToken ct = default)
     {
         var folders = new List<MailMessage>();
-        await _audit.LogAsync(AuditActor.McpClient, "messages.get_thread", AuditResult.Success,
-            entityType: "MailThread", entityId: threadId, ct: ct);
+        await _audit.LogAsync(AuditActor.Mcp, "messages.get_thread", AuditResult.Success,
+            objectType: "MailThread", objectId: threadId, ct: ct);
         return McpResponse.Ok(new { threadId, items = folders.Select(ToSummary) });
     }
 
@@ -141,8 +141,8 @@ public class MessagesTools
         foreach (var id in ids)
             await _messages.MarkAsReadAsync(id, ct);
 
-        await _audit.LogAsync(AuditActor.McpClient, "messages.mark_read", AuditResult.Success,
-            ips: $"ids={messageIds}", ct: ct);
+        await _audit.LogAsync(AuditActor.Mcp, "messages.mark_read", AuditResult.Success,
+            notes: $"ids={messageIds}", ct: ct);
         return McpResponse.Ok(new { updated = ids.Length });
     }
 
@@ -163,8 +163,8 @@ public class MessagesTools
             await _messageRepo.UpdateAsync(msg, ct);
         }
 
-        await _audit.LogAsync(AuditActor.McpClient, "messages.mark_unread", AuditResult.Success,
-            ips: $"ids={messageIds}", ct: ct);
+        await _audit.LogAsync(AuditActor.Mcp, "messages.mark_unread", AuditResult.Success,
+            notes: $"ids={messageIds}", ct: ct);
         return McpResponse.Ok(new { updated = ids.Length });
     }
 
@@ -179,9 +179,9 @@ public class MessagesTools
         if (msg is null) return McpResponse.NotFound("Bericht", messageId);
 
         await _messages.MoveToFolderAsync(messageId, destinationFolderId, ct);
-        await _audit.LogAsync(AuditActor.McpClient, "messages.move", AuditResult.Success,
-            entityType: "MailMessage", entityId: messageId,
-            ips: $"→ folder {destinationFolderId}", ct: ct);
+        await _audit.LogAsync(AuditActor.Mcp, "messages.move", AuditResult.Success,
+            objectType: "MailMessage", objectId: messageId,
+            notes: $"→ folder {destinationFolderId}", ct: ct);
 
         return McpResponse.Ok(new { messageId, destinationFolderId });
     }
@@ -193,8 +193,8 @@ public class MessagesTools
         CancellationToken ct = default)
     {
         await _messages.MoveToHandledAsync(messageId, ct);
-        await _audit.LogAsync(AuditActor.McpClient, "messages.mark_handled", AuditResult.Success,
-            entityType: "MailMessage", entityId: messageId, ct: ct);
+        await _audit.LogAsync(AuditActor.Mcp, "messages.mark_handled", AuditResult.Success,
+            objectType: "MailMessage", objectId: messageId, ct: ct);
         return McpResponse.Ok(new { messageId, markedAsHandled = true });
     }
 
@@ -207,8 +207,8 @@ public class MessagesTools
         var msg = await _messageRepo.GetByIdAsync(messageId, ct);
         if (msg is null) return McpResponse.NotFound("Bericht", messageId);
 
-        await _audit.LogAsync(AuditActor.McpClient, "messages.get_attachments", AuditResult.Success,
-            entityType: "MailMessage", entityId: messageId, ct: ct);
+        await _audit.LogAsync(AuditActor.Mcp, "messages.get_attachments", AuditResult.Success,
+            objectType: "MailMessage", objectId: messageId, ct: ct);
 
         var items = msg.Attachments
             .Where(a => !a.IsInline)
@@ -227,7 +227,7 @@ public class MessagesTools
         m.DateSent, m.IsRead, m.HasAttachments,
         summary = m.Summary?.SummaryText,
         classification = m.Classification?.PrimaryClassification.ToString(),
-        hasDraft = m.Drafts?.Any(d => !d.IsDeleted && d.Status != Domain.DraftStatus.Verzonden) ?? false
+        hasDraft = m.Drafts?.Any(d => !d.IsDeleted && d.Status != Domain.DraftStatus.Sent) ?? false
     };
 
     private static int[] ParseIds(string input) =>

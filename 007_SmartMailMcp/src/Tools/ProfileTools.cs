@@ -25,7 +25,7 @@ public class ProfileTools
         string? fileName = null,
         CancellationToken ct = default)
     {
-        await _audit.LogAsync(AuditActor.McpClient, "profile.get", AuditResult.Success, ips: fileName, ct: ct);
+        await _audit.LogAsync(AuditActor.Mcp, "profile.get", AuditResult.Success, notes: fileName, ct: ct);
 
         if (!string.IsNullOrEmpty(fileName))
         {
@@ -58,8 +58,8 @@ public class ProfileTools
             return McpResponse.TestModeBlocked("profile.update");
 
         await _profileStore.WriteFileAsync(fileName, content, ct);
-        await _audit.LogAsync(AuditActor.McpClient, "profile.update", AuditResult.Success,
-            ips: $"file={fileName}", ct: ct);
+        await _audit.LogAsync(AuditActor.Mcp, "profile.update", AuditResult.Success,
+            notes: $"file={fileName}", ct: ct);
         return McpResponse.Ok(new { fileName, updated = true });
     }
 }

@@ -54,7 +54,7 @@ public class SystemTools
 
         // The audit entry is written after the query succeeds, so a failed or cancelled query
         // leaves no record of the call.
-        await _audit.LogAsync(AuditActor.Mcp, "jobs.list", cancellationToken: ct);
+        await _audit.LogAsync(AuditActor.Mcp, "jobs.list", ct: ct);
 
         return McpResponse.Ok(new
         {
@@ -87,7 +87,7 @@ public class SystemTools
         if (job == null)
             return McpResponse.NotFound("AiJob", jobId);
 
-        await _audit.LogAsync(AuditActor.Mcp, "jobs.get", objectType: "AiJob", objectId: jobId, cancellationToken: ct);
+        await _audit.LogAsync(AuditActor.Mcp, "jobs.get", objectType: "AiJob", objectId: jobId, ct: ct);
 
         return McpResponse.Ok(new
         {
@@ -122,7 +122,7 @@ public class SystemTools
 
         // The new entry is written after the list was read, so it does not appear in this
         // response, only in later ones.
-        await _audit.LogAsync(AuditActor.Mcp, "audit.list", cancellationToken: ct);
+        await _audit.LogAsync(AuditActor.Mcp, "audit.list", ct: ct);
 
         return McpResponse.Ok(new
         {
@@ -146,7 +146,7 @@ public class SystemTools
     {
         var testMode = await _settings.IsTestModeAsync(ct);
 
-        await _audit.LogAsync(AuditActor.Mcp, "permissions.get", cancellationToken: ct);
+        await _audit.LogAsync(AuditActor.Mcp, "permissions.get", ct: ct);
 
         return McpResponse.Ok(new
         {

@@ -11,7 +11,7 @@ namespace SmartMail.Persistence.Repositories;
 public class AuditLogger(MailDbContext db) : IAuditLogger
 {
     public async Task LogAsync(
-        AuditActor actor, string action, AuditResult result, RiskLevel riskLevel,
+        AuditActor actor, string action, AuditResult result = AuditResult.Success, RiskLevel riskLevel = RiskLevel.Low,
         string? objectType = null, int? objectId = null, string? notes = null,
         CancellationToken ct = default)
     {
