@@ -30,9 +30,5 @@ trap 'stubs/mailserver/start.sh "$WORK/mail" stop; kill $AI_PID 2>/dev/null; rm 
 export XDG_DATA_HOME="$WORK/data"
 mkdir -p "$XDG_DATA_HOME"
 
-# The desktop project does not compile yet: build the ones that do.
-for project in 004_SmartMailDomain 002_SmartMailApplication 008_SmartMailPersistence \
-    005_SmartMailInfrastructure 006_SmartMailMail 001_SmartMailAI 007_SmartMailMcp; do
-    dotnet build "$project" -nologo -v q
-done
+dotnet build SmartMail.slnx -nologo -v q
 dotnet test tests/SmartMail.Tests -nologo -v q

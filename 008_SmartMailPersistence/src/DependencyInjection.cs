@@ -30,6 +30,7 @@ public static class DependencyInjection
         services.AddScoped<IMailRuleRepository, MailRuleRepository>();
         services.AddScoped<INotificationRepository, NotificationRepository>();
         services.AddScoped<IAuditLogger, AuditLogger>();
+        services.AddScoped<ISearchService, SqliteSearchService>();
         services.AddSingleton<AiJobQueue>();
         services.AddSingleton<IAiJobQueue>(sp => sp.GetRequiredService<AiJobQueue>());
         return services;

@@ -23,6 +23,21 @@ public class DataLayerTests : IDisposable
         ImapHost = "127.0.0.1", SmtpHost = "127.0.0.1", ImapUsername = email, SmtpUsername = email
     };
 
+    /// <summary>Two stored accounts, each with an inbox.</summary>
+    private static async Task<(MailFolder Inbox, MailFolder OtherInbox)> AddTwoInboxesAsync(MailDbContext db)
+    {
+        var accounts = new MailAccountRepository(db);
+        var account = NewAccount("een@example.org");
+        var other = NewAccount("twee@example.org");
+        await accounts.AddAsync(account);
+        await accounts.AddAsync(other);
+        var inbox = new MailFolder { AccountId = account.Id, Name = "INBOX" };
+        var otherInbox = new MailFolder { AccountId = other.Id, Name = "INBOX" };
+        await new MailFolderRepository(db).AddAsync(inbox);
+        await new MailFolderRepository(db).AddAsync(otherInbox);
+        return (inbox, otherInbox);
+    }
+
     [Fact]
     public async Task Settings_read_back_typed_with_fallbacks_and_keep_their_first_category()
     {
@@ -178,12 +193,9 @@ public class DataLayerTests : IDisposable
     public async Task Messages_and_drafts_follow_their_soft_delete_and_lookup_rules()
     {
         await using var db = _testDb.Create();
-        var account = NewAccount("een@example.org");
-        var other = NewAccount("twee@example.org");
-        await new MailAccountRepository(db).AddAsync(account);
-        await new MailAccountRepository(db).AddAsync(other);
-        var folder = new MailFolder { AccountId = account.Id, Name = "INBOX" };
-        await new MailFolderRepository(db).AddAsync(folder);
+        var (folder, otherInbox) = await AddTwoInboxesAsync(db);
+        var account = new { Id = folder.AccountId };
+        var other = new { Id = otherInbox.AccountId };
         var messages = new MailRepository(db);
         MailMessage Msg(long uid, bool read) => new()
         {
@@ -224,6 +236,45 @@ public class DataLayerTests : IDisposable
         Assert.True(deleted.IsDeleted);
         Assert.Equal(DraftStatus.Deleted, deleted.Status);
         Assert.Equal(0, await drafts.CountReadyAsync(account.Id));
+    }
+
+    [Fact]
+    public async Task Search_finds_subject_sender_and_text_of_stored_mail_after_a_rebuild()
+    {
+        await using var db = _testDb.Create();
+        var (folder, otherFolder) = await AddTwoInboxesAsync(db);
+        var account = new { Id = folder.AccountId };
+        var messages = new MailRepository(db);
+        MailMessage Msg(MailFolder f, long uid, string subject, string sender, string body) => new()
+        {
+            AccountId = f.AccountId, FolderId = f.Id, ImapUid = uid, Subject = subject, SenderAddress = sender,
+            SenderDisplayName = sender.Split('@')[0], BodyText = body, DateSent = DateTime.UtcNow
+        };
+        var quote = Msg(folder, 1, "Offerte keukenrenovatie", "jan@bouw.nl", "Zie de bijlage.");
+        var meeting = Msg(folder, 2, "Vergadering", "karin@firma.nl", "We bespreken de offerte morgen.");
+        var deleted = Msg(folder, 3, "Oude offerte", "jan@bouw.nl", "Vervallen.");
+        var elsewhere = Msg(otherFolder, 4, "Offerte", "piet@elders.nl", "Andere klant.");
+        await messages.AddRangeAsync([quote, meeting, deleted, elsewhere]);
+        await messages.SoftDeleteAsync(deleted.Id);
+
+        var search = new SqliteSearchService(db);
+        Assert.Equal([quote.Id], (await search.SearchAsync(new MessageSearchQuery("keuken"))).Select(r => r.MessageId));
+
+        await search.RebuildIndexAsync();
+        var all = await search.SearchAsync(new MessageSearchQuery("offerte"));
+        Assert.Equal([quote.Id, meeting.Id, elsewhere.Id], all.Select(r => r.MessageId).Order());
+        Assert.Equal([quote.Id, meeting.Id],
+            (await search.SearchAsync(new MessageSearchQuery("OFFERTE", account.Id))).Select(r => r.MessageId).Order());
+        var bySender = Assert.Single(await search.SearchAsync(new MessageSearchQuery("karin")));
+        Assert.Equal((meeting.Id, folder.Id, "Vergadering"), (bySender.MessageId, bySender.FolderId, bySender.Subject));
+        Assert.Empty(await search.SearchAsync(new MessageSearchQuery("offerte \"vervallen")));
+
+        // A message stored after the build is found once the index is rebuilt.
+        var later = Msg(folder, 5, "Nieuwe offerte", "jan@bouw.nl", "Tweede versie.");
+        await messages.AddAsync(later);
+        Assert.DoesNotContain(later.Id, (await search.SearchAsync(new MessageSearchQuery("tweede"))).Select(r => r.MessageId));
+        await search.RebuildIndexAsync();
+        Assert.Equal([later.Id], (await search.SearchAsync(new MessageSearchQuery("tweede"))).Select(r => r.MessageId));
     }
 
     [Fact]

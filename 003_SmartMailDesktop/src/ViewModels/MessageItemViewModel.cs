@@ -61,6 +61,9 @@ public partial class MessageItemViewModel : ObservableObject
     }
 
     public bool IsUnread => !Message.IsRead;
+
+    /// <summary>Call after IsRead of Message changed, so the row shows it.</summary>
+    public void RefreshReadState() => OnPropertyChanged(nameof(IsUnread));
     public bool HasAttachments => Message.HasAttachments;
 
     // ── AI-eigenschappen ─────────────────────────────────────────────────
@@ -90,10 +93,10 @@ public partial class MessageItemViewModel : ObservableObject
     public string? SummaryText => Message.Summary?.SummaryText;
 
     /// <summary>
-    /// Only pending drafts that are not deleted count.
+    /// Only ready drafts that are not deleted count.
     /// </summary>
     public bool HasDraft =>
-        Message.Drafts.Any(d => d.Status == DraftStatus.Pending && !d.IsDeleted);
+        Message.Drafts.Any(d => d.Status == DraftStatus.Ready && !d.IsDeleted);
 
     // ── Hulpfunctie ──────────────────────────────────────────────────────
 
@@ -102,17 +105,17 @@ public partial class MessageItemViewModel : ObservableObject
         ClassificationCategory.Spam               => "Spam",
         ClassificationCategory.Suspicious         => "Verdacht",
         ClassificationCategory.Newsletter         => "Nieuwsbrief",
-        ClassificationCategory.Automated          => "Automatisch",
+        ClassificationCategory.AutomaticNotification => "Automatisch",
         ClassificationCategory.Invoice            => "Factuur",
         ClassificationCategory.Administrative     => "Administratief",
-        ClassificationCategory.CustomerQuestion   => "Klantvraag",
+        ClassificationCategory.CustomerQuery      => "Klantvraag",
         ClassificationCategory.TechnicalSupport   => "Technische ondersteuning",
         ClassificationCategory.SalesOpportunity   => "Verkoopkans",
         ClassificationCategory.Complaint          => "Klacht",
         ClassificationCategory.Personal           => "Persoonlijk",
         ClassificationCategory.Internal           => "Intern",
-        ClassificationCategory.NotActionRequired  => "Geen reactie nodig",
-        ClassificationCategory.SecurityRisk       => "Beveiligingsrisico",
+        ClassificationCategory.NoReplyNeeded      => "Geen reactie nodig",
+        ClassificationCategory.PromptInjectionRisk => "Beveiligingsrisico",
         _                                         => string.Empty
     };
 

@@ -50,7 +50,8 @@ public partial class SettingsWindow : Window
         // later changes.
         UpdateRadioButtons(vm.PreferredAiProvider);
 
-        vm.CloseRequested += (_, _) => Close();
+        // Saving closes the dialog with a true result, so MainWindow takes over the new settings.
+        vm.CloseRequested += (_, _) => DialogResult = true;
     }
 
     private void SyncPasswordBoxes(SettingsViewModel vm)

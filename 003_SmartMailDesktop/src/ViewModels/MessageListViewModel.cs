@@ -1,0 +1,145 @@
+using System.Collections.ObjectModel;
+using CommunityToolkit.Mvvm.ComponentModel;
+using CommunityToolkit.Mvvm.Input;
+using CommunityToolkit.Mvvm.Messaging;
+using Microsoft.Extensions.DependencyInjection;
+using SmartMail.Application.Services;
+using SmartMail.Desktop.Messages;
+using SmartMail.Domain.Entities;
+
+namespace SmartMail.Desktop.ViewModels;
+
+/// <summary>
+/// The messages of the chosen folder. Choosing one shows it and marks it read; the actions work
+/// on every selected row, the bulk ones through BulkActionService. The list reloads after a move,
+/// a bulk action or a sync.
+/// </summary>
+public partial class MessageListViewModel : ScopedViewModel,
+    IRecipient<MessageMovedMessage>, IRecipient<BulkActionCompletedMessage>, IRecipient<SyncCompletedMessage>,
+    IRecipient<MarkFolderAllReadMessage>
+{
+    private const int PageSize = 200;
+    private MailFolder? _folder;
+
+    [ObservableProperty] private MessageItemViewModel? _selectedMessage;
+
+    public ObservableCollection<MessageItemViewModel> Messages { get; } = [];
+
+    public MessageListViewModel(IServiceScopeFactory scopes) : base(scopes)
+        => WeakReferenceMessenger.Default.RegisterAll(this);
+
+    public async Task LoadFolderAsync(MailFolder? folder)
+    {
+        _folder = folder;
+        await ReloadAsync();
+    }
+
+    private async Task ReloadAsync()
+    {
+        var selectedId = SelectedMessage?.Message.Id;
+        var messages = _folder is null
+            ? []
+            : await InScopeAsync(sp => sp.GetRequiredService<MessageService>().GetMessagesAsync(_folder.Id, 1, PageSize));
+        Messages.Clear();
+        foreach (var message in messages) Messages.Add(new MessageItemViewModel(message));
+        SelectedMessage = Messages.FirstOrDefault(m => m.Message.Id == selectedId);
+    }
+
+    async partial void OnSelectedMessageChanged(MessageItemViewModel? value)
+    {
+        if (value is null) return;
+        WeakReferenceMessenger.Default.Send(new MessageSelectedMessage(value.Message, _folder?.FolderType));
+        if (value.Message.IsRead) return;
+        await InScopeAsync(sp => sp.GetRequiredService<MessageService>().MarkAsReadAsync(value.Message.Id));
+        value.Message.IsRead = true;
+        value.RefreshReadState();
+        WeakReferenceMessenger.Default.Send(new FolderUnreadChangedMessage(value.Message.FolderId, -1));
+    }
+
+    /// <summary>The rows the user selected, or the current one.</summary>
+    private List<MessageItemViewModel> Selection()
+    {
+        var selected = Messages.Where(m => m.IsSelected).ToList();
+        if (selected.Count == 0 && SelectedMessage is not null) selected.Add(SelectedMessage);
+        return selected;
+    }
+
+    private async Task BulkAsync(Func<BulkActionService, IReadOnlyList<int>, Task> action, string status)
+    {
+        var ids = Selection().Select(m => m.Message.Id).ToList();
+        if (ids.Count == 0) return;
+        await InScopeAsync(sp => action(sp.GetRequiredService<BulkActionService>(), ids));
+        WeakReferenceMessenger.Default.Send(new StatusTextChangedMessage($"{ids.Count} bericht(en) {status}"));
+        WeakReferenceMessenger.Default.Send(new BulkActionCompletedMessage());
+        WeakReferenceMessenger.Default.Send(new SyncCompletedMessage(_folder?.AccountId ?? 0, 0));
+    }
+
+    [RelayCommand]
+    private Task MarkRead() => BulkAsync((bulk, ids) => bulk.MarkReadAsync(ids), "gemarkeerd als gelezen");
+
+    /// <summary>Ctrl+U.</summary>
+    [RelayCommand]
+    private async Task MarkUnread()
+    {
+        foreach (var item in Selection().Where(m => m.Message.IsRead))
+        {
+            await InScopeAsync(sp => sp.GetRequiredService<MessageService>().MarkAsUnreadAsync(item.Message.Id));
+            item.Message.IsRead = false;
+            item.RefreshReadState();
+            WeakReferenceMessenger.Default.Send(new FolderUnreadChangedMessage(item.Message.FolderId, 1));
+        }
+    }
+
+    /// <summary>Ctrl+E: to Afgehandeld.</summary>
+    [RelayCommand]
+    private Task MoveToHandled() => BulkAsync((bulk, ids) => bulk.MoveToHandledAsync(ids), "naar Afgehandeld verplaatst");
+
+    /// <summary>Ctrl+J.</summary>
+    [RelayCommand]
+    private Task MoveToSpam() => BulkAsync((bulk, ids) => bulk.MoveToSpamAsync(ids), "naar Spam verplaatst");
+
+    /// <summary>Ctrl+M: MainWindow shows the folder dialog and moves the message.</summary>
+    [RelayCommand]
+    private void MoveToFolder()
+    {
+        if (SelectedMessage is not null)
+            WeakReferenceMessenger.Default.Send(new RequestMoveToFolderMessage(SelectedMessage.Message));
+    }
+
+    [RelayCommand]
+    private async Task BlockSender()
+    {
+        if (SelectedMessage is null) return;
+        await InScopeAsync(sp => sp.GetRequiredService<SpamService>().MarkAsBlockedFromMessageAsync(SelectedMessage.Message.Id));
+        WeakReferenceMessenger.Default.Send(new StatusTextChangedMessage($"Afzender {SelectedMessage.SenderDisplay} geblokkeerd"));
+        WeakReferenceMessenger.Default.Send(new BulkActionCompletedMessage());
+    }
+
+    [RelayCommand]
+    private async Task TrustSender()
+    {
+        if (SelectedMessage is null) return;
+        await InScopeAsync(sp => sp.GetRequiredService<SpamService>().MarkAsTrustedFromMessageAsync(SelectedMessage.Message.Id));
+        WeakReferenceMessenger.Default.Send(new StatusTextChangedMessage($"Afzender {SelectedMessage.SenderDisplay} vertrouwd"));
+    }
+
+    public void Receive(MessageMovedMessage message) => OnUiThread(ReloadAsync);
+
+    public void Receive(BulkActionCompletedMessage message) => OnUiThread(ReloadAsync);
+
+    public void Receive(SyncCompletedMessage message) => OnUiThread(ReloadAsync);
+
+    public void Receive(MarkFolderAllReadMessage message) => OnUiThread(async () =>
+    {
+        var unread = await InScopeAsync(async sp =>
+        {
+            var messages = sp.GetRequiredService<MessageService>();
+            var count = (await sp.GetRequiredService<SmartMail.Domain.Interfaces.IMailRepository>()
+                .GetUnreadByFolderAsync(message.Folder.Id)).Count;
+            await messages.MarkAllAsReadInFolderAsync(message.Folder.Id);
+            return count;
+        });
+        WeakReferenceMessenger.Default.Send(new FolderUnreadChangedMessage(message.Folder.Id, -unread));
+        if (_folder?.Id == message.Folder.Id) await ReloadAsync();
+    });
+}
