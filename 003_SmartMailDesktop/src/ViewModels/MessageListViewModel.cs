@@ -71,7 +71,6 @@ public partial class MessageListViewModel : ScopedViewModel,
         await InScopeAsync(sp => action(sp.GetRequiredService<BulkActionService>(), ids));
         WeakReferenceMessenger.Default.Send(new StatusTextChangedMessage($"{ids.Count} bericht(en) {status}"));
         WeakReferenceMessenger.Default.Send(new BulkActionCompletedMessage());
-        WeakReferenceMessenger.Default.Send(new SyncCompletedMessage(_folder?.AccountId ?? 0, 0));
     }
 
     [RelayCommand]

@@ -26,7 +26,8 @@ public partial class FolderNodeViewModel(MailAccount account, MailFolder folder,
 /// other panes and the sync. F5 asks the sync for every account.
 /// </summary>
 public partial class NavigationViewModel : ScopedViewModel,
-    IRecipient<AccountsChangedMessage>, IRecipient<FolderUnreadChangedMessage>, IRecipient<SyncCompletedMessage>
+    IRecipient<AccountsChangedMessage>, IRecipient<FolderUnreadChangedMessage>, IRecipient<SyncCompletedMessage>,
+    IRecipient<BulkActionCompletedMessage>, IRecipient<MessageMovedMessage>
 {
     private readonly MailSyncTrigger _syncTrigger;
 
@@ -89,6 +90,20 @@ public partial class NavigationViewModel : ScopedViewModel,
     public void Receive(AccountsChangedMessage message) => OnUiThread(LoadAsync);
 
     public void Receive(SyncCompletedMessage message) => OnUiThread(LoadAsync);
+
+    public void Receive(BulkActionCompletedMessage message) => OnUiThread(RefreshCountsAsync);
+
+    public void Receive(MessageMovedMessage message) => OnUiThread(RefreshCountsAsync);
+
+    /// <summary>After messages moved, every folder's count is read again.</summary>
+    private async Task RefreshCountsAsync()
+    {
+        foreach (var group in Folders.GroupBy(f => f.Account.Id).ToList())
+        {
+            var unread = await InScopeAsync(sp => sp.GetRequiredService<IMailRepository>().CountUnreadByFolderAsync(group.Key));
+            foreach (var node in group) node.UnreadCount = unread.GetValueOrDefault(node.Folder.Id);
+        }
+    }
 
     public void Receive(FolderUnreadChangedMessage message) => OnUiThread(() =>
     {
