@@ -194,12 +194,11 @@ public class DataLayerTests : IDisposable
     {
         await using var db = _testDb.Create();
         var (folder, otherInbox) = await AddTwoInboxesAsync(db);
-        var account = new { Id = folder.AccountId };
-        var other = new { Id = otherInbox.AccountId };
+        var accountId = folder.AccountId;
         var messages = new MailRepository(db);
         MailMessage Msg(long uid, bool read) => new()
         {
-            AccountId = account.Id, FolderId = folder.Id, ImapUid = uid, UidValidity = 7, IsRead = read,
+            AccountId = accountId, FolderId = folder.Id, ImapUid = uid, UidValidity = 7, IsRead = read,
             DateSent = DateTime.UtcNow.AddMinutes(uid)
         };
         await messages.AddRangeAsync([Msg(1, false), Msg(2, true), Msg(3, false)]);
@@ -208,26 +207,26 @@ public class DataLayerTests : IDisposable
         Assert.False(await messages.ExistsAsync(folder.Id, 2, 8));
         Assert.Equal([3L, 2L], (await messages.GetByFolderAsync(folder.Id, 1, 2)).Select(m => m.ImapUid));
         Assert.Equal([1L], (await messages.GetByFolderAsync(folder.Id, 2, 2)).Select(m => m.ImapUid));
-        Assert.Equal(2, (await messages.CountUnreadByFolderAsync(account.Id))[folder.Id]);
+        Assert.Equal(2, (await messages.CountUnreadByFolderAsync(accountId))[folder.Id]);
 
         var first = await messages.GetByImapUidAsync(folder.Id, 1, 7);
         await messages.SoftDeleteAsync(first!.Id);
         Assert.Null(await messages.GetByIdAsync(first.Id));
-        Assert.Equal(1, await messages.CountUnreadAsync(account.Id));
+        Assert.Equal(1, await messages.CountUnreadAsync(accountId));
         // Sync still sees the deleted message, so it is not fetched again.
         Assert.True(await messages.ExistsAsync(folder.Id, 1, 7));
 
         var drafts = new DraftRepository(db);
         var third = await messages.GetByImapUidAsync(folder.Id, 3, 7);
-        var sent = new Draft { AccountId = account.Id, OriginalMessageId = third!.Id, Status = DraftStatus.Sent };
-        var ready = new Draft { AccountId = account.Id, OriginalMessageId = third.Id, Status = DraftStatus.Ready };
+        var sent = new Draft { AccountId = accountId, OriginalMessageId = third!.Id, Status = DraftStatus.Sent };
+        var ready = new Draft { AccountId = accountId, OriginalMessageId = third.Id, Status = DraftStatus.Ready };
         await drafts.AddAsync(sent);
         await drafts.AddAsync(ready);
-        await drafts.AddAsync(new Draft { AccountId = other.Id, Status = DraftStatus.Ready });
+        await drafts.AddAsync(new Draft { AccountId = otherInbox.AccountId, Status = DraftStatus.Ready });
 
         Assert.Equal(ready.Id, (await drafts.GetActiveForMessageAsync(third.Id))!.Id);
-        Assert.Equal(1, await drafts.CountReadyAsync(account.Id));
-        Assert.Single(await drafts.GetByAccountAsync(account.Id, DraftStatus.Sent));
+        Assert.Equal(1, await drafts.CountReadyAsync(accountId));
+        Assert.Single(await drafts.GetByAccountAsync(accountId, DraftStatus.Sent));
 
         await drafts.SoftDeleteAsync(ready.Id);
         await drafts.SoftDeleteAsync(12345);
@@ -235,7 +234,7 @@ public class DataLayerTests : IDisposable
         var deleted = await drafts.GetByIdAsync(ready.Id);
         Assert.True(deleted.IsDeleted);
         Assert.Equal(DraftStatus.Deleted, deleted.Status);
-        Assert.Equal(0, await drafts.CountReadyAsync(account.Id));
+        Assert.Equal(0, await drafts.CountReadyAsync(accountId));
     }
 
     [Fact]
@@ -243,7 +242,7 @@ public class DataLayerTests : IDisposable
     {
         await using var db = _testDb.Create();
         var (folder, otherFolder) = await AddTwoInboxesAsync(db);
-        var account = new { Id = folder.AccountId };
+        var accountId = folder.AccountId;
         var messages = new MailRepository(db);
         MailMessage Msg(MailFolder f, long uid, string subject, string sender, string body) => new()
         {
@@ -264,7 +263,7 @@ public class DataLayerTests : IDisposable
         var all = await search.SearchAsync(new MessageSearchQuery("offerte"));
         Assert.Equal([quote.Id, meeting.Id, elsewhere.Id], all.Select(r => r.MessageId).Order());
         Assert.Equal([quote.Id, meeting.Id],
-            (await search.SearchAsync(new MessageSearchQuery("OFFERTE", account.Id))).Select(r => r.MessageId).Order());
+            (await search.SearchAsync(new MessageSearchQuery("OFFERTE", accountId))).Select(r => r.MessageId).Order());
         var bySender = Assert.Single(await search.SearchAsync(new MessageSearchQuery("karin")));
         Assert.Equal((meeting.Id, folder.Id, "Vergadering"), (bySender.MessageId, bySender.FolderId, bySender.Subject));
         Assert.Empty(await search.SearchAsync(new MessageSearchQuery("offerte \"vervallen")));

@@ -25,30 +25,19 @@ public class MailTests : IDisposable
 
     public void Dispose() => _app.Dispose();
 
-    private async Task<T> InScopeAsync<T>(Func<IServiceProvider, Task<T>> action)
-    {
-        using var scope = _app.Services.CreateScope();
-        return await action(scope.ServiceProvider);
-    }
-
-    private Task InScopeAsync(Func<IServiceProvider, Task> action)
-        => InScopeAsync(async sp => { await action(sp); return true; });
-
     /// <summary>A new account for the stand-in's user, synced once so its folders are known.</summary>
     private async Task<MailAccount> NewSyncedAccountAsync()
     {
-        var account = await InScopeAsync(sp => sp.GetRequiredService<AccountService>().CreateAccountAsync(new CreateAccountRequest(
-            "Werk", "Piet Jansen", User, Host, 143, false, User, Password, Host, 25, SmtpSecurity.None, User, Password,
-            "<p>-- Piet Jansen</p>")));
+        var account = await _app.CreateMailAccountAsync();
         await SyncAsync(account);
         return account;
     }
 
     private Task SyncAsync(MailAccount account)
-        => InScopeAsync(sp => sp.GetRequiredService<MailSyncService>().SyncAccountAsync(account.Id));
+        => _app.InScopeAsync(sp => sp.GetRequiredService<MailSyncService>().SyncAccountAsync(account.Id));
 
     private Task SendAsync(MailAccount account, string subject, int? inReplyTo = null, IReadOnlyList<string>? attachments = null)
-        => InScopeAsync(sp => sp.GetRequiredService<ComposeService>().SendAsync(new ComposeRequest(
+        => _app.InScopeAsync(sp => sp.GetRequiredService<ComposeService>().SendAsync(new ComposeRequest(
             account.Id, [User], [], [], subject, $"Tekst van {subject}.", $"<p>Tekst van {subject}.</p>", inReplyTo, attachments)));
 
     private async Task<MailMessage?> FindAsync(MailAccount account, string subject)
@@ -81,13 +70,12 @@ public class MailTests : IDisposable
     [Fact]
     public async Task Account_setup_stores_passwords_and_connection_tests_suggest_what_works()
     {
-        var account = await InScopeAsync(sp => sp.GetRequiredService<AccountService>().CreateAccountAsync(new CreateAccountRequest(
-            "Werk", "Piet", User, Host, 143, false, User, Password, Host, 25, SmtpSecurity.None, User, "smtp-" + Password)));
-        var (stored, imapPassword, smtpPassword) = await InScopeAsync(sp =>
+        var account = await _app.CreateMailAccountAsync(signature: null, smtpPassword: "smtp-" + Password);
+        var (stored, imapPassword, smtpPassword) = await _app.InScopeAsync(sp =>
             sp.GetRequiredService<AccountService>().GetAccountWithCredentialsAsync(account.Id));
         Assert.Equal((User, Password, "smtp-" + Password), (stored!.EmailAddress, imapPassword, smtpPassword));
 
-        await InScopeAsync(async sp =>
+        await _app.InScopeAsync(async sp =>
         {
             var accounts = sp.GetRequiredService<AccountService>();
             Assert.True((await accounts.TestImapAsync(Host, 143, false, User, Password)).Success);
@@ -161,9 +149,9 @@ public class MailTests : IDisposable
         var account = await NewSyncedAccountAsync();
 
         var blocked = Unique("Testmodus");
-        await InScopeAsync(sp => sp.GetRequiredService<ApplicationSettingsService>().SetTestModeAsync(true));
+        await _app.InScopeAsync(sp => sp.GetRequiredService<ApplicationSettingsService>().SetTestModeAsync(true));
         await Assert.ThrowsAsync<TestModeException>(() => SendAsync(account, blocked));
-        await InScopeAsync(sp => sp.GetRequiredService<ApplicationSettingsService>().SetTestModeAsync(false));
+        await _app.InScopeAsync(sp => sp.GetRequiredService<ApplicationSettingsService>().SetTestModeAsync(false));
 
         var original = Unique("Vraag");
         await SendAsync(account, original);
@@ -174,7 +162,7 @@ public class MailTests : IDisposable
 
         var draft = new Draft { AccountId = account.Id, OriginalMessageId = message.Id, Status = DraftStatus.Ready, AiProvider = "anthropic",
             BodyText = "Beste Piet,\n\nDank voor uw vraag. Het antwoord volgt.\n\nGroet,\nPiet" };
-        await InScopeAsync(sp => sp.GetRequiredService<SmartMail.Domain.Interfaces.IDraftRepository>().AddAsync(draft));
+        await _app.InScopeAsync(sp => sp.GetRequiredService<SmartMail.Domain.Interfaces.IDraftRepository>().AddAsync(draft));
         await SendAsync(account, "Re: " + original, inReplyTo: message.Id);
 
         Assert.Equal(FolderType.Handled, (await FindAsync(account, original))!.Folder.FolderType);
@@ -190,13 +178,13 @@ public class MailTests : IDisposable
     {
         var account = await NewSyncedAccountAsync();
         var first = Unique("Concept");
-        var draft = await InScopeAsync(sp => sp.GetRequiredService<ComposeService>().SaveDraftAsync(
+        var draft = await _app.InScopeAsync(sp => sp.GetRequiredService<ComposeService>().SaveDraftAsync(
             new ComposeRequest(account.Id, ["klant@firma.nl"], [], [], first, "Eerste versie", "<p>Eerste versie</p>"), null));
         Assert.NotNull(draft.ImapUid);
         Assert.True((await OnServerAsync("Drafts")).ContainsKey(first));
 
         var second = Unique("Concept");
-        var saved = await InScopeAsync(sp => sp.GetRequiredService<ComposeService>().SaveDraftAsync(
+        var saved = await _app.InScopeAsync(sp => sp.GetRequiredService<ComposeService>().SaveDraftAsync(
             new ComposeRequest(account.Id, ["klant@firma.nl"], [], [], second, "Tweede versie", "<p>Tweede versie</p>"), draft.Id));
         Assert.Equal(draft.Id, saved.Id);
         Assert.NotEqual(draft.ImapUid, saved.ImapUid);
@@ -204,7 +192,7 @@ public class MailTests : IDisposable
         Assert.False(onServer.ContainsKey(first));
         Assert.True(onServer.ContainsKey(second));
 
-        await InScopeAsync(sp => sp.GetRequiredService<ComposeService>().DeleteDraftAsync(draft.Id));
+        await _app.InScopeAsync(sp => sp.GetRequiredService<ComposeService>().DeleteDraftAsync(draft.Id));
         Assert.False((await OnServerAsync("Drafts")).ContainsKey(second));
         await using var db = _app.Db.Create();
         Assert.True((await db.Drafts.FindAsync(draft.Id))!.IsDeleted);
@@ -222,7 +210,7 @@ public class MailTests : IDisposable
         foreach (var subject in subjects)
             ids.Add((await FindAsync(account, subject))!.Id);
 
-        await InScopeAsync(async sp =>
+        await _app.InScopeAsync(async sp =>
         {
             var messages = sp.GetRequiredService<MessageService>();
             await messages.MarkAsReadAsync(ids[0]);
@@ -262,7 +250,7 @@ public class MailTests : IDisposable
         await SyncAsync(account);
         var message = await FindAsync(account, subject);
 
-        await InScopeAsync(async sp =>
+        await _app.InScopeAsync(async sp =>
         {
             var spam = sp.GetRequiredService<SpamService>();
             await spam.MarkAsBlockedFromMessageAsync(message!.Id);

@@ -38,9 +38,7 @@ public class McpTests : IAsyncLifetime
         // One mail with an attachment, sent and synced through the project's services.
         using (var scope = _app.Services.CreateScope())
         {
-            _account = await _app.Get<AccountService>(scope).CreateAccountAsync(new CreateAccountRequest(
-                "Werk", "Piet Jansen", User, Host, 143, false, User, Password, Host, 25, SmtpSecurity.None, User, Password,
-                "<p>-- Piet Jansen</p>"));
+            _account = await _app.CreateMailAccountAsync();
             _subject = $"Factuur {Guid.NewGuid():N}";
             var file = Path.Combine(_dataDir, "factuur.txt");
             await File.WriteAllTextAsync(file, "Factuurnummer 42, totaal 100 euro.");

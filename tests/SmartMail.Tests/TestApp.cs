@@ -44,6 +44,21 @@ public sealed class TestApp : IDisposable
 
     public T Get<T>(IServiceScope scope) where T : notnull => scope.ServiceProvider.GetRequiredService<T>();
 
+    public async Task<T> InScopeAsync<T>(Func<IServiceProvider, Task<T>> action)
+    {
+        using var scope = Services.CreateScope();
+        return await action(scope.ServiceProvider);
+    }
+
+    public Task InScopeAsync(Func<IServiceProvider, Task> action)
+        => InScopeAsync(async sp => { await action(sp); return true; });
+
+    /// <summary>An account for the mail-server stand-in's user, created through AccountService.</summary>
+    public Task<MailAccount> CreateMailAccountAsync(string? signature = "<p>-- Piet Jansen</p>", string? smtpPassword = null)
+        => InScopeAsync(sp => sp.GetRequiredService<AccountService>().CreateAccountAsync(new CreateAccountRequest(
+            "Werk", "Piet Jansen", MailUser, MailHost, 143, false, MailUser, MailPassword,
+            MailHost, 25, SmtpSecurity.None, MailUser, smtpPassword ?? MailPassword, signature)));
+
     /// <summary>Stores an account with an inbox and a sent folder.</summary>
     public async Task<(MailAccount Account, MailFolder Inbox, MailFolder Sent)> AddAccountAsync(string? provider = null)
     {
