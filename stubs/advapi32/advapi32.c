@@ -135,6 +135,20 @@ static long find(entry *entries, size_t n, int type, const char *target)
     return -1;
 }
 
+/* Opens and locks the store, reads it and finds the entry of this UTF-16 target; -1 when absent.
+ * The caller releases the entries and closes the file. */
+static long lookup(const uint16_t *target, int type, FILE **f, entry **entries, size_t *n)
+{
+    *f = open_locked();
+    if (!*f) return -1;
+    *n = load(*f, entries);
+    char *key = to_hex((const uint8_t *)target, wlen(target) * 2);
+    long i = find(*entries, *n, type, key);
+    free(key);
+    if (i < 0) errno = ENOENT;
+    return i;
+}
+
 int CredWrite(CREDENTIAL *cred, uint32_t flags)
 {
     (void)flags;
@@ -168,14 +182,12 @@ int CredRead(const uint16_t *target, int type, int flags, CREDENTIAL **out)
     (void)flags;
     *out = NULL;
     if (!target) { errno = EINVAL; return 0; }
-    FILE *f = open_locked();
-    if (!f) return 0;
+    FILE *f;
     entry *entries;
-    size_t n = load(f, &entries);
+    size_t n;
+    long i = lookup(target, type, &f, &entries, &n);
+    if (!f) return 0;
     size_t tlen = wlen(target);
-    char *key = to_hex((const uint8_t *)target, tlen * 2);
-    long i = find(entries, n, type, key);
-    free(key);
     int ok = 0;
     if (i >= 0) {
         /* One block holds the struct, the target and the blob, so CredFree frees it all. */
@@ -190,8 +202,6 @@ int CredRead(const uint16_t *target, int type, int flags, CREDENTIAL **out)
         if (blen == 0) cred->CredentialBlob = NULL;
         *out = cred;
         ok = 1;
-    } else {
-        errno = ENOENT;
     }
     release(entries, n);
     fclose(f);
@@ -226,22 +236,18 @@ int CredDelete(const char *target_ansi, int type, int flags)
 {
     (void)flags;
     if (!target_ansi) { errno = EINVAL; return 0; }
-    FILE *f = open_locked();
-    if (!f) return 0;
+    FILE *f;
     entry *entries;
-    size_t n = load(f, &entries);
+    size_t n;
     uint16_t *target = widen(target_ansi);
-    char *key = to_hex((const uint8_t *)target, wlen(target) * 2);
+    long i = lookup(target, type, &f, &entries, &n);
     free(target);
-    long i = find(entries, n, type, key);
-    free(key);
+    if (!f) return 0;
     int ok = 0;
     if (i >= 0) {
         free(entries[i].target);
         entries[i].target = NULL;
         ok = save(f, entries, n);
-    } else {
-        errno = ENOENT;
     }
     release(entries, n);
     fclose(f);
