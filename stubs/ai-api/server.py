@@ -6,15 +6,14 @@ that cannot reach the vendors. Standard library only; serves on loopback.
 
 POST /v1/messages (x-api-key) and POST /v1/chat/completions (Authorization: Bearer) answer in
 each vendor's wire format; a request without a key gets 401. The answer is computed from the
-prompt that SmartMail sends: the "Task:" line of the system prompt names the job and the rest of
-the prompt is the material (a category from the words of the mail, a summary from its first
-sentences, a reply that greets the sender and names the subject, style files from the sent
-texts, a risk verdict from the attachment's name and content).
+prompt that SmartMail sends: the JSON shape that the system prompt asks for names the job and the
+rest of the prompt is the material (a category from the words of the mail, a summary from its
+first sentences, a reply that greets the sender in the style profile's greeting and names the
+subject, style files from the sent texts, a risk verdict from the attachment's name and content).
 """
 import argparse
 import json
 import re
-import uuid
 from collections import Counter
 from http.server import BaseHTTPRequestHandler, ThreadingHTTPServer
 
@@ -87,15 +86,22 @@ def draft(system, user):
     sender_line = field(user, "From")
     name = re.sub(r"\s*<.*>$", "", sender_line).strip() or field(user, "Original sender").split("@")[0]
     author = re.search(r"on behalf of (.*?) <", system)
-    lines = [f"Beste {name},", "", f"Bedankt voor uw bericht over \"{subject}\". Ik kom er zo snel mogelijk op terug."]
+    # The greeting and closing come from the style profile that the prompt carries, where it has them.
+    profile = system.split("Style profile:", 1)[1] if "Style profile:" in system else ""
+    greeting = re.search(r"^\W*(Aanhef:\s*([^\s(]+).*)$", profile, re.MULTILINE)
+    closing = re.search(r"^\W*(Afsluiting:\s*(.+?)\s*(?:\(\d+x\))?)$", profile, re.MULTILINE)
+    rules = [m.group(1).strip() for m in (greeting, closing) if m]
+    lines = [f"{greeting.group(2) if greeting else 'Beste'} {name},", "",
+             f"Bedankt voor uw bericht over \"{subject}\". Ik kom er zo snel mogelijk op terug."]
     extra = field(user, "Extra instruction from the user")
     if extra:
         lines.append(f"({extra})")
-    lines += ["", "Met vriendelijke groet,", author.group(1) if author else ""]
+    lines += ["", closing.group(2) if closing else "Met vriendelijke groet,", author.group(1) if author else ""]
     text = "\n".join(lines).strip()
     html = "".join(f"<p>{p.replace(chr(10), '<br>')}</p>" for p in text.split("\n\n"))
-    return {"subject": f"Re: {subject}", "bodyText": text, "bodyHtml": html, "confidence": 0.8,
-            "notes": None, "usedStyleRules": ["aanhef: Beste"]}
+    return {"subject": f"Re: {subject}", "bodyText": text, "bodyHtml": html, "confidence": 0.5 + 0.2 * len(rules),
+            "notes": f"Stijlregels gebruikt: {'; '.join(rules)}" if rules else "Geen aanhef of afsluiting in het stijlprofiel.",
+            "usedStyleRules": rules}
 
 
 def style(system, user):
@@ -126,14 +132,15 @@ def attachment(system, user):
             "riskReason": "; ".join(reasons) if reasons else None}
 
 
-TASKS = {"classify": classify, "summarize": summarize, "draft": draft, "style": style, "attachment": attachment}
+# Each job's system prompt names the JSON shape it wants; the first key found here tells them apart.
+TASKS = [('"isRisky"', attachment), ('"primaryClassification"', classify), ('"usedStyleRules"', draft),
+         ('"summaryType"', summarize), ('{"files"', style)]
 
 
 def answer(system, user):
-    task = field(system, "Task")
-    handler = TASKS.get(task)
+    handler = next((h for key, h in TASKS if key in system), None)
     if handler is None:
-        return f"Onbekende taak '{task}'."
+        return "Onbekende taak: het systeemprompt vraagt om geen bekende JSON-vorm."
     return json.dumps(handler(system, user), ensure_ascii=False)
 
 
@@ -150,10 +157,7 @@ class Handler(BaseHTTPRequestHandler):
             user = "\n".join(m["content"] if isinstance(m["content"], str) else "".join(p.get("text", "") for p in m["content"])
                              for m in body.get("messages", []) if m.get("role") == "user")
             text = answer(body.get("system", ""), user)
-            return self.reply(200, {
-                "id": f"msg_{uuid.uuid4().hex}", "type": "message", "role": "assistant", "model": body.get("model"),
-                "content": [{"type": "text", "text": text}], "stop_reason": "end_turn",
-                "usage": {"input_tokens": len((body.get("system", "") + user).split()), "output_tokens": len(text.split())}})
+            return self.reply(200, {"content": [{"type": "text", "text": text}]})
         if self.path == "/v1/chat/completions":
             auth = self.headers.get("Authorization", "")
             if not auth.startswith("Bearer ") or not auth[7:].strip():
@@ -161,13 +165,7 @@ class Handler(BaseHTTPRequestHandler):
             messages = body.get("messages", [])
             system = "\n".join(m["content"] for m in messages if m.get("role") == "system")
             user = "\n".join(m["content"] for m in messages if m.get("role") == "user")
-            text = answer(system, user)
-            prompt_tokens, completion_tokens = len((system + user).split()), len(text.split())
-            return self.reply(200, {
-                "id": f"chatcmpl-{uuid.uuid4().hex}", "object": "chat.completion", "model": body.get("model"),
-                "choices": [{"index": 0, "message": {"role": "assistant", "content": text}, "finish_reason": "stop"}],
-                "usage": {"prompt_tokens": prompt_tokens, "completion_tokens": completion_tokens,
-                          "total_tokens": prompt_tokens + completion_tokens}})
+            return self.reply(200, {"choices": [{"message": {"role": "assistant", "content": answer(system, user)}}]})
         return self.reply(404, {"error": {"message": f"unknown path {self.path}"}})
 
     def reply(self, status, payload):

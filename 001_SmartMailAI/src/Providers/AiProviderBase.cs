@@ -31,7 +31,6 @@ public abstract class AiProviderBase(HttpClient http, ISecretStore secrets, Appl
     {
         var instructions = await settings.GetAiClassificationInstructionsAsync(ct);
         var system = $$"""
-            Task: classify
             You sort incoming email for the user. Answer with one JSON object only:
             {"primaryClassification": "<category>", "secondaryClassification": "<category>" or null,
              "confidence": 0.0-1.0, "priority": "High|Normal|Low", "needsReply": "Yes|No|Unknown",
@@ -66,7 +65,6 @@ public abstract class AiProviderBase(HttpClient http, ISecretStore secrets, Appl
     public async Task<SummaryResult> SummarizeAsync(SummaryRequest request, string model, CancellationToken ct = default)
     {
         const string system = """
-            Task: summarize
             Summarise the email for the user in Dutch, in at most three sentences. Answer with one
             JSON object only: {"summary": "<text>", "summaryType": "short"}
             """;
@@ -80,7 +78,6 @@ public abstract class AiProviderBase(HttpClient http, ISecretStore secrets, Appl
     public async Task<DraftResult> CreateDraftAsync(DraftRequest request, string model, CancellationToken ct = default)
     {
         var system = $$"""
-            Task: draft
             Write a reply on behalf of {{request.AccountDisplayName}} <{{request.AccountEmail}}>, in the
             language of the email and in the user's style. Leave out the signature: it is added
             afterwards. Answer with one JSON object only:
@@ -110,7 +107,6 @@ public abstract class AiProviderBase(HttpClient http, ISecretStore secrets, Appl
     public async Task<StyleAnalysisResult> AnalyzeStyleAsync(StyleAnalysisRequest request, string model, CancellationToken ct = default)
     {
         var system = $$"""
-            Task: style
             Describe how the user writes email, from the sent messages below, as Markdown files in
             {{request.Language}}: greetings, closings, tone, length and recurring phrases. Answer with
             one JSON object only: {"files": {"<name>.md": "<markdown>"} }
@@ -127,7 +123,6 @@ public abstract class AiProviderBase(HttpClient http, ISecretStore secrets, Appl
     public async Task<AttachmentAnalysisResult> AnalyzeAttachmentAsync(AttachmentAnalysisRequest request, string model, CancellationToken ct = default)
     {
         const string system = """
-            Task: attachment
             Judge whether the attachment below is safe to open and say in Dutch what it holds.
             Answer with one JSON object only:
             {"summary": "<text>", "isRisky": true|false, "riskReason": "<reason>" or null}
