@@ -104,18 +104,27 @@ public class MailKitImapService : IImapService
 
             // MOVE is atomic on the server. Without it, copying before deleting means a failure
             // midway leaves a duplicate rather than a lost message.
+            UniqueId? movedUid;
             if (client.Capabilities.HasFlag(ImapCapabilities.Move))
             {
-                await sourceFolder.MoveToAsync(uid, destFolder, ct);
+                movedUid = await sourceFolder.MoveToAsync(uid, destFolder, ct);
             }
             else
             {
                 // Fallback: copy then delete + expunge
-                await sourceFolder.CopyToAsync(uid, destFolder, ct);
+                movedUid = await sourceFolder.CopyToAsync(uid, destFolder, ct);
                 // The Deleted flag is set silently, since no updated flags are needed back.
                 await sourceFolder.AddFlagsAsync(uid, MessageFlags.Deleted, true, ct);
                 // Expunge removes every message in the folder flagged Deleted, not just this UID.
                 await sourceFolder.ExpungeAsync(ct);
+            }
+
+            // The copy in the destination has a UID of its own (reported with UIDPLUS); the caller
+            // saves the message, so the next sync of that folder recognises it.
+            if (movedUid is { } moved)
+            {
+                message.ImapUid = moved.Id;
+                message.UidValidity = moved.Validity;
             }
 
             await client.DisconnectAsync(true, ct);

@@ -1,6 +1,5 @@
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
-using Microsoft.Extensions.Logging.Abstractions;
 using SmartMail.AI.Pipeline;
 using SmartMail.Application.Interfaces;
 using SmartMail.Application.Services;
@@ -42,9 +41,7 @@ public class AiTests : IDisposable
             new MessageAttachment { FileName = "factuur.js", ContentType = "application/javascript", LocalPath = file });
 
         var queue = _app.Services.GetRequiredService<IAiJobQueue>();
-        var worker = new AiJobWorker(_app.Services.GetRequiredService<AiJobQueue>(),
-            _app.Services.GetRequiredService<IServiceScopeFactory>(), NullLogger<AiJobWorker>.Instance);
-        await worker.StartAsync(CancellationToken.None);
+        var worker = await _app.StartWorkerAsync();
         try
         {
             var jobs = new List<AiJob>();
@@ -54,7 +51,7 @@ public class AiTests : IDisposable
                 await queue.EnqueueAsync(job);
                 jobs.Add(job);
             }
-            await WaitUntilDoneAsync(jobs);
+            await _app.WaitUntilDoneAsync(jobs);
 
             await using var db = _app.Db.Create();
             Assert.All(jobs, j => Assert.Equal(AiJobStatus.Completed, db.AiJobs.Find(j.Id)!.Status));
@@ -80,7 +77,7 @@ public class AiTests : IDisposable
             var second = await _app.AddMessageAsync(inbox, "an@klant.nl", "Vraag", "Heeft u even tijd?");
             var off = new AiJob { MessageId = second.Id, JobType = AiTaskType.Summarize };
             await queue.EnqueueAsync(off);
-            await WaitUntilDoneAsync([off]);
+            await _app.WaitUntilDoneAsync([off]);
             var stored = await ReloadAsync(off);
             Assert.Equal(AiJobStatus.Cancelled, stored.Status);
             Assert.Equal("Uitgeschakeld in de instellingen", stored.LastErrorMessage);
@@ -91,20 +88,6 @@ public class AiTests : IDisposable
             await worker.StopAsync(CancellationToken.None);
             File.Delete(file);
         }
-    }
-
-    private async Task WaitUntilDoneAsync(IReadOnlyList<AiJob> jobs)
-    {
-        for (var i = 0; i < 300; i++)
-        {
-            await using var db = _app.Db.Create();
-            var ids = jobs.Select(j => j.Id).ToList();
-            if (await db.AiJobs.Where(j => ids.Contains(j.Id))
-                    .AllAsync(j => j.Status != AiJobStatus.Pending && j.Status != AiJobStatus.Running))
-                return;
-            await Task.Delay(100);
-        }
-        Assert.Fail("De AI-jobs zijn niet op tijd afgerond.");
     }
 
     [Fact]
@@ -204,9 +187,9 @@ public class AiTests : IDisposable
     }
 
     [Fact]
-    public async Task Style_analysis_writes_profile_files_and_corrections_record_what_changed()
+    public async Task Style_analysis_writes_profile_files_that_drafts_follow_and_corrections_record_what_changed()
     {
-        var (account, _, sent) = await _app.AddAccountAsync();
+        var (account, inbox, sent) = await _app.AddAccountAsync();
         await _app.AddMessageAsync(sent, "piet@example.org", "Offerte", "Hoi Karin,\n\nHierbij de offerte.\n\nGroeten,\nPiet");
         await _app.AddMessageAsync(sent, "piet@example.org", "Planning", "Hoi Bram,\n\nDe planning volgt morgen.\n\nGroeten,\nPiet");
         using var scope = _app.Services.CreateScope();
@@ -214,6 +197,15 @@ public class AiTests : IDisposable
         var profile = await _app.Get<IStyleProfileStore>(scope).ReadFileAsync("aanhef-en-afsluiting.md");
         Assert.Contains("Aanhef: Hoi (2x)", profile);
         Assert.Contains("Afsluiting: Groeten, (2x)", profile);
+
+        // The draft prompt carries the saved profile: the stand-in greets and closes as it says.
+        var question = await _app.AddMessageAsync(inbox, "jan@klant.nl", "Levering", "Wanneer komt de levering?");
+        await ProcessAsync(await _app.AddJobAsync(question.Id, AiTaskType.CreateDraft));
+        var written = await _app.Get<MailDbContext>(scope).Drafts.SingleAsync(d => d.OriginalMessageId == question.Id);
+        foreach (var file in new[] { "aanhef-en-afsluiting.md", "toon-en-lengte.md" })
+            File.Delete(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "SmartMail", "user-profile", file));
+        Assert.StartsWith("Hoi jan,", written.BodyText);
+        Assert.Contains("Groeten,\nPiet Jansen", written.BodyText);
 
         var draft = new Draft
         {

@@ -130,10 +130,23 @@ public class MailTests : IDisposable
         var attachment = Assert.Single(message.Attachments);
         Assert.Equal(Path.GetFileName(file), attachment.FileName);
         Assert.Equal("Prijs: 100 euro", await File.ReadAllTextAsync(attachment.LocalPath!));
+        List<AiJob> jobs;
+        await using (var db = _app.Db.Create())
+            jobs = await db.AiJobs.Where(j => j.MessageId == message.Id).OrderBy(j => j.JobType).ToListAsync();
+        Assert.Equal([AiTaskType.Classify, AiTaskType.Summarize, AiTaskType.AnalyzeAttachment], jobs.Select(j => j.JobType));
+
+        // The worker runs them; an offer needs a reply, so its classification queues a draft.
+        var worker = await _app.StartWorkerAsync();
+        await _app.WaitUntilDoneAsync(jobs);
+        await using (var db = _app.Db.Create())
+            jobs = await db.AiJobs.Where(j => j.MessageId == message.Id).ToListAsync();
+        await _app.WaitUntilDoneAsync(jobs);
+        await worker.StopAsync(CancellationToken.None);
         await using (var db = _app.Db.Create())
         {
-            Assert.Equal([AiTaskType.Classify, AiTaskType.Summarize],
-                await db.AiJobs.Where(j => j.MessageId == message.Id).OrderBy(j => j.JobType).Select(j => j.JobType).ToListAsync());
+            Assert.Equal(NeedsReply.Yes, (await db.AiClassifications.SingleAsync(c => c.MessageId == message.Id)).NeedsReply);
+            Assert.Contains("\"IsRisky\":false", (await db.MessageAttachments.SingleAsync(a => a.MessageId == message.Id)).AnalysisResult);
+            Assert.Equal(DraftStatus.Ready, (await db.Drafts.SingleAsync(d => d.OriginalMessageId == message.Id)).Status);
         }
 
         // A second run fetches only what is new.
@@ -228,6 +241,12 @@ public class MailTests : IDisposable
             await bulk.MarkReadAsync([999_999, ids[4]]);
         });
 
+        // A moved row carries its UID in the new folder: the sync stores no second copy and a flag
+        // change reaches the moved message.
+        await SyncAsync(account);
+        await _app.InScopeAsync(sp => sp.GetRequiredService<MessageService>().MarkAsReadAsync(ids[2]));
+        Assert.True((await OnServerAsync("Afgehandeld"))[subjects[2]]);
+
         Assert.True((await OnServerAsync("Trash")).ContainsKey(subjects[1]));
         Assert.True((await OnServerAsync("Afgehandeld")).ContainsKey(subjects[2]));
         Assert.True((await OnServerAsync("Junk")).ContainsKey(subjects[3]));
@@ -241,10 +260,31 @@ public class MailTests : IDisposable
         Assert.True((await FindAsync(account, subjects[4]))!.IsRead);
     }
 
+    /// <summary>Runs the Classify job that the sync queued for the message with this subject.</summary>
+    private async Task ClassifyAsync(MailAccount account, string subject)
+    {
+        var message = await FindAsync(account, subject);
+        await using var db = _app.Db.Create();
+        var job = await db.AiJobs.SingleAsync(j => j.MessageId == message!.Id && j.JobType == AiTaskType.Classify);
+        await _app.InScopeAsync(sp => sp.GetRequiredService<SmartMail.AI.Pipeline.AiProcessingPipeline>().ProcessAsync(job.Id));
+    }
+
     [Fact]
-    public async Task Blocking_a_sender_from_a_message_adds_the_entry_and_files_it_as_spam()
+    public async Task Mail_rules_and_blocked_senders_file_new_mail_when_it_is_classified()
     {
         var account = await NewSyncedAccountAsync();
+        var filed = Unique("Project");
+        await _app.InScopeAsync(sp => sp.GetRequiredService<SmartMail.Domain.Interfaces.IMailRuleRepository>().AddAsync(new MailRule
+        {
+            Name = "Projecten", ConditionType = "SubjectContains", ConditionValue = filed, Action = "MoveToFolder",
+            ActionValue = "Afgehandeld", AccountId = account.Id
+        }));
+        await SendAsync(account, filed);
+        await SyncAsync(account);
+        await ClassifyAsync(account, filed);
+        Assert.Equal(FolderType.Handled, (await FindAsync(account, filed))!.Folder.FolderType);
+        Assert.True((await OnServerAsync("Afgehandeld")).ContainsKey(filed));
+
         var subject = Unique("Reclame");
         await SendAsync(account, subject);
         await SyncAsync(account);
@@ -257,5 +297,13 @@ public class MailTests : IDisposable
             Assert.Contains(await spam.GetBlockedSendersAsync(account.Id), b => b.Value == User && !b.IsDomain);
         });
         Assert.Equal(FolderType.Spam, (await FindAsync(account, subject))!.Folder.FolderType);
+
+        // New mail from the blocked sender goes to spam once its Classify job runs.
+        var next = Unique("Reclame");
+        await SendAsync(account, next);
+        await SyncAsync(account);
+        await ClassifyAsync(account, next);
+        Assert.Equal(FolderType.Spam, (await FindAsync(account, next))!.Folder.FolderType);
+        Assert.True((await OnServerAsync("Junk")).ContainsKey(next));
     }
 }

@@ -230,11 +230,6 @@ public class McpTests : IAsyncLifetime
         Assert.Equal("Invoice", classified.GetProperty("primaryClassification").GetString());
         var summary = Data(await CallAsync("ai.summarize", new { messageId = _message.Id }));
         Assert.Equal("Hierbij de factuur. Graag betalen binnen dertig dagen.", summary.GetProperty("summary").GetString());
-        var reply = Data(await CallAsync("ai.create_reply", new { messageId = _message.Id, instruction = "Bevestig de betaling" }));
-        Assert.Contains("Bevestig de betaling", reply.GetProperty("bodyText").GetString());
-        await using (var db = _app.Db.Create())
-            Assert.Equal(DraftStatus.Ready, (await db.Drafts.FindAsync(reply.GetProperty("draftId").GetInt32()))!.Status);
-
         // Style analysis reads the Sent folder, which the sync filled from the server.
         using (var client = new ImapClient())
         {
@@ -250,7 +245,16 @@ public class McpTests : IAsyncLifetime
             await _app.Get<MailSyncService>(scope).SyncAccountAsync(_account.Id);
         Data(await CallAsync("ai.analyze_sent_style", new { accountId = _account.Id }));
         var profile = Data(await CallAsync("profile.get", new { fileName = "aanhef-en-afsluiting.md" }));
-        Assert.Contains("Aanhef: Hoi", profile.GetProperty("content").GetString());
+        var content = profile.GetProperty("content").GetString()!;
+        Assert.Contains("Aanhef: Hoi", content);
+
+        // A reply follows the saved profile: the stand-in greets with the profile's first greeting.
+        var reply = Data(await CallAsync("ai.create_reply", new { messageId = _message.Id, instruction = "Bevestig de betaling" }));
+        Assert.StartsWith(System.Text.RegularExpressions.Regex.Match(content, @"Aanhef: (\S+)").Groups[1].Value + " ",
+            reply.GetProperty("bodyText").GetString());
+        Assert.Contains("Bevestig de betaling", reply.GetProperty("bodyText").GetString());
+        await using (var db = _app.Db.Create())
+            Assert.Equal(DraftStatus.Ready, (await db.Drafts.FindAsync(reply.GetProperty("draftId").GetInt32()))!.Status);
         Data(await CallAsync("profile.update", new { fileName = "eigen-regels.md", content = "# Altijd kort" }));
         var files = Data(await CallAsync("profile.get")).GetProperty("files");
         Assert.Contains(files.EnumerateArray(), f => f.GetProperty("fileName").GetString() == "eigen-regels.md");

@@ -1,5 +1,8 @@
+using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Logging.Abstractions;
 using SmartMail.AI;
+using SmartMail.AI.Pipeline;
 using SmartMail.Application;
 using SmartMail.Application.Interfaces;
 using SmartMail.Application.Services;
@@ -99,6 +102,29 @@ public sealed class TestApp : IDisposable
         db.AiJobs.Add(job);
         await db.SaveChangesAsync();
         return job;
+    }
+
+    /// <summary>The AI job worker as the desktop hosts it, over these services.</summary>
+    public async Task<AiJobWorker> StartWorkerAsync()
+    {
+        var worker = new AiJobWorker(Services.GetRequiredService<AiJobQueue>(),
+            Services.GetRequiredService<IServiceScopeFactory>(), NullLogger<AiJobWorker>.Instance);
+        await worker.StartAsync(CancellationToken.None);
+        return worker;
+    }
+
+    public async Task WaitUntilDoneAsync(IReadOnlyList<AiJob> jobs)
+    {
+        for (var i = 0; i < 300; i++)
+        {
+            await using var db = Db.Create();
+            var ids = jobs.Select(j => j.Id).ToList();
+            if (await db.AiJobs.Where(j => ids.Contains(j.Id))
+                    .AllAsync(j => j.Status != AiJobStatus.Pending && j.Status != AiJobStatus.Running))
+                return;
+            await Task.Delay(100);
+        }
+        Xunit.Assert.Fail("De AI-jobs zijn niet op tijd afgerond.");
     }
 
     public void Dispose()

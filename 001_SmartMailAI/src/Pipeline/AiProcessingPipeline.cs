@@ -9,6 +9,7 @@ using SmartMail.Application.Services;
 using SmartMail.AI.Security;
 using SmartMail.Domain;
 using SmartMail.Domain.Entities;
+using SmartMail.Domain.Interfaces;
 using SmartMail.Persistence;
 
 namespace SmartMail.AI.Pipeline;
@@ -155,6 +156,11 @@ public class AiProcessingPipeline
         {
             ruleResult = await _ruleEngine.EvaluateAsync(message, ct);
 
+            // The matched action is carried out once per message: on the first run of its
+            // Classify job, the first job that a new inbox message gets.
+            if (job.JobType == AiTaskType.Classify && job.RetryCount == 0)
+                await ApplyRuleActionAsync(message, ruleResult, ct);
+
             // Only these three job types stop on a skip rule. AnalyzeAttachment and
             // AnalyzeStyle still run, and RunPipelineAsync returns normally, so the job
             // counts as Completed.
@@ -244,6 +250,29 @@ public class AiProcessingPipeline
         {
             if (message is not null)
                 await AnalyzeAttachmentsAsync(message, provider, model, db, ct);
+        }
+    }
+
+    private async Task ApplyRuleActionAsync(MailMessage message, RuleEngineResult ruleResult, CancellationToken ct)
+    {
+        var messages = _services.GetRequiredService<MessageService>();
+        switch (ruleResult.Action)
+        {
+            case RuleAction.MoveToSpam:
+                await messages.MoveToSpamAsync(message.Id, ct);
+                break;
+            case RuleAction.MoveToFolder:
+                var folder = ruleResult.FolderPath is null ? null : await _services.GetRequiredService<IMailFolderRepository>()
+                    .GetByPathAsync(message.AccountId, ruleResult.FolderPath, ct);
+                if (folder is null)
+                    _logger.LogWarning("Regel '{Rule}': map '{Path}' niet gevonden, bericht {Id} blijft staan",
+                        ruleResult.MatchedRule, ruleResult.FolderPath, message.Id);
+                else
+                    await messages.MoveToFolderAsync(message.Id, folder.Id, ct);
+                break;
+            case RuleAction.MarkAsRead:
+                await messages.MarkAsReadAsync(message.Id, ct);
+                break;
         }
     }
 
@@ -377,7 +406,7 @@ public class AiProcessingPipeline
                                    && d.Status != DraftStatus.Failed, ct);
         if (existingDraft is not null) return;
 
-        var styleProfile = await GetStyleProfileAsync(db, ct);
+        var styleProfile = await GetStyleProfileAsync(_services.GetRequiredService<IStyleProfileStore>(), ct);
 
         var sw = Stopwatch.StartNew();
         bool success = false;
@@ -489,13 +518,11 @@ public class AiProcessingPipeline
         }
     }
 
-    private static async Task<string> GetStyleProfileAsync(MailDbContext db, CancellationToken ct)
+    private static async Task<string> GetStyleProfileAsync(IStyleProfileStore store, CancellationToken ct)
     {
-        // Only the newest version of each file is loaded. For example, with versions 1, 2 and 3,
-        // only version 3 is used.
-        var files = await db.StyleProfileFiles
-            .Include(f => f.Versions.OrderByDescending(v => v.VersionNumber).Take(1))
-            .ToListAsync(ct);
+        // Only the newest version of each file is used; the store lists it last. For example, with
+        // versions 1, 2 and 3, only version 3 is used.
+        var files = await store.GetAllFilesWithVersionsAsync(ct);
 
         // This text is returned only when there are no files. Files without any version are left
         // out, which can give an empty string.
@@ -503,6 +530,6 @@ public class AiProcessingPipeline
             return "Geen stijlprofiel beschikbaar.";
 
         // Files are joined with a blank line, and each one starts with a "## file name" heading.
-        return string.Join("\n\n", files.Where(f => f.Versions.Any()).Select(f => $"## {f.FileName}\n{f.Versions.First().Content}"));
+        return string.Join("\n\n", files.Where(f => f.Versions.Any()).Select(f => $"## {f.FileName}\n{f.Versions.Last().Content}"));
     }
 }

@@ -240,6 +240,17 @@ public class MailSyncService
                             JobType = AiTaskType.Summarize
                         },
                         ct);
+
+                    if (message.HasAttachments)
+                    {
+                        await _aiJobQueue.EnqueueAsync(
+                            new AiJob
+                            {
+                                MessageId = message.Id,
+                                JobType = AiTaskType.AnalyzeAttachment
+                            },
+                            ct);
+                    }
                 }
 
                 // Skipped duplicates still count toward the highest UID, so LastSeenUid moves past

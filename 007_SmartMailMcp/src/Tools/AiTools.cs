@@ -187,12 +187,9 @@ public class AiTools(
 
     private async Task<string> GetStyleProfileAsync(CancellationToken ct)
     {
-        using var scope = serviceProvider.CreateScope();
-        var db = scope.ServiceProvider.GetRequiredService<MailDbContext>();
-        var files = await db.StyleProfileFiles
-            .Include(f => f.Versions.OrderByDescending(v => v.VersionNumber).Take(1))
-            .ToListAsync(ct);
+        // The store lists each file's versions oldest first, so the last one is the current text.
+        var files = await serviceProvider.GetRequiredService<IStyleProfileStore>().GetAllFilesWithVersionsAsync(ct);
         if (files.Count == 0) return "Geen stijlprofiel beschikbaar.";
-        return string.Join("\n\n", files.Where(f => f.Versions.Any()).Select(f => $"## {f.FileName}\n{f.Versions.First().Content}"));
+        return string.Join("\n\n", files.Where(f => f.Versions.Any()).Select(f => $"## {f.FileName}\n{f.Versions.Last().Content}"));
     }
 }
