@@ -1,4 +1,5 @@
 using System.Windows;
+using CommunityToolkit.Mvvm.Messaging;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
@@ -9,6 +10,7 @@ using SmartMail.AI.Pipeline;
 using SmartMail.Application;
 using SmartMail.Application.Interfaces;
 using SmartMail.Application.Services;
+using SmartMail.Desktop.Messages;
 using SmartMail.Desktop.Services;
 using SmartMail.Desktop.ViewModels;
 using SmartMail.Infrastructure;
@@ -56,11 +58,15 @@ public partial class App : System.Windows.Application
         builder.Services.AddTransient<MailRulesViewModel>();
         builder.Services.AddTransient<StyleProfileViewModel>();
 
-        builder.Services.AddHostedService<AiJobWorker>();
+        builder.Services.AddSingleton<AiJobWorker>();
+        builder.Services.AddHostedService(sp => sp.GetRequiredService<AiJobWorker>());
         builder.Services.AddHostedService<MailSyncWorker>();
         builder.Services.AddHostedService<PermissionPromptWorker>();
 
         _host = builder.Build();
+        // The results of a finished AI job reach the message list and the open message.
+        _host.Services.GetRequiredService<AiJobWorker>().JobFinished +=
+            messageId => WeakReferenceMessenger.Default.Send(new AiJobFinishedMessage(messageId));
         using (var scope = _host.Services.CreateScope())
             await scope.ServiceProvider.GetRequiredService<MailDbContext>().Database.MigrateAsync();
         await _host.StartAsync();

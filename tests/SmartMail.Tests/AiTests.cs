@@ -42,6 +42,8 @@ public class AiTests : IDisposable
 
         var queue = _app.Services.GetRequiredService<IAiJobQueue>();
         var worker = await _app.StartWorkerAsync();
+        var finished = new List<int>();
+        worker.JobFinished += finished.Add;
         try
         {
             var jobs = new List<AiJob>();
@@ -55,6 +57,7 @@ public class AiTests : IDisposable
 
             await using var db = _app.Db.Create();
             Assert.All(jobs, j => Assert.Equal(AiJobStatus.Completed, db.AiJobs.Find(j.Id)!.Status));
+            Assert.Contains(message.Id, finished);
             var classification = await db.AiClassifications.SingleAsync(c => c.MessageId == message.Id);
             Assert.Equal(ClassificationCategory.Invoice, classification.PrimaryClassification);
             Assert.Contains("Facturen altijd hoog", classification.Reasoning);

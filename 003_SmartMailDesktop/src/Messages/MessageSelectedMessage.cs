@@ -22,3 +22,6 @@ public record OpenSettingsRequestedMessage;
 public record MarkFolderAllReadMessage(MailFolder Folder);
 public record FolderUnreadChangedMessage(int FolderId, int Delta);
 public record RequestMoveToFolderMessage(MailMessage Message);
+
+/// <summary>The AI job worker finished a job for this message.</summary>
+public record AiJobFinishedMessage(int MessageId);

@@ -41,11 +41,7 @@ public sealed partial class UpdateService(IServiceScopeFactory scopes, ILogger<U
     public async Task<bool> CheckAndDownloadAsync(bool manual)
     {
         var manager = Manager();
-        if (manager is null || !manager.IsInstalled)
-        {
-            StatusText = manager is null ? "Geen updatebron ingesteld." : "Deze installatie kan niet automatisch bijwerken.";
-            return false;
-        }
+        if (manager is null || !manager.IsInstalled) return false;
 
         try
         {
@@ -82,6 +78,10 @@ public sealed partial class UpdateService(IServiceScopeFactory scopes, ILogger<U
             _manager.ApplyUpdatesAndRestart(_pending.TargetFullRelease);
     }
 
+    /// <summary>
+    /// Without a feed, or for a copy that Velopack did not install, StatusText says why there are
+    /// no updates, so it is set before IsInstalled or a check is read.
+    /// </summary>
     private UpdateManager? Manager()
     {
         if (_manager is not null) return _manager;
@@ -91,6 +91,13 @@ public sealed partial class UpdateService(IServiceScopeFactory scopes, ILogger<U
             using var scope = scopes.CreateScope();
             return await scope.ServiceProvider.GetRequiredService<ApplicationSettingsService>().GetAsync("UpdateFeedUrl");
         }).GetAwaiter().GetResult();
-        return string.IsNullOrWhiteSpace(feed) ? null : _manager = new UpdateManager(feed);
+        if (string.IsNullOrWhiteSpace(feed))
+        {
+            StatusText = "Geen updatebron ingesteld.";
+            return null;
+        }
+        _manager = new UpdateManager(feed);
+        if (!_manager.IsInstalled) StatusText = "Deze installatie kan niet automatisch bijwerken.";
+        return _manager;
     }
 }

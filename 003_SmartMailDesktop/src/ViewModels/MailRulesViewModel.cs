@@ -25,11 +25,14 @@ public partial class MailRulesViewModel(IServiceScopeFactory scopes) : ScopedVie
     [ObservableProperty] private string? _actionValue;
     [ObservableProperty] private bool _isActive = true;
 
-    public async Task LoadAsync()
+    /// <summary>Keeps the selected rule, or the one with selectId, selected by its id.</summary>
+    public async Task LoadAsync(int? selectId = null)
     {
+        selectId ??= SelectedRule?.Id;
         var rules = await InScopeAsync(sp => sp.GetRequiredService<IMailRuleRepository>().GetAllAsync());
         Rules.Clear();
         foreach (var rule in rules) Rules.Add(rule);
+        SelectedRule = Rules.FirstOrDefault(r => r.Id == selectId);
     }
 
     partial void OnSelectedRuleChanged(MailRule? value)
@@ -51,7 +54,7 @@ public partial class MailRulesViewModel(IServiceScopeFactory scopes) : ScopedVie
     private async Task Save()
     {
         if (string.IsNullOrWhiteSpace(Name) || string.IsNullOrWhiteSpace(ConditionValue)) return;
-        await InScopeAsync(async sp =>
+        var savedId = await InScopeAsync(async sp =>
         {
             var repo = sp.GetRequiredService<IMailRuleRepository>();
             var rule = SelectedRule is null ? new MailRule { Priority = Rules.Count } : await repo.GetByIdAsync(SelectedRule.Id);
@@ -59,8 +62,9 @@ public partial class MailRulesViewModel(IServiceScopeFactory scopes) : ScopedVie
                 (Name, ConditionType, ConditionValue, Action, ActionValue, IsActive);
             if (SelectedRule is null) await repo.AddAsync(rule);
             else await repo.UpdateAsync(rule);
+            return rule.Id;
         });
-        await LoadAsync();
+        await LoadAsync(savedId);
     }
 
     [RelayCommand]

@@ -9,7 +9,8 @@ namespace SmartMail.Desktop.ViewModels;
 
 /// <summary>
 /// The main window's model: the three panes, the status bar, test mode (kept in the TestMode
-/// setting) and the updates. Choosing a folder in the navigation loads it in the message list.
+/// setting) and the updates. Choosing a folder, or the combined inbox, in the navigation loads it
+/// in the message list.
 /// </summary>
 public partial class MainViewModel : ScopedViewModel, IRecipient<StatusTextChangedMessage>
 {
@@ -32,8 +33,8 @@ public partial class MainViewModel : ScopedViewModel, IRecipient<StatusTextChang
         Updates = updates;
         Navigation.PropertyChanged += async (_, e) =>
         {
-            if (e.PropertyName == nameof(NavigationViewModel.SelectedFolder))
-                await MessageList.LoadFolderAsync(Navigation.SelectedFolder?.Folder);
+            if (e.PropertyName == nameof(NavigationViewModel.SelectedFolder) && !Navigation.IsReloading)
+                await MessageList.LoadFolderAsync(Navigation.SelectedFolder?.Folder, Navigation.SelectedFolder?.IsCombinedInbox == true);
         };
         WeakReferenceMessenger.Default.RegisterAll(this);
     }

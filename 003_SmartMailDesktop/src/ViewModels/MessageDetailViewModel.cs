@@ -17,7 +17,7 @@ namespace SmartMail.Desktop.ViewModels;
 /// reply panel's size and placement and the reader font are the user's settings.
 /// </summary>
 public partial class MessageDetailViewModel : ScopedViewModel,
-    IRecipient<MessageSelectedMessage>, IRecipient<OpenMessageByIdMessage>
+    IRecipient<MessageSelectedMessage>, IRecipient<OpenMessageByIdMessage>, IRecipient<AiJobFinishedMessage>
 {
     [ObservableProperty] private MailMessage? _message;
     [ObservableProperty] private string _htmlContent = string.Empty;
@@ -50,24 +50,45 @@ public partial class MessageDetailViewModel : ScopedViewModel,
 
     public void Receive(OpenMessageByIdMessage message) => OnUiThread(() => ShowAsync(message.MessageId));
 
-    private async Task ShowAsync(int messageId)
+    /// <summary>
+    /// A finished AI job shows its results for the open message; a new AI draft fills the reply
+    /// panel only while the user has not typed a reply.
+    /// </summary>
+    public void Receive(AiJobFinishedMessage message) => OnUiThread(async () =>
     {
-        var (message, draft) = await InScopeAsync(async sp =>
-        {
-            var found = await sp.GetRequiredService<MessageService>().GetMessageAsync(messageId);
-            var active = found is null ? null : await sp.GetRequiredService<IDraftRepository>().GetActiveForMessageAsync(messageId);
-            return (found, active);
-        });
-        Message = message;
-        Draft = draft;
-        if (message is null) return;
+        if (Message?.Id != message.MessageId) return;
+        var (found, draft) = await LoadAsync(message.MessageId);
+        if (found is null || Message?.Id != message.MessageId) return;
+        ShowAiResults(found);
+        if (Draft is null && draft is not null && string.IsNullOrWhiteSpace(ReplyText))
+            (Draft, ReplyText, IsReplyPanelOpen) = (draft, draft.BodyText ?? string.Empty, true);
+    });
 
-        Header = $"{message.Subject}\nVan: {message.SenderDisplayName} <{message.SenderAddress}>   {(message.DateSent ?? message.DateReceived)?.ToLocalTime():g}";
+    private Task<(MailMessage?, Draft?)> LoadAsync(int messageId) => InScopeAsync(async sp =>
+    {
+        var found = await sp.GetRequiredService<MessageService>().GetMessageAsync(messageId);
+        var active = found is null ? null : await sp.GetRequiredService<IDraftRepository>().GetActiveForMessageAsync(messageId);
+        return (found, active);
+    });
+
+    private void ShowAiResults(MailMessage message)
+    {
         SummaryText = message.Summary?.SummaryText;
         ClassificationText = message.Classification is { } c
             ? $"{c.PrimaryClassification} ({c.ConfidenceScore:P0}), prioriteit {c.Priority}"
               + (c.IsPromptInjectionRisk ? " — let op: mogelijke promptinjectie" : string.Empty)
             : null;
+    }
+
+    private async Task ShowAsync(int messageId)
+    {
+        var (message, draft) = await LoadAsync(messageId);
+        Message = message;
+        Draft = draft;
+        if (message is null) return;
+
+        Header = $"{message.Subject}\nVan: {message.SenderDisplayName} <{message.SenderAddress}>   {(message.DateSent ?? message.DateReceived)?.ToLocalTime():g}";
+        ShowAiResults(message);
         HtmlContent = message.BodyHtml
             ?? $"<html><body><pre style=\"white-space:pre-wrap\">{WebUtility.HtmlEncode(message.BodyText ?? string.Empty)}</pre></body></html>";
         ReplyText = draft?.BodyText ?? string.Empty;

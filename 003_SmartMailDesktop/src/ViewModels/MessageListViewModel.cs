@@ -6,20 +6,24 @@ using Microsoft.Extensions.DependencyInjection;
 using SmartMail.Application.Services;
 using SmartMail.Desktop.Messages;
 using SmartMail.Domain.Entities;
+using SmartMail.Domain.Interfaces;
 
 namespace SmartMail.Desktop.ViewModels;
 
 /// <summary>
-/// The messages of the chosen folder. Choosing one shows it and marks it read; the actions work
-/// on every selected row, the bulk ones through BulkActionService. The list reloads after a move,
-/// a bulk action or a sync.
+/// The messages of the chosen folder, or of the combined inbox. Choosing one shows it and marks it
+/// read; the actions work on every selected row, the bulk ones through BulkActionService. The list
+/// reloads after a move, a bulk action or a sync, and keeps the selected message without opening
+/// it again; a finished AI job shows its results in the message's row.
 /// </summary>
 public partial class MessageListViewModel : ScopedViewModel,
     IRecipient<MessageMovedMessage>, IRecipient<BulkActionCompletedMessage>, IRecipient<SyncCompletedMessage>,
-    IRecipient<MarkFolderAllReadMessage>
+    IRecipient<MarkFolderAllReadMessage>, IRecipient<AiJobFinishedMessage>
 {
     private const int PageSize = 200;
     private MailFolder? _folder;
+    private bool _combinedInbox;
+    private bool _restoringSelection;
 
     [ObservableProperty] private MessageItemViewModel? _selectedMessage;
 
@@ -28,26 +32,35 @@ public partial class MessageListViewModel : ScopedViewModel,
     public MessageListViewModel(IServiceScopeFactory scopes) : base(scopes)
         => WeakReferenceMessenger.Default.RegisterAll(this);
 
-    public async Task LoadFolderAsync(MailFolder? folder)
+    /// <summary>With combinedInbox, the inboxes of every active account in place of one folder.</summary>
+    public async Task LoadFolderAsync(MailFolder? folder, bool combinedInbox = false)
     {
         _folder = folder;
+        _combinedInbox = combinedInbox;
         await ReloadAsync();
     }
 
     private async Task ReloadAsync()
     {
         var selectedId = SelectedMessage?.Message.Id;
-        var messages = _folder is null
+        var messages = _combinedInbox
+            ? await InScopeAsync(async sp => await sp.GetRequiredService<MessageService>().GetCombinedInboxAsync(
+                (await sp.GetRequiredService<IMailAccountRepository>().GetAllActiveAsync()).Select(a => a.Id).ToList(), 1, PageSize))
+            : _folder is null
             ? []
             : await InScopeAsync(sp => sp.GetRequiredService<MessageService>().GetMessagesAsync(_folder.Id, 1, PageSize));
         Messages.Clear();
         foreach (var message in messages) Messages.Add(new MessageItemViewModel(message));
+        _restoringSelection = true;
         SelectedMessage = Messages.FirstOrDefault(m => m.Message.Id == selectedId);
+        _restoringSelection = false;
     }
 
     async partial void OnSelectedMessageChanged(MessageItemViewModel? value)
     {
-        if (value is null) return;
+        // The same message selected again after a reload is not opened again: the detail pane
+        // keeps it, and a message the user marked unread stays unread.
+        if (value is null || _restoringSelection) return;
         WeakReferenceMessenger.Default.Send(new MessageSelectedMessage(value.Message, _folder?.FolderType));
         if (value.Message.IsRead) return;
         await InScopeAsync(sp => sp.GetRequiredService<MessageService>().MarkAsReadAsync(value.Message.Id));
@@ -128,12 +141,28 @@ public partial class MessageListViewModel : ScopedViewModel,
 
     public void Receive(SyncCompletedMessage message) => OnUiThread(ReloadAsync);
 
+    public void Receive(AiJobFinishedMessage message) => OnUiThread(async () =>
+    {
+        var row = Messages.FirstOrDefault(m => m.Message.Id == message.MessageId);
+        if (row is null) return;
+        var stored = await InScopeAsync(sp => sp.GetRequiredService<MessageService>().GetMessageAsync(message.MessageId));
+        if (stored is null) return;
+        // A mail rule may have moved it; the list and the counts then load again.
+        if (stored.FolderId != row.Message.FolderId)
+        {
+            WeakReferenceMessenger.Default.Send(new MessageMovedMessage(stored.Id));
+            return;
+        }
+        (row.Message.Classification, row.Message.Summary, row.Message.Drafts) = (stored.Classification, stored.Summary, stored.Drafts);
+        row.RefreshAiProperties();
+    });
+
     public void Receive(MarkFolderAllReadMessage message) => OnUiThread(async () =>
     {
         var unread = await InScopeAsync(async sp =>
         {
             var messages = sp.GetRequiredService<MessageService>();
-            var count = (await sp.GetRequiredService<SmartMail.Domain.Interfaces.IMailRepository>()
+            var count = (await sp.GetRequiredService<IMailRepository>()
                 .GetUnreadByFolderAsync(message.Folder.Id)).Count;
             await messages.MarkAllAsReadInFolderAsync(message.Folder.Id);
             return count;
