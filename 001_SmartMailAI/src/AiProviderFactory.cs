@@ -7,24 +7,19 @@ using SmartMail.Persistence;
 namespace SmartMail.AI;
 
 /// <summary>
-/// Hands out the provider for a name or an account. Names are normalised first, so "Anthropic",
-/// "anthropic" and "Claude" all reach the same provider.
+/// Hands out the provider for a name or an account. Names are normalised first, so "Anthropic"
+/// and "anthropic" reach the same provider.
 /// </summary>
 public sealed class AiProviderFactory(IServiceProvider services, MailDbContext db) : IAiProviderFactory
 {
     /// <summary>
-    /// Maps any spelling of a provider to "anthropic" or "openai"; an unknown name stays as it
-    /// is, lower-cased, so that GetProvider can refuse it by name.
+    /// Lower-cases the name ("Anthropic", "OpenAI"); no name is "anthropic", and an unknown name
+    /// stays as it is, so that GetProvider can refuse it by name.
     /// </summary>
     public static string Normalize(string? providerName)
     {
         var name = (providerName ?? string.Empty).Trim().ToLowerInvariant();
-        return name switch
-        {
-            "" or "anthropic" or "claude" => "anthropic",
-            "openai" or "open ai" or "open-ai" or "chatgpt" or "gpt" => "openai",
-            _ => name
-        };
+        return name == string.Empty ? "anthropic" : name;
     }
 
     public IAiProvider GetProvider(string providerName) => Normalize(providerName) switch

@@ -1,4 +1,3 @@
-using Microsoft.EntityFrameworkCore;
 using SmartMail.Application.Services;
 using SmartMail.Domain;
 using SmartMail.Domain.Entities;

@@ -4,9 +4,8 @@ using SmartMail.Domain.Entities;
 namespace SmartMail.Persistence;
 
 /// <summary>
-/// The one SQLite database that the desktop and the MCP server share. Soft-deleted accounts,
-/// messages and drafts are hidden by query filters, so the repositories' plain queries never see
-/// them.
+/// The one SQLite database that the desktop and the MCP server share. Only soft-deleted accounts
+/// are hidden by a query filter; MailRepository leaves out soft-deleted messages itself.
 /// </summary>
 public class MailDbContext(DbContextOptions<MailDbContext> options) : DbContext(options)
 {

@@ -4,7 +4,6 @@ using MailKit.Search;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 using SmartMail.Application.Exceptions;
-using SmartMail.Application.Interfaces;
 using SmartMail.Application.Services;
 using SmartMail.Domain;
 using SmartMail.Domain.Entities;

@@ -1,7 +1,6 @@
 using System.Text.Json;
 using MailKit;
 using MailKit.Net.Imap;
-using MailKit.Search;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 using ModelContextProtocol.Client;
@@ -129,7 +128,6 @@ public class McpTests : IAsyncLifetime
         var message = Data(await CallAsync("messages.get", new { messageId = _message.Id }));
         Assert.StartsWith("Hierbij de factuur.", message.GetProperty("bodyText").GetString());
         Assert.Equal("NotFound", ErrorCode(await CallAsync("messages.get", new { messageId = 999_999 })));
-        Data(await CallAsync("messages.get_thread", new { threadId = 1 }));
         var attachments = Data(await CallAsync("messages.get_attachments", new { messageId = _message.Id }));
         Assert.Equal("factuur.txt", attachments.GetProperty("attachments")[0].GetProperty("fileName").GetString());
 

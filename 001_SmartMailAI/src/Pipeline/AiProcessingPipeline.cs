@@ -386,7 +386,7 @@ public class AiProcessingPipeline
         var pendingDraftCount = await db.Drafts
             .CountAsync(d => d.AccountId == account.Id && d.Status == DraftStatus.Ready && !d.IsDeleted, ct);
 
-        // The limit counts every pending-review draft of the account and not only the drafts made
+        // The limit counts every Ready draft of the account and not only the drafts made
         // by this pipeline. At 10 or more, the job is postponed.
         if (pendingDraftCount >= MaxBackgroundDrafts)
         {

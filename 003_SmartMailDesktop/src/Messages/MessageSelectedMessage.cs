@@ -11,7 +11,7 @@ public record RequestComposeMessage(MailMessage? InReplyTo = null, bool ReplyAll
 public record RequestAddAccountMessage;
 public record RequestEditAccountMessage(int AccountId);
 
-public record SyncCompletedMessage(int AccountId, int NewMessages);
+public record SyncCompletedMessage(int AccountId);
 
 public record StatusTextChangedMessage(string Text);
 

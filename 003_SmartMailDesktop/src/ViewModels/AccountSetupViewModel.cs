@@ -50,7 +50,6 @@ public partial class AccountSetupViewModel(IServiceScopeFactory scopes, MailSync
     [ObservableProperty] private string _smtpTestResult = string.Empty;
     [ObservableProperty] private SuggestedConnectionSettings? _imapSuggestion;
     [ObservableProperty] private SuggestedConnectionSettings? _smtpSuggestion;
-    [ObservableProperty] private bool _isBusy;
 
     public async Task InitializeForEditAsync(int accountId)
     {
@@ -70,15 +69,6 @@ public partial class AccountSetupViewModel(IServiceScopeFactory scopes, MailSync
     [RelayCommand]
     private void Next()
     {
-        // The address is the usual user name and names the usual hosts.
-        if (Step == 1 && EmailAddress.Contains('@'))
-        {
-            var domain = EmailAddress.Split('@')[1];
-            if (string.IsNullOrEmpty(ImapUsername)) ImapUsername = EmailAddress;
-            if (string.IsNullOrEmpty(SmtpUsername)) SmtpUsername = EmailAddress;
-            if (string.IsNullOrEmpty(ImapHost)) ImapHost = $"imap.{domain}";
-            if (string.IsNullOrEmpty(SmtpHost)) SmtpHost = $"smtp.{domain}";
-        }
         if (Step < 3) Step++;
     }
 
@@ -91,25 +81,21 @@ public partial class AccountSetupViewModel(IServiceScopeFactory scopes, MailSync
     [RelayCommand]
     private async Task TestImap()
     {
-        IsBusy = true;
         ImapTestResult = "Verbinding testen…";
         var result = await InScopeAsync(sp => sp.GetRequiredService<AccountService>()
             .TestImapAsync(ImapHost, ImapPort, ImapUseSsl, ImapUsername, ImapPassword));
         ImapSuggestion = result.Alternatief;
         ImapTestResult = Describe(result);
-        IsBusy = false;
     }
 
     [RelayCommand]
     private async Task TestSmtp()
     {
-        IsBusy = true;
         SmtpTestResult = "Verbinding testen…";
         var result = await InScopeAsync(sp => sp.GetRequiredService<AccountService>()
             .TestSmtpAsync(SmtpHost, SmtpPort, SmtpSecurity, SmtpUsername, SmtpPassword));
         SmtpSuggestion = result.Alternatief;
         SmtpTestResult = Describe(result);
-        IsBusy = false;
     }
 
     private static string Describe(ConnectionTestResult result)
@@ -142,7 +128,6 @@ public partial class AccountSetupViewModel(IServiceScopeFactory scopes, MailSync
     [RelayCommand]
     private async Task Save()
     {
-        IsBusy = true;
         var accountId = await InScopeAsync(async sp =>
         {
             var accounts = sp.GetRequiredService<AccountService>();
@@ -156,7 +141,6 @@ public partial class AccountSetupViewModel(IServiceScopeFactory scopes, MailSync
                 ImapUseSsl, ImapUsername, ImapPassword, SmtpHost, SmtpPort, SmtpSecurity, SmtpUsername, SmtpPassword,
                 DefaultSignature))).Id;
         });
-        IsBusy = false;
         WeakReferenceMessenger.Default.Send(new AccountsChangedMessage());
         syncTrigger.RequestSync(accountId);
         CloseRequested?.Invoke(this, EventArgs.Empty);
