@@ -253,6 +253,10 @@ public class AiProcessingPipeline
         }
     }
 
+    /// <summary>
+    /// Carries out what a rule or the sender lists decided, through MessageService so the server
+    /// follows. None, SkipAi and Label move nothing; a folder the account lacks leaves the message.
+    /// </summary>
     private async Task ApplyRuleActionAsync(MailMessage message, RuleEngineResult ruleResult, CancellationToken ct)
     {
         var messages = _services.GetRequiredService<MessageService>();
