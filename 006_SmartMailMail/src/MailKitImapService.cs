@@ -30,9 +30,10 @@ public class MailKitImapService : IImapService
 
         foreach (var ns in client.PersonalNamespaces)
         {
-            // Count and Unread are requested in the listing so each folder's totals are filled
-            // without opening it. Subscribed and unsubscribed folders are both listed.
-            var folders = client.GetFolders(ns, StatusItems.Count | StatusItems.Unread, false, ct);
+            // Count, Unread and UidValidity are requested in the listing so each folder's totals
+            // and UIDVALIDITY are filled without opening it. Subscribed and unsubscribed folders
+            // are both listed.
+            var folders = client.GetFolders(ns, StatusItems.Count | StatusItems.Unread | StatusItems.UidValidity, false, ct);
             foreach (var folder in folders)
             {
                 var folderType = MapFolderType(folder);
@@ -280,7 +281,7 @@ public class MailKitImapService : IImapService
         foreach (var summary in summaries)
         {
             // A failure on one message is logged and that message is skipped, so one bad message
-            // does not abort the batch. Cancellation thrown inside the loop is also caught here.
+            // does not abort the batch. Cancellation is not caught here and stops the loop.
             try
             {
                 // Haal volledig bericht op voor body
@@ -309,7 +310,7 @@ public class MailKitImapService : IImapService
                     recipients,
                     attachments));
             }
-            catch (Exception ex)
+            catch (Exception ex) when (ex is not OperationCanceledException)
             {
                 _logger.LogWarning(ex, "Kon bericht UID {Uid} niet ophalen, overgeslagen", summary.UniqueId.Id);
             }
@@ -370,7 +371,7 @@ public class MailKitImapService : IImapService
             list.Add(new IncomingAttachment(
                 fileName,
                 attachment.ContentType.MimeType,
-                attachment.Content?.Stream?.Length ?? 0,
+                new FileInfo(localPath).Length,
                 attachment.ContentId,
                 !attachment.IsAttachment,
                 localPath));
@@ -389,8 +390,17 @@ public class MailKitImapService : IImapService
             ?? throw new InvalidOperationException($"Geen IMAP-wachtwoord gevonden voor account {account.Id}.");
 
         var client = new ImapClient();
-        await client.ConnectAsync(account.ImapHost, account.ImapPort, account.ImapUseSsl, ct);
-        await client.AuthenticateAsync(account.ImapUsername, password, ct);
+        try
+        {
+            await client.ConnectAsync(account.ImapHost, account.ImapPort, account.ImapUseSsl, ct);
+            await client.AuthenticateAsync(account.ImapUsername, password, ct);
+        }
+        catch
+        {
+            // A failed connect or login returns no client to dispose, so it is released here.
+            client.Dispose();
+            throw;
+        }
         return client;
     }
 

@@ -69,8 +69,17 @@ public class MailKitSmtpService : ISmtpService
         };
 
         var client = new SmtpClient();
-        await client.ConnectAsync(account.SmtpHost, account.SmtpPort, secureOptions, ct);
-        await client.AuthenticateAsync(account.SmtpUsername, password, ct);
+        try
+        {
+            await client.ConnectAsync(account.SmtpHost, account.SmtpPort, secureOptions, ct);
+            await client.AuthenticateAsync(account.SmtpUsername, password, ct);
+        }
+        catch
+        {
+            // A failed connect or login returns no client to dispose, so it is released here.
+            client.Dispose();
+            throw;
+        }
         return client;
     }
 

@@ -88,7 +88,7 @@ public class DataLayerTests : IDisposable
         await accounts.AddAsync(a2);
         var repo = new SpamRepository(db);
         var spam = new SpamService(repo, new MailRepository(db), new MailFolderRepository(db), accounts,
-            NullLogger<SpamService>.Instance);
+            messageService: null!, NullLogger<SpamService>.Instance);
 
         await spam.AddTrustedAsync("partner.nl", isDomain: true, accountId: null);
         await spam.AddTrustedAsync("klant@firma.nl", isDomain: false, accountId: a1.Id);

@@ -152,6 +152,20 @@ public class MailTests : IDisposable
         await SyncAsync(account);
         await using (var db = _app.Db.Create())
             Assert.Equal(1, await db.MailMessages.CountAsync(m => m.AccountId == account.Id && m.Subject == subject));
+
+        // The folder keeps the server's UIDVALIDITY, and a run that finds only stored mail (as after
+        // a lost folder update) still moves LastSeenUid past it.
+        long lastSeen;
+        await using (var db = _app.Db.Create())
+        {
+            var inbox = await db.MailFolders.SingleAsync(f => f.Id == message.FolderId);
+            Assert.Equal(message.UidValidity, inbox.UidValidity);
+            (lastSeen, inbox.LastSeenUid) = (inbox.LastSeenUid, 0);
+            await db.SaveChangesAsync();
+        }
+        await SyncAsync(account);
+        await using (var db = _app.Db.Create())
+            Assert.Equal(lastSeen, (await db.MailFolders.SingleAsync(f => f.Id == message.FolderId)).LastSeenUid);
         File.Delete(file);
     }
 
@@ -235,6 +249,10 @@ public class MailTests : IDisposable
             await messages.MoveToFolderAsync(ids[1], trash.Id);
             await messages.MoveToHandledAsync(ids[2]);
             await messages.MoveToSpamAsync(ids[3]);
+            // A folder the server lacks refuses the move, and the message stays where it is.
+            var localOnly = new SmartMail.Domain.Entities.MailFolder { AccountId = account.Id, Name = "Alleen lokaal", DisplayName = "Alleen lokaal" };
+            await sp.GetRequiredService<SmartMail.Domain.Interfaces.IMailFolderRepository>().AddAsync(localOnly);
+            await messages.MoveToFolderAsync(ids[4], localOnly.Id);
 
             var bulk = sp.GetRequiredService<BulkActionService>();
             await bulk.MarkReadAsync([999_999, ids[4]]);
@@ -257,6 +275,7 @@ public class MailTests : IDisposable
             [(await FindAsync(account, subjects[1]))!.Folder.FolderType, (await FindAsync(account, subjects[2]))!.Folder.FolderType,
              (await FindAsync(account, subjects[3]))!.Folder.FolderType]);
         Assert.True((await FindAsync(account, subjects[4]))!.IsRead);
+        Assert.Equal(FolderType.Inbox, (await FindAsync(account, subjects[4]))!.Folder.FolderType);
     }
 
     /// <summary>Runs the Classify job that the sync queued for the message with this subject.</summary>
@@ -296,6 +315,7 @@ public class MailTests : IDisposable
             Assert.Contains(await spam.GetBlockedSendersAsync(account.Id), b => b.Value == User && !b.IsDomain);
         });
         Assert.Equal(FolderType.Spam, (await FindAsync(account, subject))!.Folder.FolderType);
+        Assert.True((await OnServerAsync("Junk")).ContainsKey(subject));
 
         // New mail from the blocked sender goes to spam once its Classify job runs.
         var next = Unique("Reclame");

@@ -160,7 +160,8 @@ public class AccountService
                 await _secretStore.DeleteAsync("SmartMail/imap/-1", ct);
             }
         }
-        catch (Exception ex)
+        // Cancellation is passed on to the caller, not turned into a failed probe.
+        catch (Exception ex) when (!ct.IsCancellationRequested)
         {
             _logger.LogWarning(ex, "IMAP verbindingstest mislukt voor {Host}:{Port} ssl={Ssl}",
                 host, port, useSsl);
@@ -194,7 +195,7 @@ public class AccountService
                 await _secretStore.DeleteAsync("SmartMail/smtp/-1", ct);
             }
         }
-        catch (Exception ex)
+        catch (Exception ex) when (!ct.IsCancellationRequested)
         {
             _logger.LogWarning(ex, "SMTP verbindingstest mislukt voor {Host}:{Port}", host, port);
             return (false, BeschrijfVerbindingsfout(ex));
@@ -244,13 +245,13 @@ public class AccountService
         (int Port, bool UseSsl, string Label)[] kandidaten =
         [
             (993, true,  "poort 993 met SSL"),
-            (143, false, "poort 143 zonder SSL"),
             (143, true,  "poort 143 met STARTTLS"),
+            (143, false, "poort 143 zonder SSL"),
         ];
         foreach (var (p, ssl, label) in kandidaten)
         {
             // Skips the combination that just failed. For example, a failing 993/SSL yields 143
-            // without SSL, then 143 with SSL.
+            // with SSL, then 143 without SSL, so the password goes unencrypted only as a last try.
             if (p == port && ssl == useSsl) continue;
             yield return new SuggestedConnectionSettings(host, p, ssl, label, null);
         }

@@ -213,6 +213,7 @@ public class MailSyncService
 
                 if (exists)
                 {
+                    highestUid = Math.Max(highestUid, incoming.Uid);
                     continue;
                 }
 

@@ -117,20 +117,22 @@ public class MessageService
         var target = await _folderRepo.GetByIdAsync(targetFolderId, ct);
         if (target == null) return;
 
+        var moved = false;
         try
         {
             var account = await _accountRepo.GetByIdAsync(msg.AccountId, ct);
             if (account != null)
-                await _imapService.MoveMessageAsync(account, msg, target, ct);
+                moved = await _imapService.MoveMessageAsync(account, msg, target, ct);
         }
         catch (Exception ex)
         {
             _logger.LogWarning(ex, "IMAP-verplaatsing mislukt voor bericht {Id}", messageId);
         }
 
-        // The local folder changes even when the server move failed or the account was not found.
-        // The failure is only logged, so the stored folder can differ from the folder on the
-        // server.
+        // The local folder changes only after the server moved the message. A failed move (logged)
+        // or a missing account leaves the message where the server has it, so later flag updates
+        // and syncs still find it.
+        if (!moved) return;
         msg.FolderId = targetFolderId;
         await _messageRepo.UpdateAsync(msg, ct);
     }

@@ -13,6 +13,7 @@ public class SpamService
     private readonly IMailRepository _messageRepo;
     private readonly IMailFolderRepository _folderRepo;
     private readonly IMailAccountRepository _accountRepo;
+    private readonly MessageService _messageService;
     private readonly ILogger<SpamService> _logger;
 
     public SpamService(
@@ -20,12 +21,14 @@ public class SpamService
         IMailRepository messageRepo,
         IMailFolderRepository folderRepo,
         IMailAccountRepository accountRepo,
+        MessageService messageService,
         ILogger<SpamService> logger)
     {
         _spamRepo = spamRepo;
         _messageRepo = messageRepo;
         _folderRepo = folderRepo;
         _accountRepo = accountRepo;
+        _messageService = messageService;
         _logger = logger;
     }
 
@@ -85,10 +88,9 @@ public class SpamService
             var spamFolder = await _folderRepo.GetByPathAsync(msg.AccountId, account.SpamFolderPath, ct);
             if (spamFolder != null)
             {
-                // This changes only the stored FolderId. No IMAP move is made here, unlike
-                // MessageService.MoveToFolderAsync.
-                msg.FolderId = spamFolder.Id;
-                await _messageRepo.UpdateAsync(msg, ct);
+                // MessageService moves it on the server too, so later syncs and flag updates find
+                // it in the spam folder.
+                await _messageService.MoveToFolderAsync(messageId, spamFolder.Id, ct);
                 _logger.LogInformation("Bericht {Id} van geblokkeerde afzender naar Spam verplaatst", messageId);
             }
         }
