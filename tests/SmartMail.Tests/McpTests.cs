@@ -56,7 +56,7 @@ public class McpTests : IAsyncLifetime
         _client = await McpClient.CreateAsync(new StdioClientTransport(new StdioClientTransportOptions
         {
             Name = "SmartMail", Command = "dotnet", Arguments = [server],
-            EnvironmentVariables = new Dictionary<string, string?> { ["XDG_DATA_HOME"] = _dataDir }
+            EnvironmentVariables = new Dictionary<string, string?> { ["XDG_DATA_HOME"] = _dataDir, ["HOME"] = _dataDir }
         }));
     }
 
@@ -123,6 +123,8 @@ public class McpTests : IAsyncLifetime
         Assert.Contains(listed.GetProperty("items").EnumerateArray(), m => m.GetProperty("subject").GetString() == _subject);
         var found = Data(await CallAsync("messages.search", new { query = _subject[8..], accountId = _account.Id }));
         Assert.Equal(_message.Id, found.GetProperty("items")[0].GetProperty("id").GetInt32());
+        var everywhere = Data(await CallAsync("messages.search", new { query = _subject[8..] }));
+        Assert.Equal(_message.Id, everywhere.GetProperty("items")[0].GetProperty("id").GetInt32());
         Assert.Equal("ValidationError", ErrorCode(await CallAsync("messages.search", new { query = " " })));
 
         var message = Data(await CallAsync("messages.get", new { messageId = _message.Id }));
@@ -149,12 +151,13 @@ public class McpTests : IAsyncLifetime
         var folders = Data(await CallAsync("folders.list", new { accountId = _account.Id })).GetProperty("folders");
         Assert.Contains(folders.EnumerateArray(), f => f.GetProperty("folderType").GetString() == "Handled");
 
-        var created = Data(await CallAsync("folders.create", new { accountId = _account.Id, name = "Klanten" }));
+        var created = Data(await CallAsync("folders.create", new { accountId = _account.Id, name = "Klanten", parentPath = "Relaties" }));
         var folderId = created.GetProperty("id").GetInt32();
 
         var rename = CallAsync("folders.rename", new { folderId, newName = "Klanten 2026" });
         await AnswerAsync(PermissionRequestStatus.Approved);
-        Assert.Equal("Klanten 2026", Data(await rename).GetProperty("name").GetString());
+        var renamed = Data(await rename);
+        Assert.Equal(("Klanten 2026", "Relaties/Klanten 2026"), (renamed.GetProperty("name").GetString(), renamed.GetProperty("displayName").GetString()));
 
         var delete = CallAsync("folders.delete", new { folderId });
         await AnswerAsync(PermissionRequestStatus.Denied);
@@ -212,6 +215,9 @@ public class McpTests : IAsyncLifetime
         Assert.Equal(1, executed.GetProperty("executed").GetInt32());
         Assert.True((await ReloadAsync(_message.Id)).IsRead);
         Assert.Equal("NotFound", ErrorCode(await CallAsync("batch.execute", new { previewId })));
+        var unread = Data(await CallAsync("batch.preview", new { operation = "MarkUnread", messageIds = $"{_message.Id}" }));
+        Data(await CallAsync("batch.execute", new { previewId = unread.GetProperty("previewId").GetString() }));
+        Assert.False((await ReloadAsync(_message.Id)).IsRead);
 
         var second = Data(await CallAsync("batch.preview", new { operation = "MarkSpam", messageIds = $"{_message.Id}" }))
             .GetProperty("previewId").GetString();
@@ -260,9 +266,12 @@ public class McpTests : IAsyncLifetime
         var attachmentId = _message.Attachments.Single().Id;
         var list = Data(await CallAsync("attachments.list", new { messageId = _message.Id }));
         Assert.Equal(attachmentId, list.GetProperty("attachments")[0].GetProperty("id").GetInt32());
-        var target = Path.Combine(_dataDir, "opgeslagen", "factuur.txt");
-        Data(await CallAsync("attachments.save", new { attachmentId, destinationPath = target }));
-        Assert.Equal("Factuurnummer 42, totaal 100 euro.", await File.ReadAllTextAsync(target));
+        // A copy goes into the user's Downloads folder, never elsewhere.
+        Data(await CallAsync("attachments.save", new { attachmentId, destinationPath = Path.Combine("opgeslagen", "factuur.txt") }));
+        Assert.Equal("Factuurnummer 42, totaal 100 euro.", await File.ReadAllTextAsync(Path.Combine(_dataDir, "Downloads", "opgeslagen", "factuur.txt")));
+        var outside = Path.Combine(_dataDir, "elders", "factuur.txt");
+        Assert.Equal("ValidationError", ErrorCode(await CallAsync("attachments.save", new { attachmentId, destinationPath = outside })));
+        Assert.False(File.Exists(outside));
         var analysis = Data(await CallAsync("attachments.analyze", new { attachmentId }));
         Assert.False(analysis.GetProperty("isRisky").GetBoolean());
         Assert.Contains("Factuurnummer 42", analysis.GetProperty("summary").GetString());
@@ -304,6 +313,8 @@ public class McpTests : IAsyncLifetime
             ("folders.rename", new { folderId = 1, newName = "x" }),
             ("folders.delete", new { folderId = 1 }),
             ("batch.execute", new { previewId = preview }),
+            ("messages.move", new { messageId = _message.Id, destinationFolderId = 1 }),
+            ("messages.mark_handled", new { messageId = _message.Id }),
             ("ai.create_reply", new { messageId = _message.Id }),
             ("ai.analyze_sent_style", new { accountId = _account.Id }),
             ("attachments.save", new { attachmentId = 1, destinationPath = Path.Combine(_dataDir, "x") }),

@@ -108,6 +108,7 @@ public class AiTools(
     {
         var check = await permissions.CheckAsync(McpPermissionLevel.Write, ct);
         if (check == McpPermissionCheck.TestModeBlocked) return McpResponse.TestModeBlocked("ai.create_reply");
+        if (check != McpPermissionCheck.Allowed) return McpResponse.PermissionDenied("ai.create_reply");
 
         var msg = await messageRepo.GetByIdAsync(messageId, ct);
         if (msg is null) return McpResponse.NotFound("Bericht", messageId);
@@ -175,6 +176,7 @@ public class AiTools(
     {
         var check = await permissions.CheckAsync(McpPermissionLevel.Write, ct);
         if (check == McpPermissionCheck.TestModeBlocked) return McpResponse.TestModeBlocked("ai.analyze_sent_style");
+        if (check != McpPermissionCheck.Allowed) return McpResponse.PermissionDenied("ai.analyze_sent_style");
 
         var account = await accountRepo.GetByIdAsync(accountId, ct);
         if (account is null) return McpResponse.NotFound("Account", accountId);

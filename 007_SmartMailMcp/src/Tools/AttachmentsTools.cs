@@ -47,11 +47,12 @@ public class AttachmentsTools(
     [Description("Kopieert een bijlage naar een opgegeven locatie. (Niveau 2)")]
     public async Task<string> AttachmentsSave(
         [Description("ID van de bijlage")] int attachmentId,
-        [Description("Doelpad inclusief bestandsnaam")] string destinationPath,
+        [Description("Doelpad inclusief bestandsnaam, binnen de map Downloads van de gebruiker")] string destinationPath,
         CancellationToken ct = default)
     {
         var check = await permissions.CheckAsync(McpPermissionLevel.Write, ct);
         if (check == McpPermissionCheck.TestModeBlocked) return McpResponse.TestModeBlocked("attachments.save");
+        if (check != McpPermissionCheck.Allowed) return McpResponse.PermissionDenied("attachments.save");
 
         using var scope = serviceProvider.CreateScope();
         var db = scope.ServiceProvider.GetRequiredService<MailDbContext>();
@@ -59,6 +60,14 @@ public class AttachmentsTools(
         if (att is null) return McpResponse.NotFound("Bijlage", attachmentId);
         if (att.LocalPath is null || !File.Exists(att.LocalPath))
             return McpResponse.ServerError($"Bijlagebestand niet gevonden op schijf: {att.LocalPath}");
+
+        // The copy stays inside the user's Downloads folder: a relative path is taken from there,
+        // and a path that leads out of it is refused, so no other file on the machine is touched.
+        var downloads = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "Downloads");
+        destinationPath = Path.GetFullPath(destinationPath, downloads);
+        var relative = Path.GetRelativePath(downloads, destinationPath);
+        if (relative is "." or ".." || relative.StartsWith(".." + Path.DirectorySeparatorChar) || Path.IsPathRooted(relative))
+            return McpResponse.ValidationError($"Doelpad moet binnen {downloads} liggen.");
 
         var dir = Path.GetDirectoryName(destinationPath);
         if (dir is not null) Directory.CreateDirectory(dir);

@@ -122,8 +122,8 @@ public class BatchTools
         {
             try
             {
-                // Operations with no matching case, and Move without a target folder, do nothing,
-                // but they still count as executed.
+                // Operations with no matching case (Delete, Send), and Move without a target
+                // folder, do nothing and do not count as executed.
                 switch (preview.Operation)
                 {
                     case BatchOperationType.Move when preview.TargetFolderId.HasValue:
@@ -132,12 +132,17 @@ public class BatchTools
                     case BatchOperationType.MarkRead:
                         await _messages.MarkAsReadAsync(id, ct);
                         break;
+                    case BatchOperationType.MarkUnread:
+                        await _messages.MarkAsUnreadAsync(id, ct);
+                        break;
                     case BatchOperationType.MarkHandled:
                         await _messages.MoveToHandledAsync(id, ct);
                         break;
                     case BatchOperationType.MarkSpam:
                         await _messages.MoveToSpamAsync(id, ct);
                         break;
+                    default:
+                        continue;
                 }
                 // Each message runs on its own: a failure for one id is swallowed and only lowers
                 // the executed count, and the rest of the batch still runs.

@@ -133,9 +133,8 @@ public class DraftsTools
 
         var draft = await _compose.SaveDraftAsync(request, ct: ct);
 
-        // This is audited as Low risk even though a draft was written, unlike drafts.delete, which
-        // logs Medium.
-        await _audit.LogAsync(AuditActor.Mcp, "drafts.create", AuditResult.Success, RiskLevel.Low,
+        // A written draft is audited as Medium risk, like drafts.update and drafts.delete.
+        await _audit.LogAsync(AuditActor.Mcp, "drafts.create", AuditResult.Success, RiskLevel.Medium,
             objectType: "Draft", objectId: draft.Id, notes: $"subject={subject}", ct: ct);
 
         return McpResponse.Ok(new { draft.Id, status = draft.Status.ToString() });
@@ -169,7 +168,7 @@ public class DraftsTools
         // Passing draftId makes this overwrite that draft instead of creating a new one.
         await _compose.SaveDraftAsync(request, draftId, ct);
 
-        await _audit.LogAsync(AuditActor.Mcp, "drafts.update", AuditResult.Success, RiskLevel.Low,
+        await _audit.LogAsync(AuditActor.Mcp, "drafts.update", AuditResult.Success, RiskLevel.Medium,
             objectType: "Draft", objectId: draftId, ct: ct);
 
         return McpResponse.Ok(new { id = draftId, updated = true });

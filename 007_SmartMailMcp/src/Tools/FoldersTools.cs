@@ -78,8 +78,8 @@ public class FoldersTools
         // generated key.
         await _folderRepo.AddAsync(folder, ct);
 
-        // This is logged as Low risk even though a folder is created.
-        await _audit.LogAsync(AuditActor.Mcp, "folders.create", AuditResult.Success, RiskLevel.Low,
+        // Creating a folder writes, so it is logged as Medium risk.
+        await _audit.LogAsync(AuditActor.Mcp, "folders.create", AuditResult.Success, RiskLevel.Medium,
             objectType: "MailFolder", objectId: folder.Id, notes: $"naam={name}", ct: ct);
 
         return McpResponse.Ok(new { folder.Id, folder.Name, folder.DisplayName });
@@ -102,9 +102,10 @@ public class FoldersTools
         if (folder is null) return McpResponse.NotFound("Map", folderId);
 
         var oldName = folder.Name;
-        // Only Name changes. DisplayName keeps the path given at creation, so the response may
-        // show the old path.
+        // The last part of DisplayName follows the new name, so "Klanten/2024" becomes
+        // "Klanten/2025" and the stored path matches the folder.
         folder.Name = newName;
+        folder.DisplayName = folder.DisplayName[..(folder.DisplayName.LastIndexOf('/') + 1)] + newName;
         await _folderRepo.UpdateAsync(folder, ct);
 
         await _audit.LogAsync(AuditActor.Mcp, "folders.rename", AuditResult.Success, RiskLevel.High,

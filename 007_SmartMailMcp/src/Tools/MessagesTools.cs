@@ -13,13 +13,15 @@ public class MessagesTools
     private readonly MessageService _messages;
     private readonly IMailRepository _messageRepo;
     private readonly IMailFolderRepository _folderRepo;
+    private readonly IMailAccountRepository _accountRepo;
+    private readonly McpPermissionService _permissions;
     private readonly IAuditLogger _audit;
 
     public MessagesTools(MessageService messages, IMailRepository messageRepo,
-        IMailFolderRepository folderRepo, IAuditLogger audit)
+        IMailFolderRepository folderRepo, IMailAccountRepository accountRepo, McpPermissionService permissions, IAuditLogger audit)
     {
         _messages = messages; _messageRepo = messageRepo;
-        _folderRepo = folderRepo; _audit = audit;
+        _folderRepo = folderRepo; _accountRepo = accountRepo; _permissions = permissions; _audit = audit;
     }
 
     [McpServerTool(Name = "messages.list", ReadOnly = true)]
@@ -53,22 +55,21 @@ public class MessagesTools
         pageSize = Math.Min(pageSize, 50);
         var fields = searchIn.Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
 
-        IEnumerable<MailMessage> all;
-        if (accountId.HasValue)
+        // Without an account id the search covers every active account.
+        var accountIds = accountId.HasValue
+            ? [accountId.Value]
+            : (await _accountRepo.GetAllActiveAsync(ct)).Select(a => a.Id).ToList();
+        var results = new List<MailMessage>();
+        foreach (var id in accountIds)
         {
-            var folders = await _folderRepo.GetByAccountAsync(accountId.Value, ct);
-            var results = new List<MailMessage>();
+            var folders = await _folderRepo.GetByAccountAsync(id, ct);
             foreach (var folder in folders)
             {
                 var folderMessages = await _messageRepo.GetByFolderAsync(folder.Id, 1, 200, ct);
                 results.AddRange(folderMessages);
             }
-            all = results;
         }
-        else
-        {
-            all = Array.Empty<MailMessage>();
-        }
+        IEnumerable<MailMessage> all = results;
 
         var lq = query.ToLowerInvariant();
         var filtered = all
@@ -155,17 +156,20 @@ public class MessagesTools
         var ids = ParseIds(messageIds);
         if (ids.Length == 0) return McpResponse.ValidationError("Geen geldige bericht-ID's opgegeven.");
 
+        // Only the messages found count as updated.
+        var updated = 0;
         foreach (var id in ids)
         {
             var msg = await _messageRepo.GetByIdAsync(id, ct);
             if (msg is null) continue;
             msg.IsRead = false;
             await _messageRepo.UpdateAsync(msg, ct);
+            updated++;
         }
 
         await _audit.LogAsync(AuditActor.Mcp, "messages.mark_unread", AuditResult.Success,
             notes: $"ids={messageIds}", ct: ct);
-        return McpResponse.Ok(new { updated = ids.Length });
+        return McpResponse.Ok(new { updated });
     }
 
     [McpServerTool(Name = "messages.move")]
@@ -175,6 +179,12 @@ public class MessagesTools
         [Description("ID van de doelmap")] int destinationFolderId,
         CancellationToken ct = default)
     {
+        var permissionCheck = await _permissions.CheckAsync(McpPermissionLevel.Write, ct);
+        if (permissionCheck == McpPermissionCheck.TestModeBlocked)
+            return McpResponse.TestModeBlocked("messages.move");
+        if (permissionCheck != McpPermissionCheck.Allowed)
+            return McpResponse.PermissionDenied("messages.move");
+
         var msg = await _messageRepo.GetByIdAsync(messageId, ct);
         if (msg is null) return McpResponse.NotFound("Bericht", messageId);
 
@@ -192,6 +202,12 @@ public class MessagesTools
         [Description("ID van het bericht")] int messageId,
         CancellationToken ct = default)
     {
+        var permissionCheck = await _permissions.CheckAsync(McpPermissionLevel.Write, ct);
+        if (permissionCheck == McpPermissionCheck.TestModeBlocked)
+            return McpResponse.TestModeBlocked("messages.mark_handled");
+        if (permissionCheck != McpPermissionCheck.Allowed)
+            return McpResponse.PermissionDenied("messages.mark_handled");
+
         await _messages.MoveToHandledAsync(messageId, ct);
         await _audit.LogAsync(AuditActor.Mcp, "messages.mark_handled", AuditResult.Success,
             objectType: "MailMessage", objectId: messageId, ct: ct);

@@ -54,8 +54,11 @@ public class ProfileTools
         string content,
         CancellationToken ct = default)
     {
-        if (await _permissions.CheckAsync(McpPermissionLevel.Write, ct) == McpPermissionCheck.TestModeBlocked)
+        var permissionCheck = await _permissions.CheckAsync(McpPermissionLevel.Write, ct);
+        if (permissionCheck == McpPermissionCheck.TestModeBlocked)
             return McpResponse.TestModeBlocked("profile.update");
+        if (permissionCheck != McpPermissionCheck.Allowed)
+            return McpResponse.PermissionDenied("profile.update");
 
         await _profileStore.WriteFileAsync(fileName, content, ct);
         await _audit.LogAsync(AuditActor.Mcp, "profile.update", AuditResult.Success,
