@@ -149,24 +149,26 @@ public class AiTests : IDisposable
         }
         var blocked = await _app.AddMessageAsync(inbox, "win@spam.biz", "Gratis", "U heeft gewonnen.");
         var trusted = await _app.AddMessageAsync(inbox, "baas@firma.nl", "Overleg", "Zullen we morgen overleggen? Graag voor tien uur.");
+        var plain = await _app.AddMessageAsync(inbox, "klant@firma.nl", "Levering", "Wanneer komt de levering? Graag voor vrijdag.");
         var skipped = await _app.AddMessageAsync(inbox, "server@firma.nl", "Melding: back-up klaar", "De back-up is klaar.");
 
         var engine = _app.Services.GetRequiredService<MailRuleEngine>();
         Assert.Equal(new RuleEngineResult(RuleAction.MoveToSpam, null, true, "Geblokkeerde afzender"), await engine.EvaluateAsync(blocked));
-        Assert.Equal(new RuleEngineResult(RuleAction.None, null, false, "Vertrouwde afzender"), await engine.EvaluateAsync(trusted));
+        Assert.Equal(new RuleEngineResult(RuleAction.None, null, true, "Vertrouwde afzender"), await engine.EvaluateAsync(trusted));
         Assert.Equal(new RuleEngineResult(RuleAction.SkipAi, null, true, "Geen AI voor meldingen"), await engine.EvaluateAsync(skipped));
 
         var trustedJob = await _app.AddJobAsync(trusted.Id, AiTaskType.Summarize);
+        var plainJob = await _app.AddJobAsync(plain.Id, AiTaskType.Summarize);
         var skippedJob = await _app.AddJobAsync(skipped.Id, AiTaskType.Summarize);
         var blockedJob = await _app.AddJobAsync(blocked.Id, AiTaskType.Classify);
-        foreach (var job in new[] { trustedJob, skippedJob, blockedJob })
+        foreach (var job in new[] { trustedJob, plainJob, skippedJob, blockedJob })
             await ProcessAsync(job);
 
         await using var db = _app.Db.Create();
-        // The trusted sender's mail goes through the account's provider, over OpenAI's wire format.
-        var summary = await db.AiSummaries.SingleAsync(s => s.MessageId == trusted.Id);
-        Assert.Equal(("openai", "Zullen we morgen overleggen? Graag voor tien uur."), (summary.AiProvider, summary.SummaryText));
-        Assert.False(await db.AiSummaries.AnyAsync(s => s.MessageId == skipped.Id));
+        // Other mail goes through the account's provider, over OpenAI's wire format.
+        var summary = await db.AiSummaries.SingleAsync(s => s.MessageId == plain.Id);
+        Assert.Equal(("openai", "Wanneer komt de levering? Graag voor vrijdag."), (summary.AiProvider, summary.SummaryText));
+        Assert.False(await db.AiSummaries.AnyAsync(s => s.MessageId == skipped.Id || s.MessageId == trusted.Id));
         Assert.False(await db.AiClassifications.AnyAsync(c => c.MessageId == blocked.Id));
         Assert.Equal(AiJobStatus.Completed, (await ReloadAsync(skippedJob)).Status);
     }

@@ -512,6 +512,9 @@ public class AiProcessingPipeline
             {
                 error = ex.Message;
                 _logger.LogError(ex, "Bijlageanalysefout voor bijlage {Name}", att.FileName);
+                // Rethrown so that ProcessAsync retries the job; attachments already analysed are
+                // skipped on the retry.
+                throw;
             }
             finally
             {

@@ -49,11 +49,11 @@ public class MailRuleEngine
         var trusted = await db.TrustedSenders
             .AnyAsync(t => (t.AccountId == null || t.AccountId == message.AccountId) &&
                 (t.IsDomain ? message.SenderAddress != null && message.SenderAddress.EndsWith("@" + t.Value) : message.SenderAddress == t.Value), ct);
-        // A trusted sender ends evaluation here, so no user rule runs for it.
+        // A trusted sender ends evaluation here, so no user rule runs for it, and AI is skipped.
         if (trusted)
         {
             _logger.LogDebug("Bericht {Id} van vertrouwde afzender, AI overgeslagen", message.Id);
-            return new RuleEngineResult(RuleAction.None, null, SkipAi: false, MatchedRule: "Vertrouwde afzender");
+            return new RuleEngineResult(RuleAction.None, null, SkipAi: true, MatchedRule: "Vertrouwde afzender");
         }
 
         // Rules run in ascending Priority, and only the first matching rule is applied.
