@@ -97,7 +97,16 @@ public partial class MainWindow : Window,
         => Dispatcher.InvokeAsync(() => OnOpenSettings(this, new RoutedEventArgs()));
 
     void IRecipient<RequestMoveToFolderMessage>.Receive(RequestMoveToFolderMessage msg)
-        => Dispatcher.InvokeAsync(() => ShowMoveToFolderDialogAsync(msg.Message));
+        => Dispatcher.InvokeAsync(async () =>
+        {
+            // Awaited here, so a failed folder lookup or move reaches the user instead of vanishing.
+            try { await ShowMoveToFolderDialogAsync(msg.Message); }
+            catch (Exception ex)
+            {
+                MessageBox.Show(this, $"Verplaatsen mislukt: {ex.Message}", "Verplaatsen naar map",
+                    MessageBoxButton.OK, MessageBoxImage.Warning);
+            }
+        });
 
     // ── Move to folder dialog ─────────────────────────────────────────────────
 

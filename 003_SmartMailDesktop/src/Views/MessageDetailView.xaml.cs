@@ -2,7 +2,9 @@ using System;
 using System.Drawing;
 using System.Windows;
 using System.Windows.Controls;
+using CommunityToolkit.Mvvm.Messaging;
 using Microsoft.Web.WebView2.Core;
+using SmartMail.Desktop.Messages;
 using SmartMail.Desktop.ViewModels;
 
 namespace SmartMail.Desktop.Views;
@@ -77,9 +79,10 @@ public partial class MessageDetailView : UserControl
                 UpdateReplyPanelLayout(vm);
             }
         }
-        catch
+        catch (Exception ex)
         {
-            // WebView2 runtime may not be installed; fall back gracefully
+            // WebView2 runtime may not be installed; the status bar says why no message shows.
+            WeakReferenceMessenger.Default.Send(new StatusTextChangedMessage($"Berichtweergave niet beschikbaar: {ex.Message}"));
         }
     }
 

@@ -87,25 +87,30 @@ public partial class AccountSetupWindow : Window
 
     /// <summary>
     /// Copies the boxes into the view model one last time before closing, as PasswordBox.Password
-    /// is not data-bound.
+    /// is not data-bound. A password shown in plain text is already bound, and its masked box may
+    /// be stale, so that box is left out.
     /// </summary>
     protected override void OnClosing(CancelEventArgs e)
     {
         if (_vm is not null)
         {
-            _vm.ImapPassword = ImapPasswordBox.Password;
-            _vm.SmtpPassword = SmtpPasswordBox.Password;
+            if (!_vm.ShowImapPassword) _vm.ImapPassword = ImapPasswordBox.Password;
+            if (!_vm.ShowSmtpPassword) _vm.SmtpPassword = SmtpPasswordBox.Password;
         }
 
         base.OnClosing(e);
     }
 
+    /// <summary>
+    /// Fills the boxes from the view model once the window shows, so passwords it loaded before the
+    /// handlers were attached appear instead of being overwritten by the empty boxes.
+    /// </summary>
     private void Window_ContentRendered(object sender, EventArgs e)
     {
         if (_vm is not null)
         {
-            _vm.ImapPassword = ImapPasswordBox.Password;
-            _vm.SmtpPassword = SmtpPasswordBox.Password;
+            SetImapPasswordBoxPassword(_vm.ImapPassword ?? string.Empty);
+            SetSmtpPasswordBoxPassword(_vm.SmtpPassword ?? string.Empty);
         }
     }
 
@@ -359,6 +364,11 @@ public partial class AccountSetupWindow : Window
             else
                 inlines.Add(run);
         }
+
+        // An anchor still open at the end of the line (a line break inside a link splits it)
+        // keeps its text as plain runs.
+        if (currentHref is not null)
+            foreach (var l in anchorInlines) inlines.Add(l);
     }
 
     private static string FlowDocumentToHtml(FlowDocument doc)
