@@ -98,11 +98,14 @@ public sealed class UserProfileFileStore : IStyleProfileStore
             if (Directory.Exists(historyDir))
             {
                 // The prefix pattern also matches other profiles whose name starts with this name
-                // plus an underscore, for example "a_*.md" matches history of "a_b.md".
+                // plus an underscore, for example "a_*.md" matches history of "a_b.md"; only names
+                // of exactly this name, an underscore and the 14-digit timestamp are kept.
                 var historyPattern = Path.GetFileNameWithoutExtension(fileName) + "_*.md";
+                var historyNameLength = historyPattern.Length - "*.md".Length + "yyyyMMddHHmmss".Length;
                 // Ordinal sort of the yyyyMMddHHmmss suffix gives chronological order, so version
                 // 1 is the oldest.
-                foreach (var histPath in Directory.GetFiles(historyDir, historyPattern).OrderBy(f => f))
+                foreach (var histPath in Directory.GetFiles(historyDir, historyPattern)
+                    .Where(f => Path.GetFileNameWithoutExtension(f).Length == historyNameLength).OrderBy(f => f))
                 {
                     versions.Add(new StyleProfileVersion
                     {
