@@ -50,7 +50,7 @@ public class MailTests : IDisposable
     private static string Unique(string text) => $"{text} {Guid.NewGuid():N}";
 
     /// <summary>The subjects in a server folder, with whether each is marked \Seen.</summary>
-    private static async Task<Dictionary<string, bool>> OnServerAsync(string folderName)
+    internal static async Task<Dictionary<string, bool>> OnServerAsync(string folderName)
     {
         using var client = new ImapClient();
         await client.ConnectAsync(Host, 143, false);

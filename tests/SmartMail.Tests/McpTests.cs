@@ -137,6 +137,7 @@ public class McpTests : IAsyncLifetime
         Assert.True((await ReloadAsync(_message.Id)).IsRead);
         Data(await CallAsync("messages.mark_unread", new { messageIds = $"{_message.Id}" }));
         Assert.False((await ReloadAsync(_message.Id)).IsRead);
+        Assert.False((await MailTests.OnServerAsync("INBOX"))[_subject]);
         Assert.Equal("ValidationError", ErrorCode(await CallAsync("messages.mark_read", new { messageIds = "abc" })));
 
         Data(await CallAsync("messages.move", new { messageId = _message.Id, destinationFolderId = await FolderIdAsync("Trash") }));

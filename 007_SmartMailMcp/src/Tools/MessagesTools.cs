@@ -162,8 +162,8 @@ public class MessagesTools
         {
             var msg = await _messageRepo.GetByIdAsync(id, ct);
             if (msg is null) continue;
-            msg.IsRead = false;
-            await _messageRepo.UpdateAsync(msg, ct);
+            // MessageService clears the flag on the server too, as messages.mark_read sets it there.
+            await _messages.MarkAsUnreadAsync(id, ct);
             updated++;
         }
 
