@@ -51,7 +51,7 @@ public class McpTests : IAsyncLifetime
         var root = AppContext.BaseDirectory;
         while (!File.Exists(Path.Combine(root, "SmartMail.slnx")))
             root = Path.GetDirectoryName(root)!;
-        var server = Directory.GetFiles(Path.Combine(root, "007_SmartMailMcp", "bin"), "SmartMail.Mcp.dll", SearchOption.AllDirectories)
+        var server = Directory.GetFiles(Path.Combine(root, "src", "SmartMail.Mcp", "bin"), "SmartMail.Mcp.dll", SearchOption.AllDirectories)
             .OrderByDescending(File.GetLastWriteTimeUtc).First();
         _client = await McpClient.CreateAsync(new StdioClientTransport(new StdioClientTransportOptions
         {
