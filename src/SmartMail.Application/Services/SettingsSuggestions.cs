@@ -1,5 +1,3 @@
-using System.Net.NetworkInformation;
-
 namespace SmartMail.Application.Services;
 
 public record ImapSettingsSuggestion(string Host, int Port, bool UseSsl, string Beschrijving);
