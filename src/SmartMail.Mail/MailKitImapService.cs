@@ -41,7 +41,7 @@ public class MailKitImapService : IImapService
                     folder.FullName,
                     folder.Name,
                     folderType,
-                    (long)folder.UidValidity,
+                    folder.UidValidity,
                     folder.IsSubscribed,
                     folder.Count,
                     folder.Unread));
@@ -82,7 +82,7 @@ public class MailKitImapService : IImapService
         // SearchAsync returns UIDs in ascending order, so the last element is the highest. With no
         // messages the previous LastSeenUid is kept, so the watermark never moves backwards on an
         // empty folder.
-        var highestUid = recentUids.Count > 0 ? (uint)recentUids[recentUids.Count - 1].Id : (uint)folder.LastSeenUid;
+        var highestUid = recentUids.Count > 0 ? recentUids[recentUids.Count - 1].Id : (uint)folder.LastSeenUid;
         // A HighestModSeq of zero means the server reports no mod-sequence, so null is returned
         // instead of a misleading zero.
         var highestModSeq = imapFolder.HighestModSeq > 0 ? (long?)imapFolder.HighestModSeq : null;
@@ -211,10 +211,9 @@ public class MailKitImapService : IImapService
             // Drafts are stored already marked Seen so they do not show up as unread.
             var appendedUid = await folder.AppendAsync(message, MessageFlags.Draft | MessageFlags.Seen, ct);
             await client.DisconnectAsync(true, ct);
-            var uidValue = appendedUid?.Id;
             // AppendAsync returns null when the server does not report the new UID (no UIDPLUS).
             // The caller then gets null, the same value returned on failure.
-            return uidValue.HasValue ? (long)uidValue.Value : null;
+            return appendedUid?.Id;
         }
         catch (Exception ex)
         {
@@ -292,8 +291,8 @@ public class MailKitImapService : IImapService
                     folder.Id.ToString(), $"{imapFolder.UidValidity}-{summary.UniqueId.Id}"));
 
                 result.Add(new IncomingMessage(
-                    (long)summary.UniqueId.Id,
-                    (long)imapFolder.UidValidity,
+                    summary.UniqueId.Id,
+                    imapFolder.UidValidity,
                     msg.MessageId,
                     msg.InReplyTo,
                     string.Join(" ", msg.References),
@@ -305,7 +304,7 @@ public class MailKitImapService : IImapService
                     msg.HtmlBody,
                     summary.Flags?.HasFlag(MessageFlags.Seen) == true,
                     summary.Flags?.HasFlag(MessageFlags.Flagged) == true,
-                    (long)(summary.Size ?? 0),
+                    summary.Size ?? 0,
                     attachments.Count > 0,
                     recipients,
                     attachments));

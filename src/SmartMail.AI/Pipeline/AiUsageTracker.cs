@@ -53,7 +53,7 @@ public class AiUsageTracker : IAiUsageTracker
         // pricing key. Example for gpt-4o-mini with 1000 input and 500 output tokens: (1000*0.015
         // + 500*0.06)/1000 = 0.045 cents.
         if (inputTokens.HasValue && outputTokens.HasValue && _pricing.TryGetValue(model, out var price))
-            cost = ((decimal)inputTokens.Value * price.Input + (decimal)outputTokens.Value * price.Output) / 1000m;
+            cost = (inputTokens.Value * price.Input + outputTokens.Value * price.Output) / 1000m;
 
         var record = new AiRequest
         {
