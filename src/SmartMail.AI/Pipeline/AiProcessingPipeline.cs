@@ -488,8 +488,8 @@ public class AiProcessingPipeline
     private async Task AnalyzeAttachmentsAsync(MailMessage msg, IAiProvider provider, string model, MailDbContext db, CancellationToken ct)
     {
         // Only attachments that are not inline and have a file on disk are considered.
-        var suspicious = msg.Attachments.Where(a => !a.IsInline && a.LocalPath is not null && File.Exists(a.LocalPath)).ToList();
-        foreach (var att in suspicious)
+        var attachments = msg.Attachments.Where(a => !a.IsInline && a.LocalPath is not null && File.Exists(a.LocalPath)).ToList();
+        foreach (var att in attachments)
         {
             // Only analyze if not yet analyzed and file exists
             if (att.AnalyzedAt.HasValue) continue;

@@ -2,7 +2,7 @@
 namespace SmartMail.Application.Interfaces;
 
 /// <summary>
-/// Lernschleife: comparison of sent emails with AI drafts.
+/// Learning loop: comparison of sent emails with AI drafts.
 /// </summary>
 public interface IDraftCorrectionDetector
 {

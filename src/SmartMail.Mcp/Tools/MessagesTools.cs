@@ -69,10 +69,9 @@ public class MessagesTools
                 results.AddRange(folderMessages);
             }
         }
-        IEnumerable<MailMessage> all = results;
 
         var lq = query.ToLowerInvariant();
-        var filtered = all
+        var filtered = results
             .Where(m =>
                 (fields.Contains("subject") && m.Subject?.ToLowerInvariant().Contains(lq) == true) ||
                 (fields.Contains("sender") && (
@@ -124,10 +123,10 @@ public class MessagesTools
         [Description("ID van de thread")] int threadId,
         CancellationToken ct = default)
     {
-        var folders = new List<MailMessage>();
+        var messages = new List<MailMessage>();
         await _audit.LogAsync(AuditActor.Mcp, "messages.get_thread", AuditResult.Success,
             objectType: "MailThread", objectId: threadId, ct: ct);
-        return McpResponse.Ok(new { threadId, items = folders.Select(ToSummary) });
+        return McpResponse.Ok(new { threadId, items = messages.Select(ToSummary) });
     }
 
     [McpServerTool(Name = "messages.mark_read")]
